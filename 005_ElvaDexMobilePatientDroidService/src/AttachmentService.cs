@@ -11,10 +11,11 @@ using ElvaDex.Mobile.Patient.Cores;
 using ElvaDex.Mobile.Patient.Cores.Exceptions;
 using ElvaDex.Mobile.Patient.Resx;
 using ElvaDex.Mobile.Patient.Services;
-using static ElvaDex.Mobile.Patient.Cores.RaltaBex;
 
 namespace ElvaDex.Mobile.Patient.Droid.Services
 {
+    using static ElvaDex.Mobile.Patient.Cores.RaltaBex;
+
     public class AttachmentService : IAttachmentService
     {
         public async Task<List<Models.Attachment>> GetAttachments(Guid id, string shareCode)

@@ -105,10 +105,10 @@ namespace ElvaDex.Mobile.Patient.Droid.Services
         }
 
         /// <summary>
-        /// Type defaults to Password; any value other than SMS, including null, is sent as request
+        /// Type defaults to SMS; any value other than SMS, including null, is sent as request
         /// type 1, and SMS is sent as 2.
         /// </summary>
-        public async Task<AccessTokenResponse> VerifyMfa(int userId, string sid, string code, string password, string teleCode = "", string mobileNumber = "", string codeChallenge = "", string userName = "", MFATypeEnum? type = MFATypeEnum.Password)
+        public async Task<AccessTokenResponse> VerifyMfa(int userId, string sid, string code, string password, string teleCode = "", string mobileNumber = "", string codeChallenge = "", string userName = "", MFATypeEnum? type = MFATypeEnum.SMS)
         {
             ServiceConsumer.ApiService.Refresh();
             ServiceConsumer.ApiService.Headers = new Dictionary<string, string>();

@@ -10,10 +10,11 @@ using ElvaDex.Mobile.Patient.Cores.Exceptions;
 using ElvaDex.Mobile.Patient.Models;
 using ElvaDex.Mobile.Patient.Resx;
 using ElvaDex.Mobile.Patient.Services;
-using static ElvaDex.Mobile.Patient.Cores.RaltaBex;
 
 namespace ElvaDex.Mobile.Patient.Droid.Services
 {
+    using static ElvaDex.Mobile.Patient.Cores.RaltaBex;
+
     public class ReportService : IReportService
     {
         public async Task<string> GetReport(Guid reportGuid, string shareCode)

@@ -5,6 +5,7 @@ using Android.Content;
 using Android.Graphics;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using ElvaDex.Mobile.Patient.Cores;
 using ElvaDex.Mobile.Patient.Resx;
 using ElvaDex.Mobile.Patient.Services;
 using Android.App;

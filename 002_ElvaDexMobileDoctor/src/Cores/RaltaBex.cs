@@ -704,7 +704,10 @@ namespace ElvaDex.Mobile.Doctor.Cores
             return client;
         }
 
-
+        /// <summary>
+        /// User agent the app sends with its image requests, set by the app's start
+        /// </summary>
+        public static string UserAgent { get; set; }
 
     }
 }

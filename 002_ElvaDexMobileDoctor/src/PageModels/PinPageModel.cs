@@ -215,7 +215,7 @@ namespace ElvaDex.Mobile.Doctor.PageModels
                                 }
                             }
                             else if ((await RaltaBex.LoginPage.Authenticate(username, password,
-                                         originalUsername: originalUsername)).Item1)
+                                         null, zedUsername: originalUsername)).Item1)
                             {
 
                                 await Authenticated(RaltaBex.PinPagePushMain);

@@ -253,7 +253,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             }
             else if (action == ButtonTexts.ReportOnly)
             {
-                await Navigation.PushAsync(new WebPage(WebPageType.ShareReportWithUser, "", _study.ReportGuid.HasValue ? _study.ReportGuid.Value.ToString() : null));
+                await Navigation.PushAsync(new WebPage(WebPageType.ShareReport, "", _study.ReportGuid.HasValue ? _study.ReportGuid.Value.ToString() : null));
             }
         }
 
@@ -324,7 +324,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
                     try
                     {
                         var webstop = image;
-                        await RaltaBex.ShareImage(series, webstop);
+                        await RaltaBex.ShareImage(series, webstop, null);
                     }
                     catch (System.Exception)
                     {

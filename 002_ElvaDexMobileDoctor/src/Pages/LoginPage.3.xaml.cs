@@ -12,9 +12,11 @@ using Plugin.LatestVersion;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+#if SDCORE_APP // namespaces of another program
 using ElvaDex.Mobile.Doctor.Clients;
 using ElvaDex.Mobile.Doctor.Resources;
 using ElvaDex.Mobile.Doctor.Helpers;
+#endif
 using ElvaDex.Mobile.Doctor.Models;
 using ElvaDex.Mobile.Doctor.PageModels;
 using ElvaDex.Mobile.Doctor.Renderers.CustomButtons;
@@ -59,6 +61,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
         private NoBorderButton btnLanguage;
         private Label lblVersion;
 
+        // Another program's constructor; LoginPage.xaml.cs holds this page's own.
+#if SDCORE_APP
         public LoginPage()
         {
             InitializeComponent();
@@ -75,6 +79,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
 
             e_shareFile();
         }
+#endif
 
         private void InitializeComponent()
         {
@@ -612,6 +617,9 @@ namespace ElvaDex.Mobile.Doctor.Pages
             return base.OnBackButtonPressed();
         }
 
+        // The handlers below belong to another program (CurrentApp, DicomClient, SDCore) and clash
+        // with those of LoginPage.xaml.cs and LoginPage.2.xaml.cs, which this layout is wired to.
+#if SDCORE_APP
         #region Events
 
         void BtnConnect_Clicked(object sender, EventArgs e)
@@ -863,5 +871,6 @@ namespace ElvaDex.Mobile.Doctor.Pages
         }
 
         #endregion
+#endif
     }
 }

@@ -172,7 +172,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
         /// failure, MFA hand-off and missing network yields (false, false), so callers continue
         /// only on the first flag.
         /// </summary>
-        public async Task<(bool, bool)> Authenticate(string username, string password, IProgressDialog alertDialog, string zedUsername = "")
+        public async Task<(bool LoginStatus, bool PushAgreement)> Authenticate(string username, string password, IProgressDialog alertDialog, string zedUsername = "")
         {
             try
             {

@@ -213,7 +213,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 // Switching always goes to the other of the two methods. The server call gets both
                 // the current type and the target type.
                 var mfaType = _mfaResponse.Details.Type == MFATypeEnum.SMS ? MFATypeEnum.TOTP : MFATypeEnum.SMS;
-                var switchMFAResponse = await _authenticationService.SwitchMFA(sid: _mfaResponse.Details.Sid, username: _username, codeChallenge: _mfaResponse.Details.CodeChallenge, type: _mfaResponse.Details.Type, switchTo: mfaType);
+                var switchMFAResponse = await _authenticationService.SwitchMFA(sid: _mfaResponse.Details.Sid, username: _username, codeChallenge: _mfaResponse.Details.CodeChallenge, fromOtpType: _mfaResponse.Details.Type, otpType: mfaType);
                 // A null response or null Details leaves the current method in place. The link
                 // then stays gray.
                 if (switchMFAResponse != null && switchMFAResponse.Details != null)

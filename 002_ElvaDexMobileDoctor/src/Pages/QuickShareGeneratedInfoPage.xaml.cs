@@ -40,7 +40,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
         public async void BtnShare_Clicked(object sender, EventArgs e)
         {
             var systemService = DependencyService.Get<ISystemService>();
-            await systemService.Share(shareLink);
+            await systemService.Share(shareLink, null);
         }
 
         public async void lblUrl_Clicked(object sender, EventArgs e)

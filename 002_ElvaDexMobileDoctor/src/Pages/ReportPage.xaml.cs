@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ElvaDex.Mobile.Doctor.Cores.RaltaBex;
+using ElvaDex.Mobile.Doctor.Cores;
 using ElvaDex.Mobile.Doctor.Models;
 using ElvaDex.Mobile.Doctor.Renderers.CustomWebView;
 using ElvaDex.Mobile.Doctor.Resx;
@@ -63,7 +63,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             {
                 try
                 {
-                    if (!ElvaDexServer.DisplayReportInPDF)
+                    if (!RaltaBex.ElvaDexServer.DisplayReportInPDF)
                     {
                         // ReportGuid.Value throws when the study has no report GUID. The outer
                         // catch then shows the UnableToGetReport alert.
@@ -124,7 +124,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
                         }
                         catch (Exception) { }
                     }
-                    if (ElvaDexServer.ViewReportAttachments)
+                    if (RaltaBex.ViewReportAttachments)
                     {
                         // This check matters only in the attachments step. The report calls above
                         // have already used .Value.

@@ -5,6 +5,9 @@ using ElvaDex.Mobile.Doctor.Cores.Extensions;
 namespace ElvaDex.Mobile.Doctor.Pages {
 	public partial class SearchPage : ContentPage {
 		private sealed partial class ei {
+			// The elements searched, in order, for a StaticResource before the application.
+			internal object[] parentValues = new object[0];
+
 			/// <summary>
 			/// Builds the search-result row in code; every control is created fresh per call, so
 			/// each cell gets its own tree bound to its own item.
@@ -266,9 +269,8 @@ namespace ElvaDex.Mobile.Doctor.Pages {
 				var extension = new LabelMessagesTranslateExtension {
 					Text = key,
 				};
-				// The cast assumes the extension yields a FormattedString; any other result throws
-				// InvalidCastException.
-				return (FormattedString)((global::Xamarin.Forms.Xaml.IMarkupExtension)extension).ProvideValue (null);
+				// The extension yields a string, which converts to a FormattedString.
+				return (string)((global::Xamarin.Forms.Xaml.IMarkupExtension)extension).ProvideValue (null);
 			}
 
 			/// <summary>

@@ -51,6 +51,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
 				await Search(true, _currentPage, null);
 			};
 
+			// Rows use the template of SearchPage.3.xaml.cs, which binds Study's own properties.
+			StudiesView.ItemTemplate = new DataTemplate(() => new ei { parentValues = new object[] { this } }.LoadDataTemplate());
 			StudiesView.ItemsSource = _studies;
 			StudiesView.ItemAppearing += StudiesView_ItemAppearing;
 

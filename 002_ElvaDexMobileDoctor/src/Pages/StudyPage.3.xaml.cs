@@ -15,7 +15,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
 	public partial class StudyPage : ContentPage
 	{
 		/// <summary>
-		/// Page whose layout comes entirely from its XAML; the constructor only builds that tree.
+		/// Page whose layout comes entirely from InitializeComponent in StudyPage.cs; the constructor
+		/// only builds that tree.
 		/// </summary>
 		public StudyPage()
 		{

@@ -6,6 +6,18 @@ namespace ElvaDex.Mobile.Doctor.Pages
 {
     public partial class StudyPage : ContentPage
     {
+        // The controls that InitializeComponent creates and the other parts of the page use.
+        private Image imgLogo;
+        private Grid backgroundOverlay;
+        private ActivityIndicator stackLayoutButtonsIndicator;
+        private StackLayout stackLayoutButtons, btnViewLayout, btnShareLayout, btnReportLayout, btnAttachmentLayout;
+        private FloatingActionButton btnViewImages, btnShare, btnViewReport, btnViewAttachments;
+        private Label lblStudyDescription, lblViewButton, lblShareButton, lblReportButton, lblAttachmentButton;
+        private Label lblModality, lblModalityTitle, lblImages, lblImagesTitle, lblSeries, lblSeriesTitle;
+        private Label lblPatientNameTitle, lblPatientName, lblPatientDobTitle, lblPatientDob, lblPatientIdTitle, lblPatientId;
+        private Label lblAccessionNumberTitle, lblAccessionNumber, lblStudyDateTitle, lblStudyDate;
+        private Label lblStudyTimeTitle, lblStudyTime, lblReferringPhysicianTitle, lblReferringPhysician;
+
         /// <summary>
         /// Builds the page in code; every assigned field must exist before handlers run.
         /// </summary>

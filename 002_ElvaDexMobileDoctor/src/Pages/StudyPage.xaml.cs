@@ -294,7 +294,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 {
                     // The null fallback is not reachable here, since this choice is only offered
                     // when ReportGuid is set.
-                    await Navigation.PushAsync(new WebPage(WebPageType.StudyReportOnlyShare, "", _study.ReportGuid.HasValue ? _study.ReportGuid.Value.ToString() : null));
+                    await Navigation.PushAsync(new WebPage(WebPageType.ShareReport, "", _study.ReportGuid.HasValue ? _study.ReportGuid.Value.ToString() : null));
                 }
             }
         }

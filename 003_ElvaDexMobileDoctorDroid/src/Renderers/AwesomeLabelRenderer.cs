@@ -2,7 +2,6 @@ using Android.Content;
 using Android.Graphics;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
-using RaltaBex;
 
 #pragma warning disable 612
 

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ElvaDex.Mobile.Doctor.Cores.Exceptions;
-using ElvaDex.Mobile.Doctor.Cores.RaltaBex;
+using static ElvaDex.Mobile.Doctor.Cores.RaltaBex;
 using ElvaDex.Mobile.Doctor.Models;
 using ElvaDex.Mobile.Doctor.Resx;
 using ElvaDex.Mobile.Doctor.Services;

@@ -23,7 +23,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
         /// On success exactly one of mfaResponse or token is set. Any other status throws
         /// HttpException.
         /// </summary>
-        public async Task<(bool MFA, MfaResponse mfaResponse, AccessTokenResponse token)> Authenticate(string username, string password)
+        public async Task<(bool isSuccess, MfaResponse mfaResponse, AccessTokenResponse token)> Authenticate(string username, string password)
         {
             ServiceConsumer.ApiService.Refresh();
 
@@ -97,7 +97,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
             }
         }
 
-        public async Task<AccessTokenResponse> VerifyMfa(string username, string sid, string code, bool register = false, string teleCode = "", string mobileNumber = "", string codeChallenge = "", MFATypeEnum? type = MFATypeEnum.Soft)
+        public async Task<AccessTokenResponse> VerifyMfa(string username, string sid, string code, bool register = false, string teleCode = "", string mobileNumber = "", string codeChallenge = "", MFATypeEnum? type = MFATypeEnum.SMS)
         {
             ServiceConsumer.ApiService.Refresh();
 
@@ -105,11 +105,11 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
 
             ServiceConsumer.ApiService.Parameters = new Dictionary<string, object>();
 
-            // MFATypeEnum maps to the API's number: Hard sends 2, and any other value, null
+            // MFATypeEnum maps to the API's number: SMS sends 2, and any other value, null
             // included, sends 1.
             int typeApi = 1;
 
-            if (type==MFATypeEnum.Hard)
+            if (type==MFATypeEnum.SMS)
             {
                 typeApi = 2;
             }

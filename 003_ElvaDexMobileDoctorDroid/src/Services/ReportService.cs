@@ -9,12 +9,11 @@ using ElvaDex.Mobile.Doctor.Cores.Exceptions;
 using ElvaDex.Mobile.Doctor.Models;
 using ElvaDex.Mobile.Doctor.Resx;
 using ElvaDex.Mobile.Doctor.Services;
-using RaltaBex;
-using SessionManager = ElvaDex.Mobile.Doctor.Cores.RaltaBex.SessionManager;
-using ElvaDexServer = ElvaDex.Mobile.Doctor.Cores.RaltaBex.ElvaDexServer;
 
 namespace ElvaDex.Mobile.Doctor.Droid.Services
 {
+    using static ElvaDex.Mobile.Doctor.Cores.RaltaBex;
+
     /// <summary>
     /// Each call first replaces the shared ApiService header and parameter dictionaries, so nothing
     /// set by an earlier request carries over into the next one.

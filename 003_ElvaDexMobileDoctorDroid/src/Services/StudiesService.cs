@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ElvaDex.Mobile.Doctor.Cores.Exceptions;
-using ElvaDex.Mobile.Doctor.Cores.RaltaBex;
+using ElvaDex.Mobile.Doctor.Cores;
 using ElvaDex.Mobile.Doctor.Models;
 using ElvaDex.Mobile.Doctor.Models.BindingModels;
 using ElvaDex.Mobile.Doctor.Resx;
@@ -11,6 +11,8 @@ using ElvaDex.Mobile.Doctor.Services;
 
 namespace ElvaDex.Mobile.Doctor.Droid.Services
 {
+    using static ElvaDex.Mobile.Doctor.Cores.RaltaBex;
+
     public class StudiesService : IStudiesService
     {
         public async Task<List<Sop>> GetImagesList(string studyInstanceUid, string seriesInstanceUid, string shareCode)

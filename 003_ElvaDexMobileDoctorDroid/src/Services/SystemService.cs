@@ -9,7 +9,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
-using ElvaDex.Mobile.Doctor.Cores.RaltaBex;
+using ElvaDex.Mobile.Doctor.Cores;
 using ElvaDex.Mobile.Doctor.Resx;
 using ElvaDex.Mobile.Doctor.Services;
 

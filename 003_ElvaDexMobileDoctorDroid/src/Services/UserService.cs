@@ -7,8 +7,7 @@ using ElvaDex.Mobile.Doctor.Cores.Exceptions;
 using ElvaDex.Mobile.Doctor.Models;
 using ElvaDex.Mobile.Doctor.Resx;
 using ElvaDex.Mobile.Doctor.Services;
-using RaltaBex;
-using SessionManager = ElvaDex.Mobile.Doctor.Cores.RaltaBex.SessionManager;
+using static ElvaDex.Mobile.Doctor.Cores.RaltaBex;
 
 namespace ElvaDex.Mobile.Doctor.Droid.Services
 {

@@ -60,7 +60,7 @@ namespace ElvaDex.Mobile.Patient.Pages
         {
             // The final true argument and the UserId from the MFA response go to the verify page
             // along with the pending sign-in details.
-            await Navigation.PushAsync(new MfaVerifyPage(_mfaResponse,_mfaResponse.UserId, _username, _password,true));
+            await Navigation.PushAsync(new MfaVerifyPage(_mfaResponse,_mfaResponse.UserId, _username, _password,true, null, null));
         }
 
 

@@ -7,7 +7,7 @@ using Xamarin.Forms.Xaml;
 
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Pages;
-using ElvaDex.Mobile.Patient.Cores.RaltaBex;
+using static ElvaDex.Mobile.Patient.Cores.RaltaBex;
 using ElvaDex.Mobile.Patient.Resx;
 
 namespace ElvaDex.Mobile.Patient.Pages

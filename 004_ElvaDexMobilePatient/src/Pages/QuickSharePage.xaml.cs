@@ -2,6 +2,7 @@ using System;
 using Acr.UserDialogs;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using ElvaDex.Mobile.Patient.Models;
 using ElvaDex.Mobile.Patient.Models.BindingModels;
 using ElvaDex.Mobile.Patient.Resx;
 using ElvaDex.Mobile.Patient.Services;

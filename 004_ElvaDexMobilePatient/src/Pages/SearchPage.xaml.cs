@@ -1,6 +1,7 @@
 using ElvaDex.Mobile.Patient.Cores.Exceptions;
 using static ElvaDex.Mobile.Patient.Cores.RaltaBex;
-using ElvaDex.Mobile.Patient.Models;
+using Study = ElvaDex.Mobile.Patient.Models.Study;
+using SiteGroup = ElvaDex.Mobile.Patient.Models.SiteGroup;
 using ElvaDex.Mobile.Patient.Resx;
 using ElvaDex.Mobile.Patient.Services;
 using System;

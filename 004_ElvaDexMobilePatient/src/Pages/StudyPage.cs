@@ -6,6 +6,17 @@ namespace ElvaDex.Mobile.Patient.Pages
 {
 	public partial class StudyPage : ContentPage
 	{
+		RelativeLayout topRelativeLayout;
+		Image landingBgImage;
+		Grid backgroundOverlay;
+		ActivityIndicator stackLayoutButtonsIndicator;
+		StackLayout stackLayoutButtons, btnViewLayout, btnShareLayout, btnReportLayout, btnAttachmentLayout;
+		FloatingActionButton btnViewImages, btnShare, btnViewReport, btnViewAttachments;
+		Label lblStudyDescription, lblViewButton, lblShareButton, lblReportButton, lblAttachmentButton;
+		Label lblModality, lblModalityLabel, lblImages, lblImagesLabel, lblSeries, lblSeriesLabel;
+		Label lblPatientNameTitle, lblPatientName, lblPatientIdTitle, lblPatientId, lblAccessionNumberTitle, lblAccessionNumber;
+		Label lblStudyDateTitle, lblStudyDate, lblPhysicianNameTitle, lblPhysicianName;
+
 		/// <summary>
 		/// Builds the layout in code; button groups start hidden at scale zero, sharing the
 		/// spinner's row.

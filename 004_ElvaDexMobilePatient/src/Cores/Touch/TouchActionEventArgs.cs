@@ -1,0 +1,24 @@
+using System;
+using Xamarin.Forms;
+
+namespace ElvaDex.Mobile.Patient.Cores.Touch
+{
+    public class TouchActionEventArgs : EventArgs
+    {
+        public TouchActionEventArgs(long id, TouchActionType type, Point location, bool isInContact)
+        {
+            Id = id;
+            Type = type;
+            Location = location;
+            IsInContact = isInContact;
+        }
+
+        public long Id { private set; get; }
+
+        public TouchActionType Type { private set; get; }
+
+        public Point Location { private set; get; }
+
+        public bool IsInContact { private set; get; }
+    }
+}

@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace ElvaDex.Mobile.Patient.Models
+{
+    /// <summary>
+    /// The server sends and reads the type by name.
+    /// </summary>
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum MFATypeEnum
+    {
+        /// <summary>
+        /// SMS is zero, so a response without a type reads as SMS.
+        /// </summary>
+        SMS,
+        TOTP,
+        Password
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Net;
+
+namespace ElvaDex.Mobile.Patient.Droid.Services
+{
+    /// <summary>
+    /// A WebClient that asks for a gzip or deflate answer and unpacks it, used to fetch reports.
+    /// </summary>
+    public class GzipWebClient : WebClient
+    {
+        protected override WebRequest GetWebRequest(Uri address)
+        {
+            var request = (HttpWebRequest)base.GetWebRequest(address);
+            request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+            return request;
+        }
+    }
+}

@@ -1,0 +1,92 @@
+// Stand-in for the Microsoft.AppCenter, Microsoft.AppCenter.Analytics and Microsoft.AppCenter.Crashes
+// packages (one assembly here): Start records the app secret and services; Crashes handles a crash
+// of the last session (which a test can plant) through the app's hooks and records what is sent.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.AppCenter.Crashes;
+
+namespace Microsoft.AppCenter
+{
+    public static class AppCenter
+    {
+        /// <summary>The app secret given to the last Start.</summary>
+        public static string AppSecret { get; private set; }
+        /// <summary>The services started so far.</summary>
+        public static IReadOnlyList<Type> StartedServices => Started.ToList();
+        private static readonly List<Type> Started = new List<Type>();
+
+        public static void Start(string appSecret, params Type[] services)
+        {
+            AppSecret = appSecret;
+            Started.AddRange(services.Where(s => !Started.Contains(s)));
+            // Each start of the app is a new session: a crash left by the last one is handled now.
+            if (services.Contains(typeof(Crashes.Crashes))) Crashes.Crashes.ProcessLastSessionCrash();
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Analytics
+{
+    public static class Analytics { }
+}
+
+namespace Microsoft.AppCenter.Crashes
+{
+    public enum UserConfirmation { DontSend, Send, AlwaysSend }
+
+    public class ErrorReport
+    {
+        public ErrorReport(Exception exception) { Id = Guid.NewGuid().ToString(); Exception = exception; AppErrorTime = DateTimeOffset.Now; }
+        public string Id { get; }
+        public Exception Exception { get; }
+        public DateTimeOffset AppErrorTime { get; }
+    }
+
+    public static class Crashes
+    {
+        private static readonly object Gate = new object();
+        private static readonly List<ErrorReport> Sent = new List<ErrorReport>();
+        private static readonly List<(Exception Error, IDictionary<string, string> Properties)> Tracked = new List<(Exception, IDictionary<string, string>)>();
+        private static ErrorReport awaitingConfirmation;
+        /// <summary>"Always send" is kept in the app's data folder, as the SDK keeps it in the app's preferences.</summary>
+        private static string AlwaysSendFile => Android.App.Application.Context == null ? null : System.IO.Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "AppCenter.AlwaysSend");
+        private static bool AlwaysSendChosen => AlwaysSendFile != null && System.IO.File.Exists(AlwaysSendFile);
+
+        public static Func<ErrorReport, bool> ShouldProcessErrorReport { get; set; }
+        public static Func<bool> ShouldAwaitUserConfirmation { get; set; }
+
+        /// <summary>The crash the last session ended with, handled when Crashes starts; a test may set it.</summary>
+        public static ErrorReport LastSessionCrashReport { get; set; }
+        /// <summary>Crash reports sent to App Center.</summary>
+        public static IReadOnlyList<ErrorReport> SentReports { get { lock (Gate) return Sent.ToList(); } }
+        /// <summary>Errors the app tracked with TrackError, with their properties.</summary>
+        public static IReadOnlyList<(Exception Error, IDictionary<string, string> Properties)> TrackedErrors { get { lock (Gate) return Tracked.ToList(); } }
+
+        internal static void ProcessLastSessionCrash()
+        {
+            var report = LastSessionCrashReport;
+            LastSessionCrashReport = null;
+            if (report == null || !(ShouldProcessErrorReport?.Invoke(report) ?? true)) return;
+            if (!AlwaysSendChosen && (ShouldAwaitUserConfirmation?.Invoke() ?? false))
+                lock (Gate) awaitingConfirmation = report;
+            else
+                lock (Gate) Sent.Add(report);
+        }
+
+        public static void NotifyUserConfirmation(UserConfirmation userConfirmation)
+        {
+            lock (Gate)
+            {
+                if (userConfirmation == UserConfirmation.AlwaysSend && AlwaysSendFile != null) System.IO.File.WriteAllText(AlwaysSendFile, "true");
+                if (awaitingConfirmation != null && userConfirmation != UserConfirmation.DontSend) Sent.Add(awaitingConfirmation);
+                awaitingConfirmation = null;
+            }
+        }
+
+        public static void TrackError(Exception exception, IDictionary<string, string> properties = null)
+        {
+            lock (Gate) Tracked.Add((exception, properties == null ? null : new Dictionary<string, string>(properties)));
+        }
+    }
+}

@@ -1,0 +1,98 @@
+// Stand-in for Xamarin.Forms.Platform.Android's Forms (Init, Context) and FormsAppCompatActivity:
+// Init installs the headless platform (PlatformServices, Device.Info, system styles, dialogs); the
+// activity loads the app and turns the activity's lifecycle into the app's start, sleep and resume.
+using System;
+using Android.Content;
+using Android.OS;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+
+namespace Xamarin.Forms
+{
+    public static class Forms
+    {
+        public static bool IsInitialized { get; private set; }
+
+        /// <summary>The activity Forms was initialized with.</summary>
+        [Obsolete("Context is obsolete as of version 2.5. Please use a local context instead.")]
+        public static Context Context { get; private set; }
+
+        public static void Init(Context activity, Bundle bundle)
+        {
+            Context = activity;
+            if (IsInitialized) return;
+            IsInitialized = true;
+            Device.PlatformServices = new AndroidPlatformServices();
+            Device.Info = new AndroidDeviceInfo();
+            Device.SetIdiom(TargetIdiom.Phone);
+            DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
+            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute), typeof(ExportCellAttribute), typeof(ExportImageSourceHandlerAttribute) });
+            PageDialogs.Subscribe();
+        }
+    }
+}
+
+namespace Xamarin.Forms.Platform.Android
+{
+    public class FormsAppCompatActivity : global::Android.App.Activity
+    {
+        private Xamarin.Forms.Application application;
+        private bool started, stopped;
+
+        protected override void OnCreate(Bundle savedInstanceState) => base.OnCreate(savedInstanceState);
+
+        protected void LoadApplication(Xamarin.Forms.Application application)
+        {
+            this.application = application ?? throw new ArgumentNullException(nameof(application));
+            Xamarin.Forms.Application.SetCurrentApplication(application);
+            HeadlessPlatform.Attach(application);
+        }
+
+        protected override void OnStart()
+        {
+            base.OnStart();
+            if (!started) { started = true; application?.SendStart(); }
+            else if (stopped) { stopped = false; application?.SendResume(); }
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            HeadlessPlatform.Resumed = true;
+        }
+
+        protected override void OnStop()
+        {
+            base.OnStop();
+            stopped = true;
+            application?.SendSleep();
+        }
+
+        public override void OnBackPressed()
+        {
+            if (application?.MainPage?.SendBackButtonPressed() == true) return;
+            base.OnBackPressed();
+        }
+    }
+}
+
+namespace Xamarin.Forms
+{
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class ExportRendererAttribute : HandlerAttribute
+    {
+        public ExportRendererAttribute(Type handler, Type target) : base(handler, target) { }
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class ExportCellAttribute : HandlerAttribute
+    {
+        public ExportCellAttribute(Type handler, Type target) : base(handler, target) { }
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class ExportImageSourceHandlerAttribute : HandlerAttribute
+    {
+        public ExportImageSourceHandlerAttribute(Type handler, Type target) : base(handler, target) { }
+    }
+}
