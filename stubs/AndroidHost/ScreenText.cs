@@ -71,10 +71,13 @@ namespace AndroidHost
             if (flyout != null && !flyout.IsPresented) bar.Add(new Node { Text = "Menu", Tap = () => flyout.IsPresented = true });
             foreach (var item in shown.SelectMany(p => p.ToolbarItems).Distinct())
                 bar.Add(new Node { Text = Glyphs(item.Text ?? item.IconImageSource?.ToString()), Tap = () => ((IMenuItemController)item).Activate(), Element = item });
-            foreach (var tabs in shown.OfType<TabbedPage>())
-                bar.AddRange(tabs.Children.Select(c => new Node { Text = c.Title, Tap = () => tabs.CurrentPage = c, Element = c }));
             if (bar.Count > 0) nodes.Add(new Node { Line = "Toolbar: " + string.Join(" ", bar.Select(b => "[" + b.Text + "]")) });
             nodes.AddRange(bar);
+            foreach (var tabs in shown.OfType<TabbedPage>())
+            {
+                nodes.Add(new Node { Line = "Tabs: " + string.Join(" ", tabs.Children.Select(c => c == tabs.CurrentPage ? "*" + c.Title + "*" : "[" + c.Title + "]")) });
+                nodes.AddRange(tabs.Children.Select(c => new Node { Text = c.Title, Tap = () => tabs.CurrentPage = c, Element = c }));
+            }
             if (flyout != null && flyout.IsPresented)
             {
                 nodes.Add(new Node { Line = "== Menu ==" });

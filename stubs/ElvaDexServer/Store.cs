@@ -73,7 +73,7 @@ namespace ElvaDexServer
                 s.Series ??= new List<SeriesSeed> { new SeriesSeed { Desc = s.Desc + " series 1", Frames = new[] { 1, 1, 1 } }, new SeriesSeed { Desc = s.Desc + " series 2", Frames = new[] { 1, 1 } } };
                 for (int i = 0; i < s.Series.Count; i++) { var se = s.Series[i]; se.Number = i + 1; se.Uid = s.Uid + "." + (i + 1); se.G = Det(se.Uid); }
             }
-            foreach (var sh in Seed.Shares) sh.LongCode ??= sh.Validation == null ? sh.Code : Random(16, "0123456789abcdef");
+            foreach (var sh in Seed.Shares) sh.LongCode ??= sh.Validation == null ? sh.Code : Random(28);
         }
 
         public static Guid Det(string s) => new Guid(MD5.HashData(Encoding.UTF8.GetBytes(s)));
@@ -177,7 +177,7 @@ namespace ElvaDexServer
         {
             var sh = new ShareSeed { Study = s.Id, Validation = validation, IncludeReport = includeReport, Expires = expires, MaxUses = maxUses,
                 Code = Random(validation == null ? 12 : 8) };
-            sh.LongCode = validation == null ? sh.Code : Random(32, "0123456789abcdef");
+            sh.LongCode = validation == null ? sh.Code : Random(28);
             lock (Seed.Shares) Seed.Shares.Add(sh);
             Log($"Share code for study {s.G}: {sh.Code}");
             return sh;
@@ -204,7 +204,7 @@ namespace ElvaDexServer
         {
             error = null;
             int min = (int?)Seed.StudySearchField?["FieldMinimumCharacterEntry"] ?? 0;
-            string F(string k) => Program.S(b, k)?.Replace("*", "").Trim();
+            string F(string k) => Routes.S(b, k)?.Replace("*", "").Trim();
             foreach (var k in new[] { "PatientName", "PatientId", "AccessionNumber", "StudyDescription", "ReferringPhysician" })
                 if (!string.IsNullOrEmpty(F(k)) && F(k).Length < min) { error = $"You must enter at least {min} characters for {k}."; return (null, 0); }
             bool Has(string field, string v) => string.IsNullOrEmpty(v) || (field ?? "").Replace('^', ' ').Contains(v.Replace('^', ' '), StringComparison.OrdinalIgnoreCase);

@@ -2,6 +2,7 @@
 // Init installs the headless platform (PlatformServices, Device.Info, system styles, dialogs); the
 // activity loads the app and turns the activity's lifecycle into the app's start, sleep and resume.
 using System;
+using System.Linq;
 using Android.Content;
 using Android.OS;
 using Xamarin.Forms.Internals;
@@ -37,6 +38,8 @@ namespace Xamarin.Forms.Platform.Android
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
         private Xamarin.Forms.Application application;
+        public static int TabLayoutResource { get; set; }
+        public static int ToolbarResource { get; set; }
         private bool started, stopped;
 
         protected override void OnCreate(Bundle savedInstanceState) => base.OnCreate(savedInstanceState);
@@ -68,8 +71,13 @@ namespace Xamarin.Forms.Platform.Android
             application?.SendSleep();
         }
 
+        /// <summary>Back closes an open menu drawer, else goes to the modal on top (popped unless it handles back), else to the main page; else the activity ends.</summary>
         public override void OnBackPressed()
         {
+            var drawer = HeadlessPlatform.ShownPages().OfType<FlyoutPage>().FirstOrDefault(f => f.IsPresented);
+            if (drawer != null) { drawer.IsPresented = false; return; }
+            var modal = application?.MainPage?.Navigation.ModalStack.LastOrDefault();
+            if (modal != null) { if (!modal.SendBackButtonPressed()) application.MainPage.Navigation.PopModalAsync(); return; }
             if (application?.MainPage?.SendBackButtonPressed() == true) return;
             base.OnBackPressed();
         }

@@ -52,6 +52,12 @@ namespace ServiceConsumer
             return Typed<T>(Client().Execute(Request(resource, method, null, timeout)));
         }
 
+#if PATIENT
+        private static int DefaultTimeout => RaltaBex.Timeout;
+#else
+        private static int DefaultTimeout => RaltaBex.RestClientTimeout;
+#endif
+
         private static RestClient Client()
         {
 #if PATIENT
@@ -73,7 +79,7 @@ namespace ServiceConsumer
             {
                 RequestFormat = DataFormat.Json,
                 JsonSerializer = new JsonSerializer(),
-                Timeout = timeout ?? RaltaBex.RestClientTimeout
+                Timeout = timeout ?? DefaultTimeout
             };
             foreach (var header in Headers)
                 request.AddHeader(header.Key, header.Value);

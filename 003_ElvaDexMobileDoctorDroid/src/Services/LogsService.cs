@@ -5,7 +5,6 @@ using ElvaDex.Mobile.Doctor.Cores;
 using ElvaDex.Mobile.Doctor.Cores.Exceptions;
 using ElvaDex.Mobile.Doctor.Models;
 using ElvaDex.Mobile.Doctor.Models.BindingModels;
-using ElvaDex.Mobile.Doctor.Models.ViewModels;
 using ElvaDex.Mobile.Doctor.Resx;
 using ElvaDex.Mobile.Doctor.Services;
 

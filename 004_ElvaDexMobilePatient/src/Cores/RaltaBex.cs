@@ -162,7 +162,10 @@ namespace ElvaDex.Mobile.Patient.Cores
         /// </summary>
         public static string PackageName = "com.peltator.elvadex.mobile.patient";
 
-        public static string UserAgent = "ElvaDex.Mobile.Patient";
+        /// <summary>
+        /// User agent the app sends with its requests; the app's start may set another
+        /// </summary>
+        public static string UserAgent { get; set; } = "ElvaDex.Mobile.Patient";
 
         public static string AndroidSecret { get; set; }
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using ElvaDex.Mobile.Patient.Cores;
 using ElvaDex.Mobile.Patient.Cores.Exceptions;
+using ElvaDex.Mobile.Patient.Extensions;
 using ElvaDex.Mobile.Patient.Models;
 using ElvaDex.Mobile.Patient.Models.BindingModels;
 using ElvaDex.Mobile.Patient.PageModels;

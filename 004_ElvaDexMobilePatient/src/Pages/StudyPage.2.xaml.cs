@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using ElvaDex.Mobile.Patient.Constants;
 using ElvaDex.Mobile.Patient.Cores;
 using ElvaDex.Mobile.Patient.Cores.Exceptions;
 using ElvaDex.Mobile.Patient.Models;

@@ -1,0 +1,381 @@
+// The phone that runs an app here: it starts the launcher activity as Android does, drives the main
+// thread, prints the screen (ScreenText) and takes the user's touches as typed commands. The
+// interactive host (Run) and the tests (Start, Do, Screen, WaitFor, Stop) share it.
+using System;
+using System.Collections.Generic;
+using DiagnosticListener = System.Diagnostics.DiagnosticListener;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Activity = Android.App.Activity;
+using Android.OS;
+using Rg.Plugins.Popup.Services;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Display = DeviceScreen.Screen;
+
+namespace AndroidHost
+{
+    public static class Phone
+    {
+        private static readonly List<Exception> errors = new List<Exception>();
+        private static Entry lastTyped;
+
+        public const string Help = "Commands: tap <text> [#n] | type <entry> <text> | enter [entry] | toggle <switch> | pick <picker> <item> | date [picker] <yyyy-MM-dd> | back | answer <choice> [input] | sleep | resume | open <method> <args> | scroll [n] | refresh [n] | save <file.png> | wait <text> [seconds] | quit";
+
+        /// <summary>The running app's activity, or null.</summary>
+        public static Activity Activity { get; private set; }
+        /// <summary>True once the app has ended itself (killed its process or finished its activity).</summary>
+        public static bool Ended { get; private set; }
+        /// <summary>Exceptions the app threw on its main thread and did not catch.</summary>
+        public static IReadOnlyList<Exception> Errors { get { lock (errors) return errors.ToList(); } }
+        /// <summary>How long a command waits for the app to settle.</summary>
+        public static TimeSpan IdleTimeout { get; set; } = TimeSpan.FromSeconds(20);
+
+        static Phone()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslErrors) =>
+                sslErrors == SslPolicyErrors.None || sender is HttpWebRequest r && Http.IsLoopback(r.RequestUri);
+            Looper.UncaughtException += e => { lock (errors) errors.Add(e); };
+            Looper.MainLooper.AfterWork += LayOutPopups;
+            Android.OS.Process.Killed += pid => Ended = true;
+            Activity.Finished += (s, e) => { if (s == Activity) Ended = true; };
+            DiagnosticListener.AllListeners.Subscribe(new HttpWatch());
+        }
+
+        /// <summary>What Android does to start an app: makes the launcher activity, then creates, starts and resumes it.</summary>
+        public static string Start(Activity activity)
+        {
+            if (Activity != null) Stop();
+            Ended = false;
+            lock (errors) errors.Clear();
+            Activity = activity;
+            OnMain(() => { activity.PerformCreate(null); activity.PerformStart(); activity.PerformResume(); }, TimeSpan.FromMinutes(2));
+            WaitIdle();
+            return ScreenNow();
+        }
+
+        /// <summary>Ends the app and clears the device, so that the next start begins afresh.</summary>
+        public static void Stop()
+        {
+            if (Activity == null) return;
+            try
+            {
+                OnMain(() =>
+                {
+                    while (PopupNavigation.PopupStack.Count > 0) PopupNavigation.Instance.PopAsync(false);
+                    HeadlessPlatform.Detach();
+                    Xamarin.Forms.Application.ClearCurrent();
+                }, TimeSpan.FromSeconds(10));
+            }
+            catch (TimeoutException) { }
+            Looper.MainLooper.Clear();
+            Display.Reset();
+            Android.App.Application.Context = null;
+            Activity = null;
+            lastTyped = null;
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
+        /// <summary>The screen as text, as it shows now.</summary>
+        public static string Screen => ScreenNow();
+        private static string ScreenNow() => OnMain(ScreenText.Render, TimeSpan.FromSeconds(10));
+
+        /// <summary>Waits until the screen shows <paramref name="text"/>; gives the screen, or throws TimeoutException.</summary>
+        public static string WaitFor(string text, double seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                var screen = ScreenNow();
+                if (screen.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0) return screen;
+                if (DateTime.UtcNow > until) throw new TimeoutException($"\"{text}\" not shown within {seconds}s. Screen:\n{screen}");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Runs one command as the user's touch, waits until the app settles, and gives the screen.</summary>
+        public static string Do(string command)
+        {
+            if (Activity == null || Ended) throw new InvalidOperationException("The app is not running.");
+            command = command.Trim();
+            var space = command.IndexOf(' ');
+            var verb = (space < 0 ? command : command.Substring(0, space)).ToLowerInvariant();
+            var args = space < 0 ? "" : command.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "": case "screen": break;
+                case "wait":
+                    var parts = args.Split(' ');
+                    return double.TryParse(parts.Last(), out var secs) && parts.Length > 1 ? WaitFor(args.Substring(0, args.LastIndexOf(' ')), secs) : WaitFor(args);
+                case "answer": Answer(args); break;
+                case "back": Back(); break;
+                case "sleep": OnMain(() => { Activity.PerformPause(); Activity.PerformStop(); }); break;
+                case "resume": OnMain(() => { Activity.PerformStart(); Activity.PerformResume(); }); break;
+                case "save": Save(args); break;
+                default:
+                    var dialog = Display.Dialogs.LastOrDefault();
+                    if (dialog != null && !(verb == "tap" && dialog.Choices.Any(c => string.Equals(c, args, StringComparison.OrdinalIgnoreCase))))
+                        throw new InvalidOperationException($"A dialog is open ({dialog.Title}): answer it first.");
+                    OnMain(() => Act(verb, args));
+                    break;
+            }
+            WaitIdle();
+            return ScreenNow();
+        }
+
+        /// <summary>The interactive host: starts the app, prints the screen after each command read from input.</summary>
+        public static void Run(Func<Activity> startActivity, TextReader input = null, TextWriter output = null)
+        {
+            input = input ?? Console.In;
+            output = output ?? Console.Out;
+            var shown = 0;
+            void Print(string screen)
+            {
+                output.WriteLine(screen);
+                foreach (var e in Errors.Skip(shown)) output.WriteLine("! uncaught: " + e.GetType().Name + ": " + e.Message);
+                shown = Errors.Count;
+                output.WriteLine("----");
+            }
+            try { Print(Start(startActivity())); }
+            catch (Exception e) { output.WriteLine("! " + e); }
+            output.WriteLine(Help);
+            while (Activity != null && !Ended)
+            {
+                output.Write("> ");
+                output.Flush();
+                var line = input.ReadLine();
+                if (line == null || line.Trim() == "quit") break;
+                try { Print(Do(line)); }
+                catch (Exception e) { output.WriteLine("! " + (e is TargetInvocationException t ? t.InnerException : e).Message); }
+            }
+            if (Ended) output.WriteLine("(the app has ended)");
+            Stop();
+        }
+
+        private static void Act(string verb, string args)
+        {
+            var nodes = ScreenText.TopLayer();
+            switch (verb)
+            {
+                case "tap":
+                    if (Display.Answer(args)) return;
+                    var index = 1;
+                    var hash = args.LastIndexOf(" #", StringComparison.Ordinal);
+                    if (hash > 0 && int.TryParse(args.Substring(hash + 2), out index)) args = args.Substring(0, hash).Trim(); else index = 1;
+                    var taps = nodes.Where(n => n.Tap != null && n.Text != null).ToList();
+                    var matches = taps.Where(n => Same(n.Text, args)).Concat(taps.Where(n => !Same(n.Text, args) && Has(n.Text, args))).ToList();
+                    if (matches.Count < index) throw new InvalidOperationException($"Nothing to tap shows \"{args}\".");
+                    matches[index - 1].Tap();
+                    return;
+                case "type":
+                    var (entry, text) = Target<InputView>(nodes, args, v => v is Entry en ? en.Placeholder : v is Editor ed ? ed.Placeholder : (v as SearchBar)?.Placeholder, true);
+                    entry.Text = text;
+                    lastTyped = entry as Entry;
+                    return;
+                case "enter":
+                    var target = args.Length > 0 ? Target<InputView>(nodes, args, v => (v as Entry)?.Placeholder ?? (v as SearchBar)?.Placeholder, false).Item1 : (InputView)lastTyped ?? nodes.Select(n => n.Element).OfType<Entry>().FirstOrDefault();
+                    if (target is Entry e1) e1.SendCompleted();
+                    else if (target is SearchBar sb) ((ISearchBarController)sb).OnSearchButtonPressed();
+                    else throw new InvalidOperationException("No entry to press enter in.");
+                    return;
+                case "toggle":
+                    var (toggle, _) = Target<Element>(nodes.Where(n => n.Element is Switch || n.Element is CheckBox || n.Element is SwitchCell).ToList(), args, t => (t as SwitchCell)?.Text, false, nodes);
+                    if (toggle is Switch sw) sw.IsToggled = !sw.IsToggled;
+                    else if (toggle is CheckBox cb) cb.IsChecked = !cb.IsChecked;
+                    else if (toggle is SwitchCell sc) sc.On = !sc.On;
+                    return;
+                case "pick":
+                    var (picker, item) = Target<Picker>(nodes, args, p => p.Title, true);
+                    var at = picker.Items.ToList().FindIndex(i => Same(i, item));
+                    if (at < 0) at = picker.Items.ToList().FindIndex(i => Has(i, item));
+                    if (at < 0) throw new InvalidOperationException($"The picker has no \"{item}\": {string.Join(", ", picker.Items)}");
+                    picker.SelectedIndex = at;
+                    return;
+                case "date":
+                    var last = args.LastIndexOf(' ');
+                    var date = DateTime.ParseExact(args.Substring(last + 1), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                    var dp = last < 0 ? nodes.Select(n => n.Element).OfType<DatePicker>().FirstOrDefault() ?? throw new InvalidOperationException("No date picker shows.")
+                        : Target<DatePicker>(nodes, args.Substring(0, last), d => null, false).Item1;
+                    dp.Date = date;
+                    return;
+                case "open": Open(args); return;
+                case "scroll":
+                case "refresh":
+                    var lists = nodes.Select(n => n.Element).Where(x => x is ListView || x is ItemsView).Distinct().ToList();
+                    var list = lists.ElementAtOrDefault(args.Length > 0 ? int.Parse(args) - 1 : 0) ?? throw new InvalidOperationException("No list shows.");
+                    if (verb == "scroll")
+                    {
+                        if (list is ListView lv && lv.TemplatedItems.Count > 0) lv.SendCellAppearing(lv.TemplatedItems[lv.TemplatedItems.Count - 1]);
+                        else if (list is ItemsView iv && iv.RemainingItemsThreshold >= 0) iv.SendRemainingItemsThresholdReached();
+                    }
+                    else if (list is ListView lv2 && lv2.IsPullToRefreshEnabled) lv2.BeginRefresh();
+                    else if (Ancestors(list).OfType<RefreshView>().FirstOrDefault() is RefreshView rv) rv.IsRefreshing = true;
+                    else throw new InvalidOperationException("The list cannot be refreshed.");
+                    return;
+                default: throw new InvalidOperationException("Unknown command. " + Help);
+            }
+        }
+
+        private static IEnumerable<Element> Ancestors(Element e) { for (var p = e.Parent; p != null; p = p.Parent) yield return p; }
+
+        /// <summary>Finds a control by its index (1-based), its own name or the text shown before it, and splits off the rest of the arguments.</summary>
+        private static (T, string) Target<T>(List<Node> nodes, string args, Func<T, string> ownName, bool withRest, List<Node> all = null) where T : Element
+        {
+            all = all ?? nodes;
+            var targets = new List<(T Element, string Name)>();
+            string before = null;
+            foreach (var n in all)
+            {
+                if (n.Element is T t && nodes.Contains(n) && targets.All(x => x.Element != t)) targets.Add((t, string.IsNullOrEmpty(ownName(t)) ? before : ownName(t)));
+                else if (n.Text != null) before = n.Text;
+            }
+            if (targets.Count == 0) throw new InvalidOperationException($"No {typeof(T).Name} shows.");
+            string spec, rest = "";
+            if (args.StartsWith("\"") && args.IndexOf('"', 1) > 0) { spec = args.Substring(1, args.IndexOf('"', 1) - 1); rest = args.Substring(spec.Length + 2).Trim(); }
+            else if (!withRest) spec = args;
+            else
+            {
+                var space = args.IndexOf(' ');
+                spec = space < 0 ? args : args.Substring(0, space);
+                var named = targets.Where(x => !string.IsNullOrEmpty(x.Name) && (Same(args, x.Name) || args.StartsWith(x.Name + " ", StringComparison.OrdinalIgnoreCase))).OrderByDescending(x => x.Name.Length).FirstOrDefault();
+                if (named.Element != null && !int.TryParse(spec, out _)) spec = named.Name;
+                rest = args.Length > spec.Length ? args.Substring(spec.Length + 1) : "";
+            }
+            if (int.TryParse(spec, out var i) && i >= 1 && i <= targets.Count) return (targets[i - 1].Element, rest);
+            var found = targets.FirstOrDefault(x => Same(x.Name, spec)).Element ?? targets.FirstOrDefault(x => Has(x.Name, spec)).Element;
+            if (found == null) throw new InvalidOperationException($"No {typeof(T).Name} \"{spec}\"; there are: {string.Join(", ", targets.Select((x, k) => (k + 1) + " " + x.Name))}");
+            return (found, rest);
+        }
+
+        private static bool Same(string a, string b) => a != null && b != null && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
+        private static bool Has(string a, string b) => a != null && b != null && a.IndexOf(b.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
+
+        private static void Answer(string args)
+        {
+            if (Display.Answer(args)) return;
+            for (var cut = args.LastIndexOf(' '); cut > 0; cut = args.LastIndexOf(' ', cut - 1))
+                if (Display.Answer(args.Substring(0, cut), args.Substring(cut + 1))) return;
+            throw new InvalidOperationException($"No open dialog offers \"{args}\".");
+        }
+
+        private static void Back()
+        {
+            var dialog = Display.Dialogs.LastOrDefault();
+            if (dialog != null) { Display.Answer(dialog.Choices.LastOrDefault() ?? ""); return; }
+            OnMain(() =>
+            {
+                var popup = PopupNavigation.PopupStack.LastOrDefault();
+                if (popup == null) Activity.OnBackPressed();
+                else if (!popup.SendBackButtonPressed()) PopupNavigation.Instance.PopAsync();
+            });
+        }
+
+        /// <summary>Calls the app's deep-link method (such as LoadShareCode) with the arguments, or opens a link in the app.</summary>
+        private static void Open(string args)
+        {
+            var app = Xamarin.Forms.Application.Current ?? throw new InvalidOperationException("No app runs.");
+            var space = args.IndexOf(' ');
+            var name = space < 0 ? args : args.Substring(0, space);
+            var rest = space < 0 ? "" : args.Substring(space + 1).Trim();
+            var methods = app.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Where(m => m.Name == name).ToList();
+            if (methods.Count == 0)
+            {
+                if (Uri.TryCreate(args, UriKind.Absolute, out var uri)) { app.SendOnAppLinkRequestReceived(uri); return; }
+                throw new InvalidOperationException($"The app has no {name}.");
+            }
+            var method = methods.OrderBy(m => Math.Abs(m.GetParameters().Length - (rest.Length == 0 ? 0 : rest.Split(' ').Length))).First();
+            var ps = method.GetParameters();
+            var words = ps.Length == 0 ? new string[0] : rest.Split(new[] { ' ' }, ps.Length, StringSplitOptions.RemoveEmptyEntries);
+            var values = ps.Select((p, k) => k >= words.Length ? (p.HasDefaultValue ? p.DefaultValue : null)
+                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, words[k], true)
+                : Convert.ChangeType(words[k], Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            method.Invoke(method.IsStatic ? null : app, values);
+        }
+
+        /// <summary>Saves the picture the first shown SKCanvasView last painted, as PNG.</summary>
+        private static void Save(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path)) throw new InvalidOperationException("save <file.png>");
+            var image = OnMain(() =>
+            {
+                var nodes = ScreenText.TopLayer();
+                var canvas = nodes.Select(n => n.Element).OfType<SKCanvasView>().FirstOrDefault() ?? throw new InvalidOperationException("No canvas shows.");
+                return canvas.Snapshot();
+            });
+            using (var data = image.Encode(SKEncodedImageFormat.Png, 100))
+            using (var file = File.Create(path))
+                data.SaveTo(file);
+            Display.Notice("Saved " + Path.GetFullPath(path));
+        }
+
+        private static void LayOutPopups()
+        {
+            foreach (var popup in PopupNavigation.PopupStack)
+            {
+                if (!popup.IsPlatformEnabled) foreach (var v in new Element[] { popup }.Concat(popup.Descendants()).OfType<VisualElement>()) v.IsPlatformEnabled = true;
+                if (popup.Bounds != HeadlessPlatform.Screen) popup.Layout(HeadlessPlatform.Screen);
+            }
+        }
+
+        /// <summary>Waits until the app settles: its main thread idle, no HTTP request in flight, no
+        /// awaited work pending (unless a dialog waits for the user, or nothing moved for a while).</summary>
+        public static void WaitIdle()
+        {
+            var until = DateTime.UtcNow + IdleTimeout;
+            var looper = Looper.MainLooper;
+            while (DateTime.UtcNow < until && !Ended)
+            {
+                Thread.Sleep(25);
+                if (looper.Busy || HttpWatch.InFlight > 0) continue;
+                var quiet = DateTime.UtcNow - new DateTime(Math.Max(looper.LastWork.Ticks, HttpWatch.LastEnd.Ticks), DateTimeKind.Utc);
+                if (quiet < TimeSpan.FromMilliseconds(120)) continue;
+                if (looper.PendingOperations <= 0 && Display.Loading == null) return;
+                if (Display.Dialogs.Count > 0 && quiet > TimeSpan.FromMilliseconds(300)) return;
+                if (quiet > TimeSpan.FromSeconds(2)) return;
+            }
+        }
+
+        private static void OnMain(Action action, TimeSpan? timeout = null) => OnMain(() => { action(); return 0; }, timeout);
+
+        private static T OnMain<T>(Func<T> func, TimeSpan? timeout = null)
+        {
+            var looper = Looper.MainLooper;
+            if (looper.IsCurrentThread) return func();
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            looper.Post(() => { try { done.SetResult(func()); } catch (Exception e) { done.SetException(e); } });
+            if (!done.Task.Wait(timeout ?? TimeSpan.FromSeconds(30)) ) throw new TimeoutException("The app's main thread does not answer.");
+            return done.Task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>Counts the HTTP requests in flight (from HttpClient and HttpWebRequest alike).</summary>
+        private class HttpWatch : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
+        {
+            private static int inFlight;
+            private static long lastEnd;
+            public static int InFlight => Volatile.Read(ref inFlight);
+            public static DateTime LastEnd => new DateTime(Interlocked.Read(ref lastEnd), DateTimeKind.Utc);
+
+            public void OnNext(DiagnosticListener listener)
+            {
+                if (listener.Name == "HttpHandlerDiagnosticListener") listener.Subscribe(this, (name, a, b) => name.StartsWith("System.Net.Http.HttpRequestOut"));
+            }
+
+            public void OnNext(KeyValuePair<string, object> e)
+            {
+                if (e.Key.EndsWith(".Start")) Interlocked.Increment(ref inFlight);
+                else if (e.Key.EndsWith(".Stop")) { if (Interlocked.Decrement(ref inFlight) < 0) Interlocked.Exchange(ref inFlight, 0); Interlocked.Exchange(ref lastEnd, DateTime.UtcNow.Ticks); }
+            }
+
+            public void OnCompleted() { }
+            public void OnError(Exception error) { }
+        }
+    }
+}
