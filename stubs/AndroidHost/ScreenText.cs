@@ -25,6 +25,7 @@ namespace AndroidHost
 
     internal static class ScreenText
     {
+        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
         private static readonly ConditionalWeakTable<object, View> ItemViews = new ConditionalWeakTable<object, View>();
 
         /// <summary>The topmost layer that takes touches: the last popup, else the shown pages.</summary>
@@ -134,13 +135,13 @@ namespace AndroidHost
                     nodes.Add(new Node { Line = $"Picker[{pk.Title}]: {(pk.SelectedIndex >= 0 && pk.SelectedIndex < pk.Items.Count ? pk.Items[pk.SelectedIndex] : "-")}", Text = pk.Title, Element = pk });
                     return;
                 case DatePicker dp:
-                    nodes.Add(new Node { Line = "Date: " + dp.Date.ToString("yyyy-MM-dd"), Element = dp });
+                    nodes.Add(new Node { Line = "Date: " + dp.Date.ToString("yyyy-MM-dd", Inv), Element = dp });
                     return;
                 case TimePicker tp:
-                    nodes.Add(new Node { Line = "Time: " + tp.Time.ToString(@"hh\:mm"), Element = tp });
+                    nodes.Add(new Node { Line = "Time: " + tp.Time.ToString(@"hh\:mm", Inv), Element = tp });
                     return;
                 case Slider sl:
-                    nodes.Add(new Node { Line = $"Slider: {sl.Value:0.##} ({sl.Minimum:0.##}..{sl.Maximum:0.##})", Element = sl });
+                    nodes.Add(new Node { Line = string.Format(Inv, "Slider: {0:0.##} ({1:0.##}..{2:0.##})", sl.Value, sl.Minimum, sl.Maximum), Element = sl });
                     return;
                 case ActivityIndicator ai:
                     if (ai.IsRunning) nodes.Add(new Node { Line = "(busy)", Element = ai });
@@ -160,9 +161,12 @@ namespace AndroidHost
                     var cells = lv.TemplatedItems;
                     for (var i = 0; i < cells.Count; i++)
                     {
-                        var cell = cells[i];
                         var index = i;
-                        Row(nodes, cell, () => lv.NotifyRowTapped(index, cell), lv);
+                        if (!lv.IsGroupingEnabled) { var cell = cells[i]; Row(nodes, cell, () => lv.NotifyRowTapped(index, cell), lv); continue; }
+                        var group = ((ITemplatedItemsList<Cell>)cells).GetGroup(i);
+                        if (group.HeaderContent is TextCell header && !string.IsNullOrEmpty(header.Text)) nodes.Add(new Node { Line = "# " + header.Text, Text = header.Text });
+                        else if (group.HeaderContent is ViewCell hv) Walk(hv.View, nodes);
+                        for (var j = 0; j < group.Count; j++) { var k = j; var cell = group[j]; Row(nodes, cell, () => lv.NotifyRowTapped(index, k, cell), lv); }
                     }
                     Walk(lv.FooterElement, nodes);
                     return;
@@ -226,6 +230,9 @@ namespace AndroidHost
                 case View v: Walk(v, inner); break;
             }
             var shown = inner.Where(n => n.Line != null).ToList();
+            var actions = (cellOrView as Cell)?.ContextActions ?? new List<MenuItem>();
+            if (actions.Count > 0) shown.Add(new Node { Line = "(menu: " + string.Join(", ", actions.Select(a => a.Text)) + ")" });
+            inner.AddRange(actions.Select(a => new Node { Text = a.Text, Tap = () => ((IMenuItemController)a).Activate(), Element = a }));
             var row = new Node { Line = "- " + string.Join(" | ", shown.Select(n => n.Line)), Text = string.Join(" ", shown.Select(n => n.Text ?? n.Line)), Tap = tap, Element = list, Row = true };
             foreach (var n in inner) n.Line = null;
             nodes.AddRange(inner.Where(n => n.Tap != null));

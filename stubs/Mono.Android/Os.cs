@@ -99,7 +99,7 @@ namespace Android.OS
                 }
             }
             public override void OperationStarted() => Interlocked.Increment(ref looper.pendingOps);
-            public override void OperationCompleted() { Interlocked.Decrement(ref looper.pendingOps); Interlocked.Exchange(ref looper.lastWork, DateTime.UtcNow.Ticks); }
+            public override void OperationCompleted() { if (Interlocked.Decrement(ref looper.pendingOps) < 0) Interlocked.Exchange(ref looper.pendingOps, 0); Interlocked.Exchange(ref looper.lastWork, DateTime.UtcNow.Ticks); }
             public override SynchronizationContext CreateCopy() => this;
         }
     }

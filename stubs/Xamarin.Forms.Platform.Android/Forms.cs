@@ -18,6 +18,8 @@ namespace Xamarin.Forms
         [Obsolete("Context is obsolete as of version 2.5. Please use a local context instead.")]
         public static Context Context { get; private set; }
 
+        public static void SetFlags(params string[] flags) => Device.SetFlags(flags);
+
         public static void Init(Context activity, Bundle bundle)
         {
             Context = activity;

@@ -68,6 +68,11 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (app == null || !Resumed || Application.Current != app) return;
             var now = ShownPages();
+            foreach (var p in now.Where(p => !p.IsPlatformEnabled))
+            {
+                Enable(p);
+                p.DescendantAdded += (s, e) => Enable(e.Element);
+            }
             foreach (var p in now)
                 if (p == now[0] ? p.Bounds != Screen : p.Width <= 0) p.Layout(Screen);
             var old = shown;
