@@ -9,6 +9,8 @@ namespace ElvaDex.Tests
         [Fact]
         public void DoctorTextsFollowTheChosenLanguage()
         {
+            using var phone = new TestPhone("doctor");
+            phone.Start();
             LanguageManger.SetLanguage("vi-VN");
             Assert.Equal("Đang tải...", AlertMessages.Loading);
             Assert.Equal("Hủy", ButtonTexts.Cancel);

@@ -2,7 +2,11 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Xamarin.Essentials;
+#if PATIENT
+using ElvaDex.Mobile.Patient.Interfaces;
+#else
 using ElvaDex.Mobile.Doctor.Interfaces;
+#endif
 
 namespace ElvaDex.Mobile.Doctor.Droid.CustomComponents
 {
