@@ -25,7 +25,7 @@ namespace ElvaDex.Tests
         public TestPhone(string app, object settings = null, string serverPath = null)
         {
             this.app = app;
-            Server = ElvaDexServerHost.Start(0);
+            Server = ElvaDexServerHost.Start(0, 0);
             var assets = Path.Combine(DataRoot, "assets");
             Directory.CreateDirectory(assets);
             var file = app == "doctor" ? "DoctorSettings.json" : "PatientSettings.json";
@@ -41,9 +41,14 @@ namespace ElvaDex.Tests
         }
 
         /// <summary>Starts the app as Android does and returns the first screen.</summary>
-        public string Start() => Phone.Start(app == "doctor"
+        public string Start()
+        {
+            // A new launch is a new process: the server the Patient app chose at its last sign-in is forgotten.
+            if (app == "patient") ElvaDex.Mobile.Patient.Cores.RaltaBex.ElvaDexServer = null;
+            return Phone.Start(app == "doctor"
             ? (Android.App.Activity)new Doctor.Droid.MainActivity()
             : new ElvaDex.Mobile.Patient.Droid.MainActivity());
+        }
 
         /// <summary>Ends the app and starts it again on the same device data, as a new launch does.</summary>
         public string Restart()

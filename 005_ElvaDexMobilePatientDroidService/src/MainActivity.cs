@@ -48,6 +48,8 @@ namespace ElvaDex.Mobile.Patient.Droid
                 RaltaBex.ElvaDexServerTemp = (string)settings["ElvaDexServer"];
                 RaltaBex.ClientIdTemp = (string)settings["ClientId"];
                 RaltaBex.UserAgent = (string)settings["UserAgent"];
+                RaltaBex.ExternalBookingEnabled = (bool?)settings["ExternalBookingEnabled"] ?? false;
+                RaltaBex.ExternalBookingPage = (string)settings["ExternalBookingPage"];
             }
 
             LoadApplication(new App());

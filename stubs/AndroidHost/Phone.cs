@@ -7,7 +7,6 @@ using DiagnosticListener = System.Diagnostics.DiagnosticListener;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Security;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -27,7 +26,7 @@ namespace AndroidHost
         private static readonly List<Exception> errors = new List<Exception>();
         private static Entry lastTyped;
 
-        public const string Help = "Commands: tap <text> [#n] | type <entry> <text> | enter [entry] | toggle <switch> | pick <picker> <item> | date [picker] <yyyy-MM-dd> | back | answer <choice> [input] | sleep | resume | open <method> <args> | scroll [n] | refresh [n] | save <file.png> | wait <text> [seconds] | quit";
+        public const string Help = "Commands: tap <text> [#n] (tap < : the bar's back arrow) | type <entry> <text> | enter [entry] | toggle <switch> | pick <picker> <item> | date [picker] <yyyy-MM-dd> | back | answer <choice> [input] | sleep | resume | open <method> <args> | slide <value> | pan <dx> <dy> | pinch <scale> [x y] | draw <x,y> <x,y>... | scroll [n] | refresh [n] | save <file.png> | wait <text> [seconds] | quit";
 
         /// <summary>The running app's activity, or null.</summary>
         public static Activity Activity { get; private set; }
@@ -40,8 +39,6 @@ namespace AndroidHost
 
         static Phone()
         {
-            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslErrors) =>
-                sslErrors == SslPolicyErrors.None || sender is HttpWebRequest r && Http.IsLoopback(r.RequestUri);
             Looper.UncaughtException += e => { lock (errors) errors.Add(e); };
             Looper.MainLooper.AfterWork += LayOutPopups;
             Android.OS.Process.Killed += pid => Ended = true;
@@ -207,6 +204,10 @@ namespace AndroidHost
                     dp.Date = date;
                     return;
                 case "open": Open(args); return;
+                case "slide":
+                    (nodes.Select(n => n.Element).OfType<Slider>().FirstOrDefault() ?? throw new InvalidOperationException("No slider shows.")).Value = double.Parse(args, Inv);
+                    return;
+                case "pan": case "pinch": case "draw": Touch(verb, args, nodes); return;
                 case "scroll":
                 case "refresh":
                     var lists = nodes.Select(n => n.Element).Where(x => x is ListView || x is ItemsView).Distinct().ToList();
@@ -221,6 +222,45 @@ namespace AndroidHost
                     else throw new InvalidOperationException("The list cannot be refreshed.");
                     return;
                 default: throw new InvalidOperationException("Unknown command. " + Help);
+            }
+        }
+
+        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+        private static int touchId;
+
+        /// <summary>The user's finger on the screen: a pan or a pinch (scale, in ten steps as fingers move, about a point given as a fraction of the view)
+        /// on the first view that takes that gesture, or a stroke (points in units of the view) on the view with a touch effect.</summary>
+        private static void Touch(string verb, string args, List<Node> nodes)
+        {
+            var views = nodes.Where(n => n.Element != null).SelectMany(n => new[] { n.Element }.Concat(Ancestors(n.Element))).OfType<View>().Distinct().ToList();
+            var id = ++touchId;
+            if (verb == "draw")
+            {
+                var (view, effect) = views.SelectMany(v => v.Effects.Select(f => (v, f))).FirstOrDefault(x => x.f.GetType().GetMethod("OnTouchAction") != null);
+                if (view == null) throw new InvalidOperationException("Nothing that takes a touch shows.");
+                var send = effect.GetType().GetMethod("OnTouchAction");
+                var argsType = send.GetParameters()[1].ParameterType;
+                var kind = argsType.GetConstructors()[0].GetParameters()[1].ParameterType;
+                var points = args.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(',')).Select(p => new Point(double.Parse(p[0], Inv), double.Parse(p[1], Inv))).ToList();
+                for (var i = 0; i < points.Count; i++)
+                {
+                    var type = Enum.Parse(kind, i == 0 ? "Pressed" : "Moved");
+                    send.Invoke(effect, new object[] { view, Activator.CreateInstance(argsType, (long)id, type, points[i], true) });
+                }
+                send.Invoke(effect, new object[] { view, Activator.CreateInstance(argsType, (long)id, Enum.Parse(kind, "Released"), points.Last(), false) });
+                return;
+            }
+            var n2 = args.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(a => double.Parse(a, Inv)).ToArray();
+            if (verb == "pan")
+            {
+                var target = views.FirstOrDefault(v => v.GestureRecognizers.OfType<PanGestureRecognizer>().Any()) ?? throw new InvalidOperationException("Nothing that pans shows.");
+                foreach (IPanGestureController g in target.GestureRecognizers.OfType<PanGestureRecognizer>()) { g.SendPanStarted(target, id); g.SendPan(target, n2[0], n2[1], id); g.SendPanCompleted(target, id); }
+            }
+            else
+            {
+                var target = views.FirstOrDefault(v => v.GestureRecognizers.OfType<PinchGestureRecognizer>().Any()) ?? throw new InvalidOperationException("Nothing that zooms shows.");
+                var origin = n2.Length > 2 ? new Point(n2[1], n2[2]) : new Point(0.5, 0.5);
+                foreach (IPinchGestureController g in target.GestureRecognizers.OfType<PinchGestureRecognizer>()) { g.SendPinchStarted(target, origin); for (var k = 0; k < 10; k++) g.SendPinch(target, Math.Pow(n2[0], 0.1), origin); g.SendPinchEnded(target); }
             }
         }
 

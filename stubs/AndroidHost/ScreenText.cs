@@ -70,6 +70,8 @@ namespace AndroidHost
             nodes.Add(new Node { Line = "== " + (canBack ? "< " : "") + title + (leaf?.IsBusy == true ? " (busy)" : "") + " ==" });
             var bar = new List<Node>();
             if (flyout != null && !flyout.IsPresented) bar.Add(new Node { Text = "Menu", Tap = () => flyout.IsPresented = true });
+            // The navigation bar's back arrow ("tap <") pops the page without asking it, as Android's does.
+            if (nav != null && nav.StackDepth > 1 && NavigationPage.GetHasBackButton(nav.CurrentPage) && NavigationPage.GetHasNavigationBar(nav.CurrentPage)) nodes.Add(new Node { Text = "<", Tap = () => nav.PopAsync() });
             foreach (var item in shown.SelectMany(p => p.ToolbarItems).Distinct())
                 bar.Add(new Node { Text = Glyphs(item.Text ?? item.IconImageSource?.ToString()), Tap = () => ((IMenuItemController)item).Activate(), Element = item });
             if (bar.Count > 0) nodes.Add(new Node { Line = "Toolbar: " + string.Join(" ", bar.Select(b => "[" + b.Text + "]")) });
@@ -111,7 +113,8 @@ namespace AndroidHost
                     if (!string.IsNullOrWhiteSpace(text) || tap != null) nodes.Add(new Node { Line = tap != null ? "<" + text + ">" : text, Text = text, Tap = tap, Element = l });
                     return;
                 case Button b:
-                    nodes.Add(new Node { Line = "[" + Glyphs(b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)"), Text = Glyphs(b.Text), Tap = b.IsEnabled ? b.SendClicked : (Action)null, Element = b });
+                    var bt = string.IsNullOrEmpty(b.Text) && b.ImageSource != null ? Describe(b.ImageSource) : Glyphs(b.Text);
+                    nodes.Add(new Node { Line = "[" + bt + "]" + (b.IsEnabled ? "" : " (disabled)"), Text = bt, Tap = b.IsEnabled ? b.SendClicked : (Action)null, Element = b });
                     return;
                 case ImageButton ib:
                     nodes.Add(new Node { Line = "[image " + ib.Source + "]", Text = ib.Source?.ToString(), Tap = ib.IsEnabled ? ((IButtonController)ib).SendClicked : (Action)null, Element = ib });
@@ -149,12 +152,16 @@ namespace AndroidHost
                 case Image im:
                     if (im.Source != null && !im.Source.IsEmpty) nodes.Add(new Node { Line = "(image " + Describe(im.Source) + ")", Text = Describe(im.Source), Tap = Gesture(im), Element = im });
                     return;
+                case FFImageLoading.Forms.CachedImage ci:
+                    if (ci.Source != null && !ci.Source.IsEmpty) nodes.Add(new Node { Line = "(image " + Describe(ci.Source) + (ci.LoadedImage == null && ci.Source is UriImageSource ? ", not loaded" : "") + ")", Text = Describe(ci.Source), Tap = Gesture(ci), Element = ci });
+                    return;
                 case WebView wv:
                     nodes.Add(new Node { Line = "WebView: " + (HeadlessWebView.UrlOf(wv) ?? (wv.Source is UrlWebViewSource u ? u.Url : "(html)")), Element = wv });
                     nodes.AddRange((HeadlessWebView.TextOf(wv) ?? "(loading)").Split('\n').Select(t => new Node { Line = "  " + t, Text = t }));
                     return;
                 case SKCanvasView cv:
-                    nodes.Add(new Node { Line = $"(canvas {cv.Width:0}x{cv.Height:0})", Tap = Gesture(cv), Element = cv });
+                    var moved = cv.Scale != 1 || cv.TranslationX != 0 || cv.TranslationY != 0 ? string.Format(Inv, " zoom {0:0.##} at {1:0},{2:0}", cv.Scale, cv.TranslationX, cv.TranslationY) : "";
+                    nodes.Add(new Node { Line = $"(canvas {cv.Width:0}x{cv.Height:0}{moved})", Tap = Gesture(cv), Element = cv });
                     return;
                 case ListView lv:
                     Walk(lv.HeaderElement, nodes);

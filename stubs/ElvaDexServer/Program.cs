@@ -41,8 +41,10 @@ namespace ElvaDexServer
     {
         /// <summary>The data and state of the server started last.</summary>
         public static Store Store { get; private set; }
-        /// <summary>The self-signed certificate served over https (one per process); its public part is written to CertificatePath.</summary>
+        /// <summary>The self-signed certificate served over https (made once, then reused); its public part is written to CertificatePath.</summary>
         public static X509Certificate2 Certificate { get; private set; }
+        /// <summary>The fixed folder of the certificate: ~/.local/share/ElvaDexServer.</summary>
+        public static string CertificateDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "ElvaDexServer");
         public static string CertificatePath { get; private set; }
 
         /// <summary>Serves http (or https when asked) on 127.0.0.1:port; port 0 takes a free port (see Store.HttpUrl).</summary>
@@ -55,14 +57,18 @@ namespace ElvaDexServer
         {
             seedPath = Path.GetFullPath(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
             var store = new Store(seedPath);
-            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, EnvironmentName = "Production" });
+            // No settings-file watcher: a test run starts a server per test, and each watcher takes an inotify instance.
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, EnvironmentName = "Production", Args = new[] { "--hostBuilder:reloadConfigOnChange=false" } });
             builder.Logging.ClearProviders();
             builder.Logging.AddSimpleConsole().SetMinimumLevel(LogLevel.Warning);
             if (httpsPort != null)
             {
-                Certificate ??= Render.Certificate();
-                CertificatePath = certPath ?? Path.Combine(Path.GetDirectoryName(seedPath), "elvadex-server.crt");
-                File.WriteAllText(CertificatePath, Certificate.ExportCertificatePem());
+                // One certificate for every run, kept with its key in a fixed folder whose public part the host
+                // trusts as an installed CA (SSL_CERT_DIR, set by ./start and .ci/run).
+                CertificatePath = certPath ?? Path.Combine(CertificateDir, "elvadex-server.crt");
+                Certificate ??= Render.Certificate(Path.ChangeExtension(CertificatePath, ".pfx"));
+                var pem = Certificate.ExportCertificatePem();
+                if (!File.Exists(CertificatePath) || File.ReadAllText(CertificatePath) != pem) { var tmp = CertificatePath + ".tmp" + Environment.ProcessId; File.WriteAllText(tmp, pem); File.Move(tmp, CertificatePath, true); }
             }
             builder.WebHost.ConfigureKestrel(k =>
             {
@@ -202,7 +208,7 @@ namespace ElvaDexServer
                     if (s == null || !s.Register || s.User.App != a) return Msg(400, "Your registration has expired. Please sign in again.");
                     if (s.Type == "SMS")
                     {
-                        var mobile = new string((S(b, "mobileNumber") ?? "").Where(char.IsDigit).ToArray()).TrimStart('0');
+                        var mobile = new string((S(b, "mobileNumber") ?? s.User.Mobile ?? "").Where(char.IsDigit).ToArray()).TrimStart('0');
                         if (mobile.Length < 6) return Msg(400, "Please enter a valid mobile number.");
                         s.NewMobile = mobile; s.NewTele = (S(b, "telephoneCode") ?? S(b, "teleCode") ?? s.User.TeleCode).Trim().TrimStart('+');
                     }
@@ -270,7 +276,7 @@ namespace ElvaDexServer
             Auth("GET", "api/v1/user", async (c, u) => J(new { u.Id, u.Username, u.FirstName, u.LastName, u.Email,
                 DateOfBirth = u.Dob == null ? default : DateTime.ParseExact(u.Dob, "yyyyMMdd", null), MobileNumber = u.Mobile, MobileNumberTelephoneCode = u.TeleCode,
                 RegisteredAt = new DateTimeOffset(2020, 1, 1, 0, 0, 0, TimeSpan.Zero), u.Activated, u.ChangePasswordOnNextLogin, TimeZoneId = "AUS Eastern Standard Time",
-                LastLoggedIn = DateTimeOffset.UtcNow, u.Enabled, u.IsLockedOut, MigrationIssues = false }));
+                LastLoggedIn = DateTimeOffset.UtcNow, u.Enabled, u.IsLockedOut, u.MigrationIssues }));
             Auth("POST", "api/v1/user/device", async (c, u) => { var (b, _) = await Body(c); st.Log($"Device {S(b, "MachineIdentifier")} registered for {u.Username}"); return Results.Ok(); });
             Auth("GET", "api/v1/resources/{name}/{culture}", async (c, u) =>
             {
@@ -372,7 +378,13 @@ namespace ElvaDexServer
                 return J(new { share_link = $"{Base(c)}/share/{sh.Code}" });
             });
             Map("GET", "api/v1/studies/shareCode", async c => Then(Shared(c, Q(c, "shareCode"), true), s => J(StudyJson(s, null))));
-            Map("GET", "api/v1/studies/shareCode/{code}", async c => Then(Shared(c, R(c, "code")), s => J(StudyJson(s, null))));
+            // A Patient share without the report hides the report's ids, so the app shows no report button.
+            Map("GET", "api/v1/studies/shareCode/{code}", async c => Then(Shared(c, R(c, "code")), s =>
+            {
+                var o = JObject.FromObject(StudyJson(s, null));
+                if (!st.Share(R(c, "code")).IncludeReport) foreach (var k in new[] { "ReportGuid", "ReportId", "ReportReleaseAt" }) o[k] = null;
+                return J(o);
+            }));
 
             // Series and images.
             foreach (var p in new[] { "api/v1/series/{guid:guid}", "api/v1/series/list/{guid:guid}" })
@@ -475,6 +487,8 @@ namespace ElvaDexServer
             {
                 var u = st.Seed.Users.FirstOrDefault(x => x.Adfs);
                 if (u == null) return Html(c, "ElvaDex", "<p>No single sign-on user.</p>");
+                // Signing in at the identity provider takes a person a moment: the app's start is over by then.
+                await Task.Delay(1000);
                 var t = st.Issue(u); st.Log($"ADFS sign-in for {u.Username}");
                 return Results.Redirect($"{Base(c)}/adfs/token-for-session?accessToken={Uri.EscapeDataString(t.Access)}&tokenType=bearer&expiresIn={st.Seed.TokenLifetimeSeconds}&refreshToken={Uri.EscapeDataString(t.Refresh)}&username={Uri.EscapeDataString(u.Username)}");
             });

@@ -3,6 +3,7 @@
 // HTTPS certificate.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -110,8 +111,20 @@ namespace ElvaDexServer
             return (bin % 1000000).ToString("D6");
         }
 
-        /// <summary>A self-signed server certificate for localhost and 127.0.0.1.</summary>
-        public static X509Certificate2 Certificate()
+        /// <summary>A self-signed server certificate for localhost and 127.0.0.1, kept in pfxPath: made there on the first run.</summary>
+        public static X509Certificate2 Certificate(string pfxPath)
+        {
+            if (!File.Exists(pfxPath))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(pfxPath));
+                var tmp = pfxPath + ".tmp" + Environment.ProcessId;
+                File.WriteAllBytes(tmp, Certificate().Export(X509ContentType.Pfx));
+                try { File.Move(tmp, pfxPath); } catch (IOException) { File.Delete(tmp); }
+            }
+            return X509CertificateLoader.LoadPkcs12FromFile(pfxPath, null);
+        }
+
+        static X509Certificate2 Certificate()
         {
             using var rsa = RSA.Create(2048);
             var req = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

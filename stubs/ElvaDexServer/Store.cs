@@ -17,7 +17,7 @@ namespace ElvaDexServer
     {
         public int Id; public string App = "Doctor", Username, Password, FirstName, LastName, Email, Mobile, TeleCode = "61", TotpSecret, Mfa,
             MfaRegisterType = "SMS", PatientId, Dob, LinkToken;
-        public bool SmsMfa, ChangePasswordOnNextLogin, AgreementAccepted = true, Activated = true, Enabled = true, IsLockedOut, Adfs;
+        public bool SmsMfa, ChangePasswordOnNextLogin, AgreementAccepted = true, Activated = true, Enabled = true, IsLockedOut, Adfs, MigrationIssues;
         public JObject Restricted;
         [JsonIgnore] public bool SmsRegistered => SmsMfa && !string.IsNullOrEmpty(Mobile);
         [JsonIgnore] public bool TotpRegistered => !string.IsNullOrEmpty(TotpSecret);

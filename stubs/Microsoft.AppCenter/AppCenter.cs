@@ -1,6 +1,7 @@
 // Stand-in for the Microsoft.AppCenter, Microsoft.AppCenter.Analytics and Microsoft.AppCenter.Crashes
-// packages (one assembly here): Start records the app secret and services; Crashes handles a crash
-// of the last session (which a test can plant) through the app's hooks and records what is sent.
+// packages (one assembly here): Start records the app secret and services; Crashes keeps an error the
+// app did not catch on its main thread and handles it on the next start (a test can also plant one)
+// through the app's hooks, and records what is sent.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,6 +53,9 @@ namespace Microsoft.AppCenter.Crashes
         /// <summary>"Always send" is kept in the app's data folder, as the SDK keeps it in the app's preferences.</summary>
         private static string AlwaysSendFile => Android.App.Application.Context == null ? null : System.IO.Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "AppCenter.AlwaysSend");
         private static bool AlwaysSendChosen => AlwaysSendFile != null && System.IO.File.Exists(AlwaysSendFile);
+        /// <summary>An error the app did not catch is kept in the app's data folder until the next start, as the SDK keeps its crash logs.</summary>
+        private static string CrashFile => Android.App.Application.Context == null ? null : System.IO.Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "AppCenter.LastCrash");
+        private static bool hooked;
 
         public static Func<ErrorReport, bool> ShouldProcessErrorReport { get; set; }
         public static Func<bool> ShouldAwaitUserConfirmation { get; set; }
@@ -65,8 +69,14 @@ namespace Microsoft.AppCenter.Crashes
 
         internal static void ProcessLastSessionCrash()
         {
+            if (!hooked) { hooked = true; Android.OS.Looper.UncaughtException += e => { if (CrashFile != null) System.IO.File.WriteAllText(CrashFile, e.GetType().FullName + ": " + e.Message); }; }
             var report = LastSessionCrashReport;
             LastSessionCrashReport = null;
+            if (report == null && CrashFile != null && System.IO.File.Exists(CrashFile))
+            {
+                report = new ErrorReport(new Exception(System.IO.File.ReadAllText(CrashFile)));
+                System.IO.File.Delete(CrashFile);
+            }
             if (report == null || !(ShouldProcessErrorReport?.Invoke(report) ?? true)) return;
             if (!AlwaysSendChosen && (ShouldAwaitUserConfirmation?.Invoke() ?? false))
                 lock (Gate) awaitingConfirmation = report;

@@ -59,9 +59,19 @@ namespace Xamarin.Forms.Platform.Android
         {
             foreach (var e in new[] { element }.Concat(element.Descendants()))
             {
+                // As Android's renderer does, a pop ends after its transition (the next main-loop turn), so the page
+                // leaves the stack only then and a push asked for in the meantime still reaches the navigation page.
+                if (e is NavigationPage np && !np.IsPlatformEnabled) ((INavigationPageController)np).PopRequested += (s, a) => a.Task = Later();
                 if (e is VisualElement v) v.IsPlatformEnabled = true;
                 if (e is WebView w) HeadlessWebView.Watch(w);
             }
+        }
+
+        private static Task<bool> Later()
+        {
+            var done = new TaskCompletionSource<bool>();
+            Looper.MainLooper.Post(() => done.SetResult(true));
+            return done.Task;
         }
 
         private static void Update()
@@ -126,7 +136,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (States.TryGetValue(view, out _)) return;
             States.Add(view, new State());
-            view.PropertyChanged += (s, e) => { if (e.PropertyName == WebView.SourceProperty.PropertyName) Load(view); };
+            view.PropertyChanged += (s, e) => { if (e.PropertyName == WebView.SourceProperty.PropertyName || e.PropertyName == "Uri") Load(view); };
             Load(view);
         }
 
@@ -134,7 +144,19 @@ namespace Xamarin.Forms.Platform.Android
         {
             var state = States.GetOrCreateValue(view);
             var generation = ++state.Generation;
-            view.Source?.Load(new Delegate(view, view.Source, state, generation));
+            // A WebView kind that keeps its document in a string Uri property (its renderer loads it, also
+            // when Source names the same): a data: URI shows its text, a saved file its name, anything else loads as a URL.
+            var uri = view.GetType().GetProperty("Uri")?.GetValue(view) as string;
+            if (string.IsNullOrEmpty(uri) || view.Source != null && (view.Source as UrlWebViewSource)?.Url != uri) view.Source?.Load(new Delegate(view, view.Source, state, generation));
+            else
+            {
+                var d = new Delegate(view, null, state, generation);
+                var m = Regex.Match(uri, @"^data:([^;,]*)(;base64)?,(.*)$", RegexOptions.Singleline);
+                var bytes = m.Success ? (m.Groups[2].Success ? Convert.FromBase64String(m.Groups[3].Value) : System.Text.Encoding.UTF8.GetBytes(WebUtility.UrlDecode(m.Groups[3].Value))) : null;
+                if (m.Success && (m.Groups[1].Value.StartsWith("text/") || m.Groups[1].Value == "")) d.LoadHtml(System.Text.Encoding.UTF8.GetString(bytes), null);
+                else if (m.Success || System.IO.File.Exists(uri)) d.LoadHtml(m.Success ? $"[{m.Groups[1].Value}, {bytes.Length} bytes]" : $"[{System.IO.Path.GetFileName(uri)}, {new System.IO.FileInfo(uri).Length} bytes]", m.Success ? "data:" + m.Groups[1].Value : uri);
+                else d.LoadUrl(uri);
+            }
         }
 
         private class Delegate : IWebViewDelegate

@@ -155,19 +155,12 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    /// <summary>The device's HTTP client: trusts the server stand-in's own certificate on this machine only.</summary>
+    /// <summary>The device's HTTP client: trusts what the device trusts (the server stand-in's certificate is installed, see SSL_CERT_DIR).</summary>
     public static class Http
     {
         private static readonly Lazy<HttpClient> client = new Lazy<HttpClient>(() => new HttpClient(CreateHandler()));
         public static HttpClient Client => client.Value;
 
-        /// <summary>A handler that accepts a certificate that fails checks only for 127.0.0.1 or localhost.</summary>
-        public static HttpClientHandler CreateHandler(bool allowRedirect = true) => new HttpClientHandler
-        {
-            AllowAutoRedirect = allowRedirect,
-            ServerCertificateCustomValidationCallback = (request, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None || IsLoopback(request.RequestUri),
-        };
-
-        public static bool IsLoopback(Uri uri) => uri != null && (uri.Host == "127.0.0.1" || uri.Host == "localhost" || uri.Host == "[::1]");
+        public static HttpClientHandler CreateHandler(bool allowRedirect = true) => new HttpClientHandler { AllowAutoRedirect = allowRedirect };
     }
 }

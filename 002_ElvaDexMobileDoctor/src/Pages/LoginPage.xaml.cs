@@ -448,11 +448,12 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 useBiometricLabel,
                 LoginPageResources.UsePinLabel);
 
-                // A dismissed sheet returns null, which is treated the same as "No". Either way it
-                // returns before HasLaunchedBefore is set, so the prompt appears again after the
-                // next login.
+                // A dismissed sheet returns null, which is treated the same as "No": the user goes
+                // on without one, before HasLaunchedBefore is set, so the prompt appears again after
+                // the next login.
                 if (result == null || result.Equals(ButtonTexts.No))
                 {
+                    await Navigation.PushAsync(new MainPage());
                     return;
                 }
 

@@ -306,8 +306,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
         }
 
         /// <summary>
-        /// Clear drops every current toolbar item before the single Share button is added. The
-        /// button shares the URL or path captured when this method is called.
+        /// An earlier Share button is dropped before the single Share button is added; the
+        /// Attachments button stays. The button shares the URL or path captured when this method is called.
         /// </summary>
         private void AddShareReportOption(string report)
         {
@@ -315,7 +315,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             {
                 try
                 {
-                    ToolbarItems.Clear();
+                    foreach (var item in ToolbarItems.Where(x => x.Text == "Share").ToList()) ToolbarItems.Remove(item);
                     ToolbarItems.Add(new ToolbarItem("Share", "ic_btn_share", async () =>
                     {
                         await DependencyService.Get<ISystemService>().Share(AlertTitles.ShareDocument, null,

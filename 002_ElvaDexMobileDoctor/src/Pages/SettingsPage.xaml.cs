@@ -44,7 +44,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             // differs from the default, so the user can switch back.
             languageFrame.IsVisible |= !RaltaBex.LocaleSelectorEnabled && LanguageManger.GetCurrentLanguage() != LanguageManger.GetDefaultLanguage();
             changePasswordFrame.IsVisible = true;
-            btnChangePassword.Text = RaltaBex.Language.Name;
+            btnLanguage.Text = RaltaBex.Language.Name;
             LoadTextFromResources();
         }
 

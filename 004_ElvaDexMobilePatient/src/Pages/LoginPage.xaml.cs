@@ -689,10 +689,12 @@ namespace ElvaDex.Mobile.Patient.Pages
 
                 string action = await DisplayActionSheet(string.Format(AlertTitles.UseFingerprintLogin, FOorTID), ButtonTexts.No, null, useBiometricLabel, LoginPageResources.UsePinLabel);
 
-                // A null result means the sheet was dismissed. That is handled like "No":
-                // HasLaunchedBefore stays unset, so the prompt returns on the next login.
+                // A null result means the sheet was dismissed. That is handled like "No": the user
+                // goes on without one, and HasLaunchedBefore stays unset, so the prompt returns on
+                // the next login.
                 if (action == null || action.Equals(ButtonTexts.No))
                 {
+                    await Navigation.PushAsync(new MainPage());
                     return;
                 }
                 else if (action.Equals(useBiometricLabel))

@@ -235,7 +235,7 @@ namespace ElvaDex.Mobile.Patient.Pages
                 {
                     await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToGetUser, string.Empty, ButtonTexts.Ok);
                     // Returns inside try, so finally still clears loading and ends the refresh.
-                    await Navigation.PopToRootAsync();
+                    await Application.Current.MainPage.Navigation.PopToRootAsync();
                     return;
                 }
                 SetUpBanners();
