@@ -13,7 +13,6 @@ namespace ElvaDex.Mobile.Patient.Models
         /// SMS is zero, so a response without a type reads as SMS.
         /// </summary>
         SMS,
-        TOTP,
-        Password
+        TOTP
     }
 }
