@@ -1,8 +1,14 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+#if PATIENT
+using ElvaDex.Mobile.Patient.Cores;
+
+namespace ElvaDex.Mobile.Patient.Droid
+#else
 using ElvaDex.Mobile.Doctor.Cores;
 
 namespace ElvaDex.Mobile.Doctor.Droid
+#endif
 {
     /// <summary>
     /// The Android-only member the services call on RaltaBex, which the shared library cannot hold.

@@ -121,11 +121,7 @@ namespace Xamarin.Forms.Platform.Android
         private class State { public string Url, Text; public int Generation; }
         private static readonly ConditionalWeakTable<WebView, State> States = new ConditionalWeakTable<WebView, State>();
         private static readonly Lazy<HttpClient> Client = new Lazy<HttpClient>(() =>
-        {
-            var handler = Http.CreateHandler(false);
-            handler.CookieContainer = new CookieContainer();
-            return new HttpClient(handler);
-        });
+            new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }));
 
         /// <summary>The address last loaded, or null.</summary>
         public static string UrlOf(WebView view) => States.TryGetValue(view, out var s) ? s.Url : null;

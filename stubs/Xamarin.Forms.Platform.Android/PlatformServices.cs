@@ -61,9 +61,12 @@ namespace Xamarin.Forms.Platform.Android
 
         public Color GetNamedColor(string name) => Color.Default;
 
+        // The device trusts what is installed on it (the server stand-in's certificate: see SSL_CERT_DIR).
+        private static readonly HttpClient Http = new HttpClient();
+
         public async Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
         {
-            var response = await Http.Client.GetAsync(uri, cancellationToken).ConfigureAwait(false);
+            var response = await Http.GetAsync(uri, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;
             return await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
         }
@@ -155,12 +158,4 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    /// <summary>The device's HTTP client: trusts what the device trusts (the server stand-in's certificate is installed, see SSL_CERT_DIR).</summary>
-    public static class Http
-    {
-        private static readonly Lazy<HttpClient> client = new Lazy<HttpClient>(() => new HttpClient(CreateHandler()));
-        public static HttpClient Client => client.Value;
-
-        public static HttpClientHandler CreateHandler(bool allowRedirect = true) => new HttpClientHandler { AllowAutoRedirect = allowRedirect };
-    }
 }

@@ -1,7 +1,11 @@
 using System;
 using System.Net;
 
+#if PATIENT
+namespace ElvaDex.Mobile.Patient.Droid.Services
+#else
 namespace ElvaDex.Mobile.Doctor.Droid.Services
+#endif
 {
     /// <summary>
     /// A WebClient that asks for a gzip or deflate answer and unpacks it, used to fetch reports.
