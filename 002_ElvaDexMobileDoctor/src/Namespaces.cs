@@ -1,7 +1,6 @@
 // Namespaces that the code imports with `using` but that hold nothing it uses: declared empty so
 // the imports resolve.
 namespace ElvaDex.Mobile.Doctor.Models.BindingModels.Auth { }
-namespace ElvaDex.Mobile.Doctor.Models.ViewModels { }
 namespace ElvaDex.Mobile.Doctor.Utilities { }
 namespace ElvaDex.Mobile.Doctor.Stores { }
 namespace ElvaDex.Mobile.Doctor.Droid { }

@@ -228,7 +228,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
             ServiceConsumer.ApiService.Parameters = new Dictionary<string, object>();
 
             // The enum values go into the query by name, for example
-            // "fromOtpType=Soft&otpType=Hard", so renaming an enum member changes the request.
+            // "fromOtpType=SMS&otpType=TOTP", so renaming an enum member changes the request.
             var response = await ServiceConsumer.ApiService.ExecuteAsync<MfaResponse>($"api/v1/oauth/switch-mfa?fromOtpType={fromOtpType}&otpType={otpType}", Method.POST, new
             {
                 clientId = RaltaBex.ClientId,

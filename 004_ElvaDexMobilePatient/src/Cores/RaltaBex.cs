@@ -332,8 +332,7 @@ namespace ElvaDex.Mobile.Patient.Cores
                         MobileHub.Headers.Add("Authorization", SessionManager.SessionID);
                         MobileHubProxy = MobileHub.CreateHubProxy("mobileHub");
 
-                        if (!MobileHub.Start().Wait(TimeSpan.FromSeconds(5)))
-                            MobileHub.Stop();
+                        MobileHub.Start().Wait();
                     }
                 }
                 catch (Exception)

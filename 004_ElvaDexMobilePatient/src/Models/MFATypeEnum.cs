@@ -1,12 +1,8 @@
-using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
-
 namespace ElvaDex.Mobile.Patient.Models
 {
     /// <summary>
     /// The server sends and reads the type by name.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
     public enum MFATypeEnum
     {
         /// <summary>

@@ -1,6 +1,4 @@
 using System;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 
 namespace ElvaDex.Mobile.Patient.Models
 {
@@ -9,7 +7,6 @@ namespace ElvaDex.Mobile.Patient.Models
     /// more than the code; NameAndDOB codes are checked by the server alone.
     /// </summary>
     [Flags]
-    [JsonConverter(typeof(StringEnumConverter))]
     public enum QuickShareValidationTypeEnum
     {
         Standard = 0,

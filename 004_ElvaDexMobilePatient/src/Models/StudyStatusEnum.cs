@@ -1,12 +1,8 @@
-using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
-
 namespace ElvaDex.Mobile.Patient.Models
 {
     /// <summary>
     /// The server sends the status by name; numbers as in the Doctor app are read too.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
     public enum StudyStatusEnum
     {
         Online = 100,
