@@ -162,15 +162,16 @@ namespace ElvaDex.Tests
         }
 
         [Fact]
-        public void AdfsSignInOnTheServersPageReachesMainPage()
+        public void AdfsSignInOnTheServersPageReachesMainPageWithSearchAndAStudysImages()
         {
             using var phone = new TestPhone("doctor", settings: new { AdfsLogin = true });
             phone.Start();
-            phone.WaitFor(Studies);
+            Assert.Contains("ic_btn_search", phone.WaitFor(Studies));
             Assert.Contains("ADFS sign-in for doctor", phone.Store.Logs);
             var menu = phone.Do("tap Menu");
             Assert.Contains("| doctor", menu);
             Assert.DoesNotContain("[Settings]", menu);
+            Assert.Contains("Im: 1/5", phone.Do("back", "tap CT Chest with contrast", "tap ic_btn_view"));
         }
 
         [Fact]

@@ -237,6 +237,11 @@ namespace ElvaDex.Mobile.Doctor.Pages
 
 		private async Task LoginAsync(AccessTokenResponse token, string username)
 		{
+			// As for a password sign-in: the server's settings first, the user's features once signed in.
+			var server = await DependencyService.Get<IEnvironmentsService>().Get(RaltaBex.ElvaDexServer.Url);
+			RaltaBex.ElvaDexServer = server;
+			RaltaBex.LocaleSelectorEnabled = server.LocaleSelectorEnabled;
+			RaltaBex.ShowDiagnosticWarning = server.ShowDiagnosticWarning;
 			var session = new SessionManager()
 			{
 				SessionID = token.AccessToken,
@@ -261,6 +266,14 @@ namespace ElvaDex.Mobile.Doctor.Pages
 			// the new token.
 			RaltaBex.SessionManager = session;
 			RaltaBex.ConnectToSignalR();
+			if (System.Version.Parse(RaltaBex.ElvaDexSupportedVersion) >= System.Version.Parse("3.3"))
+			{
+				RaltaBex.UserFeatures = await DependencyService.Get<IUserService>().GetFeatures();
+			}
+			if (RaltaBex.StudySearchAllowed)
+			{
+				RaltaBex.StudySearchFieldConfiguration = await DependencyService.Get<IPropertiesService>().GetStudySearchFieldConfiguration();
+			}
 			await Navigation.PushAsync(new MainPage());
 		}
 
