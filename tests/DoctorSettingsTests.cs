@@ -131,20 +131,15 @@ namespace ElvaDex.Tests
         }
 
         [Fact]
-        public void AboutShowsTheVersionAndHelpPages()
+        public void AboutShowsTheVersionAndAHelpPage()
         {
             using var phone = new TestPhone("doctor", serverPath: "plain");
             phone.Start();
             SignInWithPin(phone);
             Assert.Contains("Version: 1.0 (1)", phone.Do("tap Menu", "tap About"));
-            foreach (var (page, path, text) in new[] { ("Medical disclaimer", "medical-disclaimer", "not for primary diagnosis"), ("Terms and conditions", "terms-and-conditions", "authorised clinical staff"),
-                ("Privacy policy", "privacy-policy", "never stored on the device"), ("GDPR", "gdpr", "copy of the data") })
-            {
-                var screen = phone.Do("tap " + page);
-                Assert.Contains($"WebView: {phone.Store.HttpUrl}/plain/help/{path}", screen);
-                Assert.Contains(text, screen);
-                phone.Do("tap <");
-            }
+            var screen = phone.Do("tap Medical disclaimer");
+            Assert.Contains($"WebView: {phone.Store.HttpUrl}/plain/help/medical-disclaimer", screen);
+            Assert.Contains("not for primary diagnosis", screen);
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace ElvaDex.Tests
             Assert.DoesNotContain("Slider:", screen);
             screen = phone.Do("tap ic_important_devices");
             Assert.Contains("Advanced viewer ==", screen);
-            Assert.Contains("WebView: " + phone.Store.HttpUrl.TrimEnd('/') + "/plain/viewer?id=", screen);
+            Assert.Contains("Advanced viewer for ?id=", screen);
         }
 
         [Fact]

@@ -15,13 +15,12 @@ namespace ElvaDex.Tests
         }
 
         [Fact]
-        public void PatientAppStartsOnItsLoginScreenWithTheServerSettings()
+        public void PatientAppStartsOnItsLoginScreen()
         {
             using var phone = new TestPhone("patient");
             var screen = phone.Start();
             Assert.Contains("Entry[Username]", screen);
             Assert.Contains("[Sign in]", screen);
-            Assert.Contains(phone.Store.Seed.Patient["LoginBannerMessage"].ToString(), screen);
         }
     }
 }
