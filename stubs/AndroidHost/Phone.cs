@@ -26,7 +26,7 @@ namespace AndroidHost
         private static readonly List<Exception> errors = new List<Exception>();
         private static Entry lastTyped;
 
-        public const string Help = "Commands: tap <text> [#n] (tap < : the bar's back arrow) | type <entry> <text> | enter [entry] | toggle <switch> | pick <picker> <item> | date [picker] <yyyy-MM-dd> | back | answer <choice> [input] | sleep | resume | open <method> <args> | slide <value> | pan <dx> <dy> | pinch <scale> [x y] | draw <x,y> <x,y>... | scroll [n] | refresh [n] | save <file.png> | wait <text> [seconds] | quit";
+        public const string Help = "Commands: tap <text> [#n] (tap < : the bar's back arrow) | type <entry> <text> | enter [entry] | toggle <switch> | pick <picker> <item> | back | answer <choice> [input] | sleep | resume | open <method> <args> | slide <value> | pan <dx> <dy> | pinch <scale> [x y] | draw <x,y> <x,y>... | scroll [n] | refresh [n] | save <file.png> | wait <text> [seconds] | quit";
 
         /// <summary>The running app's activity, or null.</summary>
         public static Activity Activity { get; private set; }
@@ -173,21 +173,19 @@ namespace AndroidHost
                     matches[index - 1].Tap();
                     return;
                 case "type":
-                    var (entry, text) = Target<InputView>(nodes, args, v => v is Entry en ? en.Placeholder : v is Editor ed ? ed.Placeholder : (v as SearchBar)?.Placeholder, true);
+                    var (entry, text) = Target<Entry>(nodes, args, v => v.Placeholder, true);
                     entry.Text = text;
-                    lastTyped = entry as Entry;
+                    lastTyped = entry;
                     return;
                 case "enter":
-                    var target = args.Length > 0 ? Target<InputView>(nodes, args, v => (v as Entry)?.Placeholder ?? (v as SearchBar)?.Placeholder, false).Item1 : (InputView)lastTyped ?? nodes.Select(n => n.Element).OfType<Entry>().FirstOrDefault();
-                    if (target is Entry e1) e1.SendCompleted();
-                    else if (target is SearchBar sb) ((ISearchBarController)sb).OnSearchButtonPressed();
-                    else throw new InvalidOperationException("No entry to press enter in.");
+                    var target = args.Length > 0 ? Target<Entry>(nodes, args, v => v.Placeholder, false).Item1 : lastTyped ?? nodes.Select(n => n.Element).OfType<Entry>().FirstOrDefault();
+                    if (target == null) throw new InvalidOperationException("No entry to press enter in.");
+                    target.SendCompleted();
                     return;
                 case "toggle":
-                    var (toggle, _) = Target<Element>(nodes.Where(n => n.Element is Switch || n.Element is CheckBox || n.Element is SwitchCell).ToList(), args, t => (t as SwitchCell)?.Text, false, nodes);
+                    var (toggle, _) = Target<Element>(nodes.Where(n => n.Element is Switch || n.Element is CheckBox).ToList(), args, t => null, false, nodes);
                     if (toggle is Switch sw) sw.IsToggled = !sw.IsToggled;
                     else if (toggle is CheckBox cb) cb.IsChecked = !cb.IsChecked;
-                    else if (toggle is SwitchCell sc) sc.On = !sc.On;
                     return;
                 case "pick":
                     var (picker, item) = Target<Picker>(nodes, args, p => p.Title, true);
@@ -196,13 +194,6 @@ namespace AndroidHost
                     if (at < 0) throw new InvalidOperationException($"The picker has no \"{item}\": {string.Join(", ", picker.Items)}");
                     picker.SelectedIndex = at;
                     return;
-                case "date":
-                    var last = args.LastIndexOf(' ');
-                    var date = DateTime.ParseExact(args.Substring(last + 1), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                    var dp = last < 0 ? nodes.Select(n => n.Element).OfType<DatePicker>().FirstOrDefault() ?? throw new InvalidOperationException("No date picker shows.")
-                        : Target<DatePicker>(nodes, args.Substring(0, last), d => null, false).Item1;
-                    dp.Date = date;
-                    return;
                 case "open": Open(args); return;
                 case "slide":
                     (nodes.Select(n => n.Element).OfType<Slider>().FirstOrDefault() ?? throw new InvalidOperationException("No slider shows.")).Value = double.Parse(args, Inv);
@@ -210,15 +201,13 @@ namespace AndroidHost
                 case "pan": case "pinch": case "draw": Touch(verb, args, nodes); return;
                 case "scroll":
                 case "refresh":
-                    var lists = nodes.Select(n => n.Element).Where(x => x is ListView || x is ItemsView).Distinct().ToList();
+                    var lists = nodes.Select(n => n.Element).OfType<ListView>().Distinct().ToList();
                     var list = lists.ElementAtOrDefault(args.Length > 0 ? int.Parse(args) - 1 : 0) ?? throw new InvalidOperationException("No list shows.");
                     if (verb == "scroll")
                     {
-                        if (list is ListView lv && lv.TemplatedItems.Count > 0) lv.SendCellAppearing(lv.TemplatedItems[lv.TemplatedItems.Count - 1]);
-                        else if (list is ItemsView iv && iv.RemainingItemsThreshold >= 0) iv.SendRemainingItemsThresholdReached();
+                        if (list.TemplatedItems.Count > 0) list.SendCellAppearing(list.TemplatedItems[list.TemplatedItems.Count - 1]);
                     }
-                    else if (list is ListView lv2 && lv2.IsPullToRefreshEnabled) lv2.BeginRefresh();
-                    else if (Ancestors(list).OfType<RefreshView>().FirstOrDefault() is RefreshView rv) rv.IsRefreshing = true;
+                    else if (list.IsPullToRefreshEnabled) list.BeginRefresh();
                     else throw new InvalidOperationException("The list cannot be refreshed.");
                     return;
                 default: throw new InvalidOperationException("Unknown command. " + Help);
@@ -318,26 +307,17 @@ namespace AndroidHost
             });
         }
 
-        /// <summary>Calls the app's deep-link method (such as LoadShareCode) with the arguments, or opens a link in the app.</summary>
+        /// <summary>Calls the app's public deep-link method (LoadShareCode, LoadBookmark, LoadFromToken) with the arguments.</summary>
         private static void Open(string args)
         {
             var app = Xamarin.Forms.Application.Current ?? throw new InvalidOperationException("No app runs.");
             var space = args.IndexOf(' ');
             var name = space < 0 ? args : args.Substring(0, space);
             var rest = space < 0 ? "" : args.Substring(space + 1).Trim();
-            var methods = app.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Where(m => m.Name == name).ToList();
-            if (methods.Count == 0)
-            {
-                if (Uri.TryCreate(args, UriKind.Absolute, out var uri)) { app.SendOnAppLinkRequestReceived(uri); return; }
-                throw new InvalidOperationException($"The app has no {name}.");
-            }
-            var method = methods.OrderBy(m => Math.Abs(m.GetParameters().Length - (rest.Length == 0 ? 0 : rest.Split(' ').Length))).First();
+            var method = app.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.Instance) ?? throw new InvalidOperationException($"The app has no {name}.");
             var ps = method.GetParameters();
             var words = ps.Length == 0 ? new string[0] : rest.Split(new[] { ' ' }, ps.Length, StringSplitOptions.RemoveEmptyEntries);
-            var values = ps.Select((p, k) => k >= words.Length ? (p.HasDefaultValue ? p.DefaultValue : null)
-                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, words[k], true)
-                : Convert.ChangeType(words[k], Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            method.Invoke(method.IsStatic ? null : app, values);
+            method.Invoke(app, ps.Select((p, k) => k < words.Length ? words[k] : p.HasDefaultValue ? p.DefaultValue : null).ToArray());
         }
 
         /// <summary>Saves the picture the first shown SKCanvasView last painted, as PNG.</summary>

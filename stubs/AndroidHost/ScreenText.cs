@@ -1,11 +1,10 @@
-// The phone's screen as text: walks the shown pages (menu, current page of a navigation or tabbed
-// page, modal on top), the popups and the device's own dialogs, loading overlay and notices. Each
+// The phone's screen as text: walks the shown pages (menu, current page of a navigation page,
+// modal on top), the popups and the device's own dialogs, loading overlay and notices. Each
 // line is a piece of the screen; the touchable pieces carry what a touch on them does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using DeviceScreen;
 using Rg.Plugins.Popup.Services;
 using SkiaSharp.Views.Forms;
@@ -26,7 +25,6 @@ namespace AndroidHost
     internal static class ScreenText
     {
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
-        private static readonly ConditionalWeakTable<object, View> ItemViews = new ConditionalWeakTable<object, View>();
 
         /// <summary>The topmost layer that takes touches: the last popup, else the shown pages.</summary>
         public static List<Node> TopLayer()
@@ -62,7 +60,7 @@ namespace AndroidHost
         {
             var shown = HeadlessPlatform.ShownPages();
             if (shown.Count == 0) { nodes.Add(new Node { Line = "(no app)" }); return; }
-            var leaf = shown.LastOrDefault(p => !(p is NavigationPage) && !(p is FlyoutPage) && !(p is TabbedPage) && !(shown.OfType<FlyoutPage>().Any(f => f.IsPresented && f.Flyout == p)));
+            var leaf = shown.LastOrDefault(p => !(p is NavigationPage) && !(p is FlyoutPage) && !(shown.OfType<FlyoutPage>().Any(f => f.IsPresented && f.Flyout == p)));
             var flyout = shown.OfType<FlyoutPage>().FirstOrDefault();
             var nav = shown.OfType<NavigationPage>().LastOrDefault();
             var title = leaf?.Title ?? shown.Last().Title;
@@ -76,11 +74,6 @@ namespace AndroidHost
                 bar.Add(new Node { Text = Glyphs(item.Text ?? item.IconImageSource?.ToString()), Tap = () => ((IMenuItemController)item).Activate(), Element = item });
             if (bar.Count > 0) nodes.Add(new Node { Line = "Toolbar: " + string.Join(" ", bar.Select(b => "[" + b.Text + "]")) });
             nodes.AddRange(bar);
-            foreach (var tabs in shown.OfType<TabbedPage>())
-            {
-                nodes.Add(new Node { Line = "Tabs: " + string.Join(" ", tabs.Children.Select(c => c == tabs.CurrentPage ? "*" + c.Title + "*" : "[" + c.Title + "]")) });
-                nodes.AddRange(tabs.Children.Select(c => new Node { Text = c.Title, Tap = () => tabs.CurrentPage = c, Element = c }));
-            }
             if (flyout != null && flyout.IsPresented)
             {
                 nodes.Add(new Node { Line = "== Menu ==" });
@@ -116,17 +109,8 @@ namespace AndroidHost
                     var bt = string.IsNullOrEmpty(b.Text) && b.ImageSource != null ? Describe(b.ImageSource) : Glyphs(b.Text);
                     nodes.Add(new Node { Line = "[" + bt + "]" + (b.IsEnabled ? "" : " (disabled)"), Text = bt, Tap = b.IsEnabled ? b.SendClicked : (Action)null, Element = b });
                     return;
-                case ImageButton ib:
-                    nodes.Add(new Node { Line = "[image " + ib.Source + "]", Text = ib.Source?.ToString(), Tap = ib.IsEnabled ? ((IButtonController)ib).SendClicked : (Action)null, Element = ib });
-                    return;
                 case Entry en:
                     nodes.Add(new Node { Line = $"Entry[{en.Placeholder}]: {(en.IsPassword ? new string('*', en.Text?.Length ?? 0) : en.Text)}", Text = en.Placeholder, Element = en });
-                    return;
-                case Editor ed:
-                    nodes.Add(new Node { Line = $"Editor[{ed.Placeholder}]: {ed.Text}", Text = ed.Placeholder, Element = ed });
-                    return;
-                case SearchBar sb:
-                    nodes.Add(new Node { Line = $"Search[{sb.Placeholder}]: {sb.Text}", Text = sb.Placeholder, Element = sb });
                     return;
                 case Switch sw:
                     nodes.Add(new Node { Line = "Switch: " + (sw.IsToggled ? "on" : "off"), Element = sw });
@@ -136,12 +120,6 @@ namespace AndroidHost
                     return;
                 case Picker pk:
                     nodes.Add(new Node { Line = $"Picker[{pk.Title}]: {(pk.SelectedIndex >= 0 && pk.SelectedIndex < pk.Items.Count ? pk.Items[pk.SelectedIndex] : "-")}", Text = pk.Title, Element = pk });
-                    return;
-                case DatePicker dp:
-                    nodes.Add(new Node { Line = "Date: " + dp.Date.ToString("yyyy-MM-dd", Inv), Element = dp });
-                    return;
-                case TimePicker tp:
-                    nodes.Add(new Node { Line = "Time: " + tp.Time.ToString(@"hh\:mm", Inv), Element = tp });
                     return;
                 case Slider sl:
                     nodes.Add(new Node { Line = string.Format(Inv, "Slider: {0:0.##} ({1:0.##}..{2:0.##})", sl.Value, sl.Minimum, sl.Maximum), Element = sl });
@@ -176,22 +154,6 @@ namespace AndroidHost
                         for (var j = 0; j < group.Count; j++) { var k = j; var cell = group[j]; Row(nodes, cell, () => lv.NotifyRowTapped(index, k, cell), lv); }
                     }
                     Walk(lv.FooterElement, nodes);
-                    return;
-                case ItemsView iv:
-                    if (iv is StructuredItemsView siv && siv.Header is View h) Walk(h, nodes);
-                    var template = iv.ItemTemplate;
-                    foreach (var item in (iv.ItemsSource ?? new object[0]).Cast<object>())
-                    {
-                        var view = item == null || template == null ? null : ItemViews.GetValue(item, it =>
-                        {
-                            var t = template is DataTemplateSelector sel ? sel.SelectTemplate(it, iv) : template;
-                            var v = t.CreateContent() as View;
-                            if (v != null) v.BindingContext = it;
-                            return v;
-                        });
-                        Action select = iv is SelectableItemsView sv && sv.SelectionMode != SelectionMode.None ? () => sv.SelectedItem = item : (Action)null;
-                        if (view != null) Row(nodes, view, select, iv); else nodes.Add(new Node { Line = "- " + item, Text = item?.ToString(), Tap = select, Row = true });
-                    }
                     return;
             }
             if (e is Page p && !(e is ContentPage)) return;
@@ -231,10 +193,7 @@ namespace AndroidHost
             switch (cellOrView)
             {
                 case TextCell tc: inner.Add(new Node { Line = tc.Text + (string.IsNullOrEmpty(tc.Detail) ? "" : " — " + tc.Detail), Text = tc.Text + " " + tc.Detail }); break;
-                case SwitchCell sc: inner.Add(new Node { Line = sc.Text + ": " + (sc.On ? "on" : "off"), Text = sc.Text, Element = sc }); break;
-                case EntryCell ec: inner.Add(new Node { Line = $"{ec.Label} Entry[{ec.Placeholder}]: {ec.Text}", Text = ec.Label, Element = ec }); break;
                 case ViewCell vc: Walk(vc.View, inner); break;
-                case View v: Walk(v, inner); break;
             }
             var shown = inner.Where(n => n.Line != null).ToList();
             var actions = (cellOrView as Cell)?.ContextActions ?? new List<MenuItem>();

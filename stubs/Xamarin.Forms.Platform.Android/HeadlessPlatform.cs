@@ -1,7 +1,7 @@
 // Stand-in for the Android platform that Xamarin.Forms.Platform.Android puts under an app's pages:
 // after each piece of main-thread work it enables and lays out the shown pages on a 360x640 screen,
 // sends Appearing/Disappearing as pages come and go, loads WebViews, and shows the pages' dialogs
-// (DisplayAlert, DisplayActionSheet, DisplayPromptAsync) on the device screen.
+// (DisplayAlert, DisplayActionSheet) on the device screen.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,7 +49,6 @@ namespace Xamarin.Forms.Platform.Android
                 list.Add(p);
                 if (p is NavigationPage np) Visit(np.CurrentPage);
                 else if (p is FlyoutPage fp) { Visit(fp.Detail); if (fp.IsPresented) Visit(fp.Flyout); }
-                else if (p is MultiPage<Page> mp) Visit(mp.CurrentPage);
             }
             Visit(Root);
             return list;
@@ -100,17 +99,15 @@ namespace Xamarin.Forms.Platform.Android
         public static void Subscribe()
         {
             MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName, (page, a) =>
-                Ask("alert", a.Title, a.Message, new[] { a.Accept, a.Cancel }, (choice, input) => a.SetResult(a.Accept != null && choice == a.Accept)));
+                Ask("alert", a.Title, a.Message, new[] { a.Accept, a.Cancel }, choice => a.SetResult(a.Accept != null && choice == a.Accept)));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, Page.ActionSheetSignalName, (page, a) =>
-                Ask("actionsheet", a.Title, null, (a.Buttons ?? new string[0]).Concat(new[] { a.Destruction, a.Cancel }).ToArray(), (choice, input) => a.SetResult(choice)));
-            MessagingCenter.Subscribe<Page, PromptArguments>(Subscriber, Page.PromptSignalName, (page, a) =>
-                Ask("prompt", a.Title, a.Message, new[] { a.Accept, a.Cancel }, (choice, input) => a.SetResult(choice == a.Accept ? input ?? a.InitialValue ?? "" : null)));
+                Ask("actionsheet", a.Title, null, (a.Buttons ?? new string[0]).Concat(new[] { a.Destruction, a.Cancel }).ToArray(), choice => a.SetResult(choice)));
         }
 
-        private static void Ask(string kind, string title, string message, string[] choices, Action<string, string> answered)
+        private static void Ask(string kind, string title, string message, string[] choices, Action<string> answered)
         {
             var dialog = DeviceScreen.Screen.Open(kind, title, message, choices);
-            dialog.Result.ContinueWith(t => Looper.MainLooper.Post(() => answered(t.Result, dialog.Input)), TaskContinuationOptions.OnlyOnRanToCompletion);
+            dialog.Result.ContinueWith(t => Looper.MainLooper.Post(() => answered(t.Result)), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
     }
 

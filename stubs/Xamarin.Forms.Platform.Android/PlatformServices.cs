@@ -96,17 +96,12 @@ namespace Xamarin.Forms.Platform.Android
                 case Label l: size = Text(l.FormattedText?.ToString() ?? l.Text, l.FontSize, 0, 0); break;
                 case Button b: size = Text(b.Text, b.FontSize, 32, 20); break;
                 case Entry e: size = new Size(Fill(widthConstraint, 200), 48); break;
-                case Editor e: size = new Size(Fill(widthConstraint, 200), 96); break;
-                case SearchBar s: size = new Size(Fill(widthConstraint, 200), 48); break;
                 case Picker p: size = new Size(Fill(widthConstraint, 200), 48); break;
-                case DatePicker d: size = new Size(120, 48); break;
-                case TimePicker t: size = new Size(100, 48); break;
                 case Switch s: size = new Size(52, 32); break;
                 case CheckBox c: size = new Size(32, 32); break;
                 case Slider s: size = new Size(Fill(widthConstraint, 200), 32); break;
-                case ProgressBar p: size = new Size(Fill(widthConstraint, 200), 8); break;
                 case ActivityIndicator a: size = new Size(48, 48); break;
-                case ListView _: case WebView _: case CollectionView _: size = new Size(Fill(widthConstraint, 360), Fill(heightConstraint, 640)); break;
+                case ListView _: case WebView _: size = new Size(Fill(widthConstraint, 360), Fill(heightConstraint, 640)); break;
                 default: size = new Size(40, 40); break;
             }
             return new SizeRequest(size, new Size(Math.Min(size.Width, 40), Math.Min(size.Height, 20)));
