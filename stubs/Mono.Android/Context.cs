@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android's Android.Content.Context and its services (shared preferences, files,
+// Stand-in for Mono.Android's Android.Content.Context and its services (shared preferences, folders,
 // package manager, resources, assets), Android.App.Activity/Application and Android.OS.Bundle.
 // Each app gets its own data folder on this machine, named by its package.
 using System;
@@ -22,7 +22,7 @@ namespace Android.OS
 
 namespace Android.Content
 {
-    public enum FileCreationMode { Private = 0, Append = 32768 }
+    public enum FileCreationMode { Private = 0 }
 
     public abstract class Context : Java.Lang.Object
     {
@@ -37,19 +37,12 @@ namespace Android.Content
         public virtual Context ApplicationContext => Android.App.Application.Context ?? this;
         public virtual Java.IO.File DataDir => Dir(Path.Combine(DataRoot, PackageName));
         public virtual Java.IO.File FilesDir => Dir(Path.Combine(DataDir.AbsolutePath, "files"));
-        public virtual Java.IO.File CacheDir => Dir(Path.Combine(DataDir.AbsolutePath, "cache"));
-        public virtual Java.IO.File ExternalCacheDir => Dir(Path.Combine(DataDir.AbsolutePath, "external", "cache"));
-        public virtual Java.IO.File GetExternalFilesDir(string type) => Dir(Path.Combine(DataDir.AbsolutePath, "external", type ?? ""));
         public virtual PackageManager PackageManager => new PackageManager();
         public virtual Resources Resources => Resources.System;
         public virtual AssetManager Assets => new AssetManager();
 
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
             => SharedPreferences.Open(Path.Combine(Dir(Path.Combine(DataDir.AbsolutePath, "shared_prefs")).AbsolutePath, name + ".xml"));
-        public virtual Stream OpenFileInput(string name) => File.OpenRead(Path.Combine(FilesDir.AbsolutePath, name));
-        public virtual Stream OpenFileOutput(string name, FileCreationMode mode)
-            => new FileStream(Path.Combine(FilesDir.AbsolutePath, name), mode == FileCreationMode.Append ? FileMode.Append : FileMode.Create);
-        public virtual bool DeleteFile(string name) { var p = Path.Combine(FilesDir.AbsolutePath, name); if (!File.Exists(p)) return false; File.Delete(p); return true; }
         public virtual void StartActivity(Intent intent) => Intent.Start(intent);
 
         private static Java.IO.File Dir(string path) { Directory.CreateDirectory(path); return new Java.IO.File(path); }
@@ -61,7 +54,6 @@ namespace Android.Content
     {
         string GetString(string key, string defValue);
         int GetInt(string key, int defValue);
-        long GetLong(string key, long defValue);
         bool GetBoolean(string key, bool defValue);
         bool Contains(string key);
         ISharedPreferencesEditor Edit();
@@ -71,7 +63,6 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
         ISharedPreferencesEditor PutInt(string key, int value);
-        ISharedPreferencesEditor PutLong(string key, long value);
         ISharedPreferencesEditor PutBoolean(string key, bool value);
         ISharedPreferencesEditor Remove(string key);
         ISharedPreferencesEditor Clear();
@@ -94,8 +85,7 @@ namespace Android.Content
             {
                 var key = (string)e.Attribute("name");
                 var v = (string)e.Attribute("value");
-                values[key] = e.Name.LocalName == "int" ? int.Parse(v) : e.Name.LocalName == "long" ? long.Parse(v)
-                    : e.Name.LocalName == "boolean" ? bool.Parse(v) : (object)e.Value;
+                values[key] = e.Name.LocalName == "int" ? int.Parse(v) : e.Name.LocalName == "boolean" ? bool.Parse(v) : (object)e.Value;
             }
         }
 
@@ -104,7 +94,6 @@ namespace Android.Content
         private T Get<T>(string key, T defValue) { lock (values) return values.TryGetValue(key, out var v) ? (T)v : defValue; }
         public string GetString(string key, string defValue) => Get(key, defValue);
         public int GetInt(string key, int defValue) => Get(key, defValue);
-        public long GetLong(string key, long defValue) => Get(key, defValue);
         public bool GetBoolean(string key, bool defValue) => Get(key, defValue);
         public bool Contains(string key) { lock (values) return values.ContainsKey(key); }
         public ISharedPreferencesEditor Edit() => new Editor(this);
@@ -113,7 +102,7 @@ namespace Android.Content
         {
             lock (values)
                 new XDocument(new XElement("map", values.Select(kv => kv.Value is string s ? new XElement("string", new XAttribute("name", kv.Key), s)
-                    : new XElement(kv.Value is int ? "int" : kv.Value is long ? "long" : "boolean", new XAttribute("name", kv.Key), new XAttribute("value", kv.Value.ToString()))))).Save(path);
+                    : new XElement(kv.Value is int ? "int" : "boolean", new XAttribute("name", kv.Key), new XAttribute("value", kv.Value.ToString()))))).Save(path);
         }
 
         private class Editor : ISharedPreferencesEditor
@@ -125,7 +114,6 @@ namespace Android.Content
             private ISharedPreferencesEditor Put(string key, object value) { changes[key] = value; return this; }
             public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
             public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, value);
-            public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
             public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
             public ISharedPreferencesEditor Remove(string key) => Put(key, null);
             public ISharedPreferencesEditor Clear() { clear = true; return this; }
@@ -147,16 +135,13 @@ namespace Android.Content
 namespace Android.Content.PM
 {
     public enum PackageInfoFlags { Activities = 1 }
-    public enum Permission { Denied = -1, Granted = 0 }
     [Flags] public enum ConfigChanges { Orientation = 128, ScreenSize = 1024, UiMode = 512, ScreenLayout = 256, SmallestScreenSize = 2048, Keyboard = 16, KeyboardHidden = 32, Locale = 4 }
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, Sensor = 4 }
 
     public class PackageInfo : Java.Lang.Object
     {
         public string PackageName { get; set; }
         public string VersionName { get; set; }
         public int VersionCode { get; set; }
-        public long LongVersionCode => VersionCode;
     }
 
     public class PackageManager : Java.Lang.Object
@@ -177,7 +162,6 @@ namespace Android.Util
         public float Density { get; set; } = 2f;
         public int WidthPixels { get; set; } = 720;
         public int HeightPixels { get; set; } = 1280;
-        public float ScaledDensity => Density;
     }
 }
 
@@ -211,20 +195,15 @@ namespace Android.App
     {
         public virtual Android.Content.Intent Intent { get; set; }
         public virtual Application Application { get; } = new Application();
-        public bool IsFinishing { get; private set; }
         protected virtual void OnCreate(Android.OS.Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
-        protected virtual void OnDestroy() { }
-        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults) { }
         public virtual void OnBackPressed() => Finish();
-        protected virtual void OnNewIntent(Android.Content.Intent intent) { }
-        public virtual void Finish() { IsFinishing = true; Finished?.Invoke(this, EventArgs.Empty); }
+        public virtual void Finish() => Finished?.Invoke(this, EventArgs.Empty);
         /// <summary>Raised when the activity finishes; the host ends the app.</summary>
         public static event EventHandler Finished;
-        public void RunOnUiThread(Action action) => new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(action);
 
         /// <summary>The host drives the lifecycle as Android does.</summary>
         public void PerformCreate(Android.OS.Bundle savedInstanceState) { Application.Context = this; OnCreate(savedInstanceState); }
@@ -232,6 +211,5 @@ namespace Android.App
         public void PerformResume() => OnResume();
         public void PerformPause() => OnPause();
         public void PerformStop() => OnStop();
-        public void PerformDestroy() => OnDestroy();
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Mono.Android's Android.Content.Intent, Android.Net.Uri and AndroidX's FileProvider.
 // Starting an intent shows what Android would open on the device screen: the share sheet with the
-// shared text or file, or the viewer of a link.
+// shared text or file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,47 +9,30 @@ using System.Linq;
 namespace Android.Content
 {
     [Flags]
-    public enum ActivityFlags { ClearTop = 67108864, NewTask = 268435456, GrantReadUriPermission = 1, ClearWhenTaskReset = 524288, SingleTop = 536870912 }
+    public enum ActivityFlags { NewTask = 268435456, GrantReadUriPermission = 1, ClearWhenTaskReset = 524288 }
 
     public class Intent : Java.Lang.Object
     {
         public const string ActionSend = "android.intent.action.SEND";
-        public const string ActionSendto = "android.intent.action.SENDTO";
-        public const string ActionView = "android.intent.action.VIEW";
-        public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionChooser = "android.intent.action.CHOOSER";
-        public const string CategoryDefault = "android.intent.category.DEFAULT";
-        public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
-        public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string ExtraText = "android.intent.extra.TEXT";
         public const string ExtraSubject = "android.intent.extra.SUBJECT";
         public const string ExtraStream = "android.intent.extra.STREAM";
-        public const string ExtraEmail = "android.intent.extra.EMAIL";
         public const string ExtraTitle = "android.intent.extra.TITLE";
         public const string ExtraIntent = "android.intent.extra.INTENT";
 
         private readonly Dictionary<string, object> extras = new Dictionary<string, object>();
 
-        public Intent() { }
         public Intent(string action) { Action = action; }
-        public Intent(string action, Android.Net.Uri uri) { Action = action; Data = uri; }
-        public Intent(Context context, Type type) { Component = type; }
 
         public string Action { get; set; }
-        public Android.Net.Uri Data { get; set; }
         public string Type { get; set; }
-        public Type Component { get; set; }
         public ActivityFlags Flags { get; set; }
 
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent SetType(string type) { Type = type; return this; }
-        public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
-        public Intent SetAction(string action) { Action = action; return this; }
         public Intent PutExtra(string name, string value) { extras[name] = value; return this; }
-        public Intent PutExtra(string name, string[] value) { extras[name] = value; return this; }
-        public Intent PutExtra(string name, int value) { extras[name] = value; return this; }
-        public Intent PutExtra(string name, bool value) { extras[name] = value; return this; }
         public Intent PutExtra(string name, Android.OS.IParcelable value) { extras[name] = value; return this; }
         public string GetStringExtra(string name) => extras.TryGetValue(name, out var v) ? v as string : null;
         public object GetExtra(string name) => extras.TryGetValue(name, out var v) ? v : null;
@@ -65,11 +48,10 @@ namespace Android.Content
             var title = intent.GetStringExtra(ExtraTitle);
             if (intent.Action == ActionChooser && intent.GetExtra(ExtraIntent) is Parcel p) intent = p.Intent;
             var shown = new List<string>();
-            foreach (var key in new[] { ExtraEmail, ExtraSubject, ExtraText })
-                if (intent.GetExtra(key) is object v) shown.Add(v is string[] a ? string.Join(", ", a) : v.ToString());
+            foreach (var key in new[] { ExtraSubject, ExtraText })
+                if (intent.GetExtra(key) is object v) shown.Add(v.ToString());
             if (intent.GetExtra(ExtraStream) is Android.Net.Uri stream) shown.Add("file " + (stream.LocalPath ?? stream.ToString()));
-            if (intent.Data != null) shown.Add(intent.Data.ToString());
-            var what = intent.Action == ActionSend || intent.Action == ActionSendto ? "Share" : intent.Action == ActionView ? "Opened" : "Started " + (intent.Component?.Name ?? intent.Action);
+            var what = intent.Action == ActionSend ? "Share" : "Started " + intent.Action;
             DeviceScreen.Screen.Notice(what + (string.IsNullOrEmpty(title) ? "" : " (" + title + ")") + ": " + string.Join(" | ", shown.Where(s => !string.IsNullOrEmpty(s))));
         }
     }
@@ -84,8 +66,6 @@ namespace Android.Net
         /// <summary>The file on this machine that the uri gives access to, if any.</summary>
         public string LocalPath { get; }
         public string Scheme => text.Contains(":") ? text.Substring(0, text.IndexOf(':')) : null;
-        public string Path => new System.Uri(text).AbsolutePath;
-        public string LastPathSegment => System.IO.Path.GetFileName(LocalPath ?? Path);
         public static Uri Parse(string uriString) => new Uri(uriString, uriString.StartsWith("file://") ? new System.Uri(uriString).LocalPath : null);
         public static Uri FromFile(Java.IO.File file) => new Uri(new System.Uri(file.AbsolutePath).AbsoluteUri, file.AbsolutePath);
         internal static Uri Content(string authority, string name, string localPath) => new Uri("content://" + authority + "/" + System.Uri.EscapeDataString(name), localPath);

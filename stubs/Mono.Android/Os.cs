@@ -18,7 +18,6 @@ namespace Android.OS
         private class Item { public long Due, Seq; public Action Action; public bool Tick; }
 
         public static Looper MainLooper => Main.Value;
-        public static Looper MyLooper() => Main.IsValueCreated && Thread.CurrentThread == Main.Value.thread ? Main.Value : null;
         /// <summary>Raised for an exception thrown by work on this thread (Android would crash the app).</summary>
         public static event Action<Exception> UncaughtException;
         /// <summary>Raised on this thread after each piece of work, for the platform to catch up (layout, appearing).</summary>
@@ -110,7 +109,6 @@ namespace Android.OS
         public Handler(Looper looper) { this.looper = looper; }
         public Looper Looper => looper;
         public bool Post(Action action) { looper.Post(action); return true; }
-        public bool PostDelayed(Action action, long delayMillis) { looper.Post(action, TimeSpan.FromMilliseconds(delayMillis)); return true; }
     }
 
     public static class Process
@@ -124,8 +122,6 @@ namespace Android.OS
     public static class Environment
     {
         public const string DirectoryDocuments = "Documents";
-        public const string DirectoryPictures = "Pictures";
-        public const string DirectoryDownloads = "Download";
         /// <summary>The device's shared storage, a folder under the device's data root.</summary>
         public static Java.IO.File ExternalStorageDirectory => Dir(Path.Combine(Android.Content.Context.DataRoot, "sdcard"));
         public static Java.IO.File GetExternalStoragePublicDirectory(string type) => Dir(Path.Combine(ExternalStorageDirectory.AbsolutePath, type));
@@ -136,7 +132,6 @@ namespace Android.OS
     {
         public static string Manufacturer => "ElvaDex";
         public static string Model => "Host " + System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-        public static class VERSION { public static int SdkInt => 33; public static string Release => "13"; }
     }
 
     public interface IParcelable { }
