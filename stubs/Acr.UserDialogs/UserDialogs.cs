@@ -66,20 +66,12 @@ namespace Acr.UserDialogs
             set => instance = value;
         }
 
-        public static void Init(Func<Activity> topActivityFactory) => Instance = new UserDialogsImpl(topActivityFactory);
-
-        public static void Init(Activity activity) => Init(() => activity);
+        public static void Init(Activity activity) => Instance = new UserDialogsImpl();
     }
 
     public class UserDialogsImpl : IUserDialogs
     {
         internal const string DefaultLoadingTitle = "Loading";
-        private readonly Func<Activity> topActivityFactory;
-
-        public UserDialogsImpl(Func<Activity> topActivityFactory) { this.topActivityFactory = topActivityFactory; }
-
-        /// <summary>The activity the dialogs show over.</summary>
-        public Activity TopActivity => topActivityFactory?.Invoke();
 
         public IDisposable Alert(string message, string title = null, string okText = null)
         {

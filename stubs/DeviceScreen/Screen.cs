@@ -28,9 +28,6 @@ namespace DeviceScreen
         private static readonly List<Dialog> OpenDialogs = new List<Dialog>();
         private static readonly List<string> ShownNotices = new List<string>();
 
-        /// <summary>Raised whenever something on the screen changes.</summary>
-        public static event Action Changed;
-
         /// <summary>The loading overlay's text, or null when none shows.</summary>
         public static string Loading { get; private set; }
 
@@ -48,7 +45,6 @@ namespace DeviceScreen
         {
             var dialog = new Dialog { Kind = kind, Title = title, Message = message, Choices = choices.Where(c => c != null).ToList() };
             lock (Gate) OpenDialogs.Add(dialog);
-            Raise();
             return dialog;
         }
 
@@ -56,7 +52,6 @@ namespace DeviceScreen
         public static void Close(Dialog dialog)
         {
             lock (Gate) OpenDialogs.Remove(dialog);
-            Raise();
         }
 
         /// <summary>Answers the topmost dialog that offers <paramref name="choice"/>; false when none does.</summary>
@@ -71,7 +66,6 @@ namespace DeviceScreen
                 choice = dialog.Choices.First(c => string.Equals(c, choice, StringComparison.OrdinalIgnoreCase));
             }
             dialog.Input = input;
-            Raise();
             dialog.Answer.TrySetResult(choice);
             return true;
         }
@@ -79,20 +73,17 @@ namespace DeviceScreen
         public static void ShowLoading(string text)
         {
             Loading = text ?? string.Empty;
-            Raise();
         }
 
         public static void HideLoading()
         {
             Loading = null;
-            Raise();
         }
 
         /// <summary>Shows what the device itself does for the app, such as "Browser: https://…".</summary>
         public static void Notice(string text)
         {
             lock (Gate) ShownNotices.Add(text);
-            Raise();
         }
 
         /// <summary>Clears the screen's state, as a new start of the device does.</summary>
@@ -105,7 +96,5 @@ namespace DeviceScreen
             }
             Loading = null;
         }
-
-        private static void Raise() => Changed?.Invoke();
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the Microsoft.AppCenter, Microsoft.AppCenter.Analytics and Microsoft.AppCenter.Crashes
-// packages (one assembly here): Start records the app secret and services; Crashes keeps an error the
-// app did not catch on its main thread and handles it on the next start (a test can also plant one)
-// through the app's hooks, and records what is sent.
+// packages (one assembly here): Crashes keeps an error the app did not catch on its main thread and
+// handles it on the next start (a test can also plant one) through the app's hooks, and records what
+// is sent.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,16 +11,8 @@ namespace Microsoft.AppCenter
 {
     public static class AppCenter
     {
-        /// <summary>The app secret given to the last Start.</summary>
-        public static string AppSecret { get; private set; }
-        /// <summary>The services started so far.</summary>
-        public static IReadOnlyList<Type> StartedServices => Started.ToList();
-        private static readonly List<Type> Started = new List<Type>();
-
         public static void Start(string appSecret, params Type[] services)
         {
-            AppSecret = appSecret;
-            Started.AddRange(services.Where(s => !Started.Contains(s)));
             // Each start of the app is a new session: a crash left by the last one is handled now.
             if (services.Contains(typeof(Crashes.Crashes))) Crashes.Crashes.ProcessLastSessionCrash();
         }
@@ -48,7 +40,6 @@ namespace Microsoft.AppCenter.Crashes
     {
         private static readonly object Gate = new object();
         private static readonly List<ErrorReport> Sent = new List<ErrorReport>();
-        private static readonly List<(Exception Error, IDictionary<string, string> Properties)> Tracked = new List<(Exception, IDictionary<string, string>)>();
         private static ErrorReport awaitingConfirmation;
         /// <summary>"Always send" is kept in the app's data folder, as the SDK keeps it in the app's preferences.</summary>
         private static string AlwaysSendFile => Android.App.Application.Context == null ? null : System.IO.Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "AppCenter.AlwaysSend");
@@ -64,8 +55,6 @@ namespace Microsoft.AppCenter.Crashes
         public static ErrorReport LastSessionCrashReport { get; set; }
         /// <summary>Crash reports sent to App Center.</summary>
         public static IReadOnlyList<ErrorReport> SentReports { get { lock (Gate) return Sent.ToList(); } }
-        /// <summary>Errors the app tracked with TrackError, with their properties.</summary>
-        public static IReadOnlyList<(Exception Error, IDictionary<string, string> Properties)> TrackedErrors { get { lock (Gate) return Tracked.ToList(); } }
 
         internal static void ProcessLastSessionCrash()
         {
@@ -94,9 +83,6 @@ namespace Microsoft.AppCenter.Crashes
             }
         }
 
-        public static void TrackError(Exception exception, IDictionary<string, string> properties = null)
-        {
-            lock (Gate) Tracked.Add((exception, properties == null ? null : new Dictionary<string, string>(properties)));
-        }
+        public static void TrackError(Exception exception, IDictionary<string, string> properties = null) { }
     }
 }

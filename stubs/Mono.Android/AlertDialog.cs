@@ -19,27 +19,23 @@ namespace Android.App
     public class Dialog : Java.Lang.Object
     {
         public virtual void Show() { }
-        public virtual void Dismiss() { }
     }
 
     public class AlertDialog : Dialog
     {
         private readonly Builder builder;
-        private DeviceScreen.Dialog shown;
         private AlertDialog(Builder builder) { this.builder = builder; }
 
         public override void Show()
         {
             var buttons = builder.Buttons.ToList();
-            shown = DeviceScreen.Screen.Open("alert", builder.Title, builder.Message, buttons.Select(b => b.Text).ToArray());
+            var shown = DeviceScreen.Screen.Open("alert", builder.Title, builder.Message, buttons.Select(b => b.Text).ToArray());
             shown.Result.ContinueWith(t =>
             {
                 var button = buttons.First(b => b.Text == t.Result);
                 new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(() => button.Handler?.Invoke(this, new DialogClickEventArgs(button.Which)));
             }, System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);
         }
-
-        public override void Dismiss() { if (shown != null) DeviceScreen.Screen.Close(shown); }
 
         public class Builder : Java.Lang.Object
         {
@@ -50,12 +46,10 @@ namespace Android.App
             public Builder(Context context) { }
             public Builder SetTitle(string title) { Title = title; return this; }
             public Builder SetMessage(string message) { Message = message; return this; }
-            public Builder SetCancelable(bool cancelable) => this;
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { Slots[0] = (text, -1, handler); return this; }
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { Slots[1] = (text, -2, handler); return this; }
             public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) { Slots[2] = (text, -3, handler); return this; }
             public AlertDialog Create() => new AlertDialog(this);
-            public AlertDialog Show() { var d = Create(); d.Show(); return d; }
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Plugin.Fingerprint.Abstractions
 {
     public enum FingerprintAvailability { Available, NoSensor, NoFingerprint, Unknown }
 
-    public enum FingerprintAuthenticationResultStatus { Unknown, Succeeded, Failed, Canceled, NotAvailable }
+    public enum FingerprintAuthenticationResultStatus { Unknown, Succeeded, Failed, Canceled }
 
     public class AuthenticationRequestConfiguration
     {
@@ -40,24 +40,19 @@ namespace Plugin.Fingerprint
 {
     public static class CrossFingerprint
     {
-        public static IFingerprint Current { get; set; } = new FingerprintImplementation();
+        public static IFingerprint Current { get; } = new FingerprintImplementation();
     }
 
-    /// <summary>The device's sensor: present and enrolled unless a test says otherwise.</summary>
+    /// <summary>The device's sensor: present and enrolled.</summary>
     public class FingerprintImplementation : IFingerprint
     {
         public const string TouchSensor = "Touch sensor", WrongFinger = "Wrong finger", Cancel = "Cancel";
 
-        /// <summary>What the device's sensor offers; a test may take it away.</summary>
-        public static FingerprintAvailability Availability { get; set; } = FingerprintAvailability.Available;
-
         public Task<FingerprintAvailability> GetAvailabilityAsync(bool allowAlternativeAuthentication = false)
-            => Task.FromResult(Availability);
+            => Task.FromResult(FingerprintAvailability.Available);
 
         public async Task<FingerprintAuthenticationResult> AuthenticateAsync(AuthenticationRequestConfiguration authRequestConfig)
         {
-            if (Availability != FingerprintAvailability.Available)
-                return new FingerprintAuthenticationResult { Status = FingerprintAuthenticationResultStatus.NotAvailable, ErrorMessage = Availability.ToString() };
             var answer = await Screen.Ask("fingerprint", authRequestConfig.Title, authRequestConfig.Reason,
                 TouchSensor, WrongFinger, Cancel).ConfigureAwait(false);
             var status = answer == TouchSensor ? FingerprintAuthenticationResultStatus.Succeeded

@@ -66,11 +66,6 @@ namespace Rg.Plugins.Popup.Services
 
         /// <summary>The popups shown over the app, topmost last.</summary>
         public static IReadOnlyList<PopupPage> PopupStack => Instance.PopupStack;
-
-        /// <summary>Raised when a popup is pushed or popped.</summary>
-        public static event Action Changed;
-
-        internal static void RaiseChanged() => Changed?.Invoke();
     }
 
     internal class PopupNavigationImpl : IPopupNavigation
@@ -89,7 +84,6 @@ namespace Rg.Plugins.Popup.Services
             }
             if (page.Parent == null) page.Parent = Application.Current;
             page.SendAppearing();
-            PopupNavigation.RaiseChanged();
             return Task.CompletedTask;
         }
 
@@ -103,7 +97,6 @@ namespace Rg.Plugins.Popup.Services
             }
             page.SendDisappearing();
             if (page.Parent == Application.Current) page.Parent = null;
-            PopupNavigation.RaiseChanged();
             return Task.CompletedTask;
         }
     }

@@ -18,8 +18,6 @@ namespace Xamarin.Forms
         [Obsolete("Context is obsolete as of version 2.5. Please use a local context instead.")]
         public static Context Context { get; private set; }
 
-        public static void SetFlags(params string[] flags) => Device.SetFlags(flags);
-
         public static void Init(Context activity, Bundle bundle)
         {
             Context = activity;
@@ -29,7 +27,6 @@ namespace Xamarin.Forms
             Device.Info = new AndroidDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
-            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute), typeof(ExportCellAttribute), typeof(ExportImageSourceHandlerAttribute) });
             PageDialogs.Subscribe();
         }
     }
@@ -40,8 +37,6 @@ namespace Xamarin.Forms.Platform.Android
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
         private Xamarin.Forms.Application application;
-        public static int TabLayoutResource { get; set; }
-        public static int ToolbarResource { get; set; }
         private bool started, stopped;
 
         protected override void OnCreate(Bundle savedInstanceState) => base.OnCreate(savedInstanceState);
@@ -83,26 +78,5 @@ namespace Xamarin.Forms.Platform.Android
             if (application?.MainPage?.SendBackButtonPressed() == true) return;
             base.OnBackPressed();
         }
-    }
-}
-
-namespace Xamarin.Forms
-{
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class ExportRendererAttribute : HandlerAttribute
-    {
-        public ExportRendererAttribute(Type handler, Type target) : base(handler, target) { }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class ExportCellAttribute : HandlerAttribute
-    {
-        public ExportCellAttribute(Type handler, Type target) : base(handler, target) { }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class ExportImageSourceHandlerAttribute : HandlerAttribute
-    {
-        public ExportImageSourceHandlerAttribute(Type handler, Type target) : base(handler, target) { }
     }
 }
