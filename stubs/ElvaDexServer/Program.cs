@@ -1,7 +1,7 @@
 // Stands in for the ElvaDex imaging server that the Doctor and Patient apps call (shared/API.md): sign-in with
 // MFA, tokens, settings, study search, series, frames, reports, attachments, share codes and the web pages,
-// served on 127.0.0.1 from seed.json. Start it alone with: dotnet run -- --port 5080 [--https-port 5443]
-// [--seed path] [--cert-file path]; tests call ElvaDexServerHost.Start in-process.
+// served on 127.0.0.1 from seed.json. Start it alone with: dotnet run -- --port 5080 [--https-port 5443];
+// tests call ElvaDexServerHost.Start in-process.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ namespace ElvaDexServer
         {
             string A(string k) { int i = Array.IndexOf(args, k); return i >= 0 && i + 1 < args.Length ? args[i + 1] : null; }
             int port = int.Parse(A("--port") ?? "5080");
-            var app = A("--https-port") is string hp ? ElvaDexServerHost.Start(port, int.Parse(hp), A("--seed"), A("--cert-file")) : ElvaDexServerHost.Start(port, A("--seed"));
+            var app = A("--https-port") is string hp ? ElvaDexServerHost.Start(port, int.Parse(hp)) : ElvaDexServerHost.Start(port);
             app.WaitForShutdown();
         }
     }
@@ -47,16 +47,15 @@ namespace ElvaDexServer
         public static string CertificateDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "ElvaDexServer");
         public static string CertificatePath { get; private set; }
 
-        /// <summary>Serves http (or https when asked) on 127.0.0.1:port; port 0 takes a free port (see Store.HttpUrl).</summary>
-        public static WebApplication Start(int port, string seedPath = null, bool https = false) => https ? Run(null, port, seedPath, null) : Run(port, null, seedPath, null);
+        /// <summary>Serves http on 127.0.0.1:port; port 0 takes a free port (see Store.HttpUrl).</summary>
+        public static WebApplication Start(int port) => Run(port, null);
 
         /// <summary>Serves http on port and https on httpsPort.</summary>
-        public static WebApplication Start(int port, int httpsPort, string seedPath = null, string certPath = null) => Run(port, httpsPort, seedPath, certPath);
+        public static WebApplication Start(int port, int httpsPort) => Run(port, httpsPort);
 
-        static WebApplication Run(int? port, int? httpsPort, string seedPath, string certPath)
+        static WebApplication Run(int port, int? httpsPort)
         {
-            seedPath = Path.GetFullPath(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
-            var store = new Store(seedPath);
+            var store = new Store(Path.Combine(AppContext.BaseDirectory, "seed.json"));
             // No settings-file watcher: a test run starts a server per test, and each watcher takes an inotify instance.
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, EnvironmentName = "Production", Args = new[] { "--hostBuilder:reloadConfigOnChange=false" } });
             builder.Logging.ClearProviders();
@@ -65,14 +64,14 @@ namespace ElvaDexServer
             {
                 // One certificate for every run, kept with its key in a fixed folder whose public part the host
                 // trusts as an installed CA (SSL_CERT_DIR, set by ./start and .ci/run).
-                CertificatePath = certPath ?? Path.Combine(CertificateDir, "elvadex-server.crt");
+                CertificatePath = Path.Combine(CertificateDir, "elvadex-server.crt");
                 Certificate ??= Render.Certificate(Path.ChangeExtension(CertificatePath, ".pfx"));
                 var pem = Certificate.ExportCertificatePem();
                 if (!File.Exists(CertificatePath) || File.ReadAllText(CertificatePath) != pem) { var tmp = CertificatePath + ".tmp" + Environment.ProcessId; File.WriteAllText(tmp, pem); File.Move(tmp, CertificatePath, true); }
             }
             builder.WebHost.ConfigureKestrel(k =>
             {
-                if (port != null) k.Listen(IPAddress.Loopback, port.Value);
+                k.Listen(IPAddress.Loopback, port);
                 if (httpsPort != null) k.Listen(IPAddress.Loopback, httpsPort.Value, l => l.UseHttps(Certificate));
             });
             var app = builder.Build();
@@ -482,7 +481,7 @@ namespace ElvaDexServer
                 return J(new { Id = st.Seed.Shares.IndexOf(sh) + 1, sh.Code, sh.LongCode });
             });
 
-            // Web pages: ADFS sign-in, token exchange, share links, activation, logos and the seed's static pages.
+            // Web pages: ADFS sign-in, token exchange, sharing, activation, logos and the seed's static pages.
             Map("GET", "/", async c =>
             {
                 var u = st.Seed.Users.FirstOrDefault(x => x.Adfs);
@@ -510,8 +509,6 @@ namespace ElvaDexServer
             Map("GET", "/account", async c => st.Find(c.Request.Cookies["elvadex"]) is Token t
                 ? Html(c, "My account", $"<p>{t.User.FirstName} {t.User.LastName}</p><p>{t.User.Email}</p><p>Mobile: {t.User.Mobile}</p>")
                 : Html(c, "Sign in", "<p>Please sign in.</p>", 401));
-            Map("GET", "/share/{code}", async c => Html(c, "Shared study", $"<p>Open this link with the ElvaDex app to view the shared study (code {WebUtility.HtmlEncode(R(c, "code"))}).</p>"));
-            Map("GET", "/qs/{code}", async c => Html(c, "Quick share", $"<p>Open the ElvaDex Patient app and enter the code {WebUtility.HtmlEncode(R(c, "code"))}.</p>"));
             Map("GET", "/activate/{code}", async c =>
             {
                 if (!activations.TryRemove(R(c, "code"), out var u)) return Html(c, "Activation", "<p>This activation link is invalid or was already used.</p>", 404);
