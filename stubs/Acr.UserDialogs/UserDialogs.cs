@@ -62,7 +62,7 @@ namespace Acr.UserDialogs
         /// <summary>Set up by Init from the app's first activity.</summary>
         public static IUserDialogs Instance
         {
-            get => instance ?? throw new ArgumentException("[Acr.UserDialogs] In android, you must call UserDialogs.Init(Activity) from your first activity");
+            get => instance ?? throw new ArgumentException("UserDialogs.Init has not run yet: the launcher activity sets up the dialogs before the app shows any.");
             set => instance = value;
         }
 

@@ -79,7 +79,7 @@ namespace Rg.Plugins.Popup.Services
         {
             lock (gate)
             {
-                if (stack.Contains(page)) throw new InvalidOperationException("The page has been pushed already. Pop or remove the page before to push it again");
+                if (stack.Contains(page)) throw new InvalidOperationException("This popup is on the screen already: pop it before pushing it again.");
                 stack.Add(page);
             }
             if (page.Parent == null) page.Parent = Application.Current;
@@ -92,7 +92,7 @@ namespace Rg.Plugins.Popup.Services
             PopupPage page;
             lock (gate)
             {
-                page = stack.LastOrDefault() ?? throw new IndexOutOfRangeException("No Page in PopupStack");
+                page = stack.LastOrDefault() ?? throw new IndexOutOfRangeException("There is no popup to pop.");
                 stack.Remove(page);
             }
             page.SendDisappearing();

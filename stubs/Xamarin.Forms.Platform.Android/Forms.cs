@@ -15,7 +15,7 @@ namespace Xamarin.Forms
         public static bool IsInitialized { get; private set; }
 
         /// <summary>The activity Forms was initialized with.</summary>
-        [Obsolete("Context is obsolete as of version 2.5. Please use a local context instead.")]
+        [Obsolete("Pass along the context at hand (an activity or a view's) rather than this shared one.")]
         public static Context Context { get; private set; }
 
         public static void Init(Context activity, Bundle bundle)
