@@ -140,6 +140,8 @@ namespace ElvaDex.Tests
             Assert.Contains("Password changed.", phone.Do("answer OK", "type 2 Password2!", "type 3 Password2!", "tap Change password"));
             Assert.Contains(Studies, phone.Do("answer OK"));
             Assert.Equal("Password2!", phone.Store.User("Doctor", "doctor4").Password);
+            // The language change makes a new MainPage, which drops the modal pages shown before it.
+            Assert.Contains(Studies, phone.Do("tap Menu", "tap Settings", "tap English (AU)", "tap Tiếng Việt", "tap Done", "answer Yes"));
         }
 
         [Fact]

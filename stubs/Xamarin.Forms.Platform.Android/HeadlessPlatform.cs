@@ -27,6 +27,8 @@ namespace Xamarin.Forms.Platform.Android
             app = application;
             shown = new List<Page>();
             Resumed = false;
+            // As on Android, a new MainPage shows alone: the modal pages pushed before it are dropped.
+            application.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Application.MainPage) && application.NavigationProxy.ModalStack is List<Page> modals) modals.Clear(); };
             app.DescendantAdded += (s, e) => Enable(e.Element);
             Enable(app);
             Looper.MainLooper.AfterWork -= Update;
