@@ -376,14 +376,15 @@ namespace ElvaDexServer
                 var sh = st.AddShare(s, null, bool.TryParse(S(b, "IncludeReport"), out var r) && r, expires, null);
                 return J(new { share_link = $"{Base(c)}/share/{sh.Code}" });
             });
-            Map("GET", "api/v1/studies/shareCode", async c => Then(Shared(c, Q(c, "shareCode"), true), s => J(StudyJson(s, null))));
-            // A Patient share without the report hides the report's ids, so the app shows no report button.
-            Map("GET", "api/v1/studies/shareCode/{code}", async c => Then(Shared(c, R(c, "code")), s =>
+            // A share without the report hides the report's ids, so the apps show no report button.
+            IResult SharedStudy(StudySeed s, string code)
             {
                 var o = JObject.FromObject(StudyJson(s, null));
-                if (!st.Share(R(c, "code")).IncludeReport) foreach (var k in new[] { "ReportGuid", "ReportId", "ReportReleaseAt" }) o[k] = null;
+                if (!st.Share(code).IncludeReport) foreach (var k in new[] { "ReportGuid", "ReportId", "ReportReleaseAt" }) o[k] = null;
                 return J(o);
-            }));
+            }
+            Map("GET", "api/v1/studies/shareCode", async c => Then(Shared(c, Q(c, "shareCode"), true), s => SharedStudy(s, Q(c, "shareCode"))));
+            Map("GET", "api/v1/studies/shareCode/{code}", async c => Then(Shared(c, R(c, "code")), s => SharedStudy(s, R(c, "code"))));
 
             // Series and images.
             foreach (var p in new[] { "api/v1/series/{guid:guid}", "api/v1/series/list/{guid:guid}" })
