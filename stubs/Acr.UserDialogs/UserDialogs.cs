@@ -62,24 +62,16 @@ namespace Acr.UserDialogs
         /// <summary>Set up by Init from the app's first activity.</summary>
         public static IUserDialogs Instance
         {
-            get => instance ?? throw new ArgumentException("[Acr.UserDialogs] In android, you must call UserDialogs.Init(Activity) from your first activity");
+            get => instance ?? throw new ArgumentException("UserDialogs.Init has not run yet: the launcher activity sets up the dialogs before the app shows any.");
             set => instance = value;
         }
 
-        public static void Init(Func<Activity> topActivityFactory) => Instance = new UserDialogsImpl(topActivityFactory);
-
-        public static void Init(Activity activity) => Init(() => activity);
+        public static void Init(Activity activity) => Instance = new UserDialogsImpl();
     }
 
     public class UserDialogsImpl : IUserDialogs
     {
         internal const string DefaultLoadingTitle = "Loading";
-        private readonly Func<Activity> topActivityFactory;
-
-        public UserDialogsImpl(Func<Activity> topActivityFactory) { this.topActivityFactory = topActivityFactory; }
-
-        /// <summary>The activity the dialogs show over.</summary>
-        public Activity TopActivity => topActivityFactory?.Invoke();
 
         public IDisposable Alert(string message, string title = null, string okText = null)
         {

@@ -66,11 +66,6 @@ namespace Rg.Plugins.Popup.Services
 
         /// <summary>The popups shown over the app, topmost last.</summary>
         public static IReadOnlyList<PopupPage> PopupStack => Instance.PopupStack;
-
-        /// <summary>Raised when a popup is pushed or popped.</summary>
-        public static event Action Changed;
-
-        internal static void RaiseChanged() => Changed?.Invoke();
     }
 
     internal class PopupNavigationImpl : IPopupNavigation
@@ -84,12 +79,11 @@ namespace Rg.Plugins.Popup.Services
         {
             lock (gate)
             {
-                if (stack.Contains(page)) throw new InvalidOperationException("The page has been pushed already. Pop or remove the page before to push it again");
+                if (stack.Contains(page)) throw new InvalidOperationException("This popup is on the screen already: pop it before pushing it again.");
                 stack.Add(page);
             }
             if (page.Parent == null) page.Parent = Application.Current;
             page.SendAppearing();
-            PopupNavigation.RaiseChanged();
             return Task.CompletedTask;
         }
 
@@ -98,12 +92,11 @@ namespace Rg.Plugins.Popup.Services
             PopupPage page;
             lock (gate)
             {
-                page = stack.LastOrDefault() ?? throw new IndexOutOfRangeException("No Page in PopupStack");
+                page = stack.LastOrDefault() ?? throw new IndexOutOfRangeException("There is no popup to pop.");
                 stack.Remove(page);
             }
             page.SendDisappearing();
             if (page.Parent == Application.Current) page.Parent = null;
-            PopupNavigation.RaiseChanged();
             return Task.CompletedTask;
         }
     }
