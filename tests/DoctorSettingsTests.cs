@@ -182,6 +182,7 @@ namespace ElvaDex.Tests
                 Assert.Equal(sent + count, Crashes.SentReports.Count);
             }
             Assert.EndsWith("crash " + AlertMessages.AlwaysSend, Crashes.SentReports.Last().Exception.Message);
+            Assert.Equal(3, phone.Errors.RemoveAll(e => e.Message.StartsWith("crash ")));
         }
     }
 }

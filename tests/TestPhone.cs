@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using AndroidHost;
 using Android.Content;
@@ -18,6 +19,8 @@ namespace ElvaDex.Tests
         public Store Store => ElvaDexServerHost.Store;
         public string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "elvadex-test-" + Guid.NewGuid().ToString("N"));
         private readonly string app;
+        /// <summary>What the app threw on its main thread and did not catch, over all its starts: the test fails on any left.</summary>
+        public List<Exception> Errors { get; } = new List<Exception>();
 
         /// <param name="app">doctor or patient</param>
         /// <param name="settings">changes to the app's shipped settings file</param>
@@ -53,6 +56,7 @@ namespace ElvaDex.Tests
         /// <summary>Ends the app and starts it again on the same device data, as a new launch does.</summary>
         public string Restart()
         {
+            Errors.AddRange(Phone.Errors);
             Phone.Stop();
             return Start();
         }
@@ -68,9 +72,11 @@ namespace ElvaDex.Tests
 
         public void Dispose()
         {
+            Errors.AddRange(Phone.Errors);
             Phone.Stop();
             Server.StopAsync().GetAwaiter().GetResult();
             try { Directory.Delete(DataRoot, true); } catch (IOException) { }
+            Xunit.Assert.Empty(Errors);
         }
     }
 }

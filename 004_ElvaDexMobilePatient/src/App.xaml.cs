@@ -83,7 +83,7 @@ namespace ElvaDex.Mobile.Patient
         /// </summary>
         public void LoadFromToken(string token)
         {
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await _loginPage.AuthenticateWithToken(token);
             });

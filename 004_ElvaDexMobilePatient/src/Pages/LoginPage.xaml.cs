@@ -647,10 +647,9 @@ namespace ElvaDex.Mobile.Patient.Pages
                 var config = new AuthenticationRequestConfiguration(SettingsPageResources.UseBiometricsLabel ?? "",
                                                                     AlertMessages.VerifyToContinue ?? "");
 
-                // ConfigureAwait(false) means the navigation below may continue off the UI thread.
                 // Any failure, including a cancelled prompt, is swallowed and leaves the user on
                 // this page.
-                var authenticationResult = await CrossFingerprint.Current.AuthenticateAsync(config).ConfigureAwait(false);
+                var authenticationResult = await CrossFingerprint.Current.AuthenticateAsync(config);
                 if (authenticationResult.Authenticated)
                 {
                     _settingsService.SetBool(SettingsEnum.UseFingerprint, true);

@@ -97,7 +97,7 @@ namespace ElvaDex.Mobile.Patient.Pages
                 btnReportLayout.IsVisible = false;
             }
             
-            Task.Run(() =>
+            Device.BeginInvokeOnMainThread(() =>
             {
                 DisplayReportButton();
             });
