@@ -1,10 +1,14 @@
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using ElvaDex.Mobile.Patient.Cores;
 using ElvaDex.Mobile.Patient.Models;
 using ElvaDex.Mobile.Patient.Services;
+using Android.OS;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace ElvaDex.Tests
@@ -37,6 +41,11 @@ namespace ElvaDex.Tests
         static void Digits(TestPhone phone, string pin) { foreach (var d in pin) phone.Do("tap " + d); }
 
         static int SignIns(TestPhone phone, string user) => phone.Store.Logs.Count(l => l == user + " signed in");
+
+        /// <summary>Notes what the PIN page on top changes off the main thread, where Android lets no view be touched.</summary>
+        static void OffMain(List<string> changes) =>
+            ((INotifyPropertyChanged)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext).PropertyChanged +=
+                (s, e) => { if (!Looper.MainLooper.IsCurrentThread) lock (changes) changes.Add(e.PropertyName); };
 
         [Fact]
         public void LoginScreenShowsTheBannerTheWelcomeDialogAndThePopUp()
@@ -163,6 +172,15 @@ namespace ElvaDex.Tests
             SignIn(phone, "patient8");
             var screen = phone.Do("tap Next");
             Assert.Contains("2. Scan this QR code with the app.\n(image stream)", screen);
+            // The platform reads the QR code's stream, and closes it, each time it loads the image.
+            var qr = (IStreamImageSource)HeadlessPlatform.ShownPages().Last().FindByName<Image>("imgQR").Source;
+            for (var i = 0; i < 2; i++)
+                using (var stream = qr.GetStreamAsync().Result)
+                using (var png = new System.IO.MemoryStream())
+                {
+                    stream.CopyTo(png);
+                    Assert.NotNull(SkiaSharp.SKBitmap.Decode(png.ToArray()));
+                }
             var secret = phone.Store.Logs.Last(l => l.StartsWith("TOTP code for patient8")).Split("secret ")[1].TrimEnd(')');
             Assert.Contains("» Clipboard: " + secret, phone.Do("tap Copy", "answer OK"));
             phone.Do("tap Next", "type Enter code " + phone.Store.CurrentCode("patient8"), "tap Verify");
@@ -174,19 +192,36 @@ namespace ElvaDex.Tests
         public void PinRefreshesTheTokenAtNextStartAndCancelOnResumeGoesToLogin()
         {
             using var phone = Open();
+            var offMain = new List<string>();
             SignIn(phone, "patient");
             phone.Do("answer Use PIN");
+            OffMain(offMain);
+            Digits(phone, "13572468");
+            Assert.Contains("Set account PIN", phone.Do("answer OK"));
             Digits(phone, "13571357");
             Loaded(phone);
             var first = phone.Store.Tokens.Values.Single(t => t.User.Username == "patient");
             Assert.Contains(Pin, phone.Restart());
+            OffMain(offMain);
             phone.Do("tap I understand");
+            Digits(phone, "9999");
+            Assert.Contains("The PINs do not match.", phone.Do("screen"));
+            phone.Do("answer OK");
             Digits(phone, "1357");
             Assert.Contains(Studies, Loaded(phone));
             Assert.True(first.Revoked);
             Assert.Equal(1, SignIns(phone, "patient"));
             Assert.Contains(Pin, phone.Do("sleep", "resume"));
+            OffMain(offMain);
+            foreach (var t in phone.Store.Tokens.Values) t.Revoked = true;
+            Digits(phone, "1357");
+            Assert.Contains("Unable to sign in. Please try again.", phone.Do("screen"));
+            Assert.Contains(Login, phone.Do("answer OK"));
+            SignIn(phone, "patient", first: "tap I understand");
+            Loaded(phone);
+            Assert.Contains(Pin, phone.Do("sleep", "resume"));
             Assert.Contains(Login, phone.Do("tap Cancel"));
+            Assert.Empty(offMain);
         }
 
         [Fact]
@@ -199,6 +234,8 @@ namespace ElvaDex.Tests
             Assert.Contains("== fingerprint", phone.Restart());
             Assert.Contains(Studies, Loaded(phone, "answer Touch sensor"));
             Assert.Equal(2, SignIns(phone, "patient"));
+            Assert.Contains(Studies, phone.Do("sleep", "resume", "answer Touch sensor"));
+            Assert.Single(Application.Current.MainPage.Navigation.NavigationStack.OfType<ElvaDex.Mobile.Patient.Pages.MainPage>());
             Assert.Contains(Login, phone.Do("sleep", "resume", "answer Cancel"));
         }
 

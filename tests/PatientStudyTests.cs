@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using SkiaSharp;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace ElvaDex.Tests
@@ -39,8 +41,9 @@ namespace ElvaDex.Tests
         [Fact]
         public void StudiesShowBySiteWithTheBannersAndRefresh()
         {
-            using var phone = SignedIn(null, st => { var u = st.User("Patient", "patient"); u.Email = null; u.MigrationIssues = true; });
+            using var phone = SignedIn(null, st => { var u = st.User("Patient", "patient"); u.Email = null; u.MigrationIssues = true; st.Seed.Studies.First(s => s.Acc == "ACC1003").Name = null; });
             var screen = phone.WaitFor("# ElvaDex Imaging South");
+            Assert.Contains("- US | US Abdomen", screen);
             Assert.InRange(screen.IndexOf("- CT | CT Chest"), screen.IndexOf("# ElvaDex Radiology North"), screen.IndexOf("# ElvaDex Imaging South"));
             Assert.True(screen.IndexOf("# ElvaDex Imaging South") < screen.IndexOf("- CR | XR Chest | Scan on |  15 Aug 2023"));
             Assert.Contains("<Moved from the old portal? Reset your password first.>", screen);
@@ -68,10 +71,11 @@ namespace ElvaDex.Tests
         [Fact]
         public void OfflineStudyIsPulledAndOpensOnceTheServerHasIt()
         {
-            using var phone = SignedIn("XR Chest");
+            using var phone = SignedIn("XR Chest", st => st.Seed.Patient["HelpCentreUrl"] = null);
             Assert.Contains("== Popup ==\nRetrieving study", phone.Do("screen"));
             Assert.Contains(phone.Store.Logs, l => l.StartsWith("Pull of study") && l.Contains("XR Chest"));
-            phone.Do("tap I understand");
+            Assert.Contains("Unable to open the browser.", phone.Do("tap Help"));
+            phone.Do("answer OK");
             Thread.Sleep(11000); // the app polls every 10 s
             var screen = phone.Do("tap ic_btn_view");
             Assert.Contains("== < XR Chest ==", screen);
@@ -146,6 +150,9 @@ namespace ElvaDex.Tests
             screen = phone.Do("back", "tap KeyImage.png");
             Assert.Contains("WebView: data:image/png", screen);
             Assert.Matches(@"\[image/png, \d{4,} bytes\]", screen);
+            phone.Server.StopAsync().Wait();
+            Assert.Contains("Unable to load content.", phone.Do("back", "refresh"));
+            Assert.False(HeadlessPlatform.ShownPages().Last().FindByName<ListView>("AttachmentView").IsRefreshing);
         }
 
         [Fact]
@@ -170,6 +177,7 @@ namespace ElvaDex.Tests
         public void QuickShareCodeAsksForWhatTheServerChecks()
         {
             using var phone = Start();
+            phone.Store.Seed.Studies.First(s => s.Acc == "ACC1001").Status = "Offline";
             phone.Do("tap Open a shared study", "type Share code QSALL234");
             var screen = phone.Do("tap Submit");
             Assert.Contains("Entry[Surname]", screen);
@@ -180,6 +188,8 @@ namespace ElvaDex.Tests
             screen = phone.Do("answer OK", "type Surname citizen", "tap Submit");
             Assert.Contains("[ic_btn_view.png] | View | [ic_btn_attachment.png] | Attachments", screen);
             Assert.Contains("ACC1001", screen);
+            Assert.DoesNotContain("== alert", screen);
+            Assert.Contains("The study is not available online.", phone.Do("tap ic_btn_view"));
         }
 
         [Fact]

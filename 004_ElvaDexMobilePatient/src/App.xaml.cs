@@ -222,7 +222,8 @@ namespace ElvaDex.Mobile.Patient
                         {
                             if (await RaltaBex.LoginPage.Authenticate(username, password))
                             {
-                                await MainPage.Navigation.PushAsync(new MainPage());
+                                if (pushMain)
+                                    await MainPage.Navigation.PushAsync(new MainPage());
                             }
                             else
                             {
@@ -286,7 +287,7 @@ namespace ElvaDex.Mobile.Patient
             }
             catch (Exception ex)
             {
-                await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok);
                 await Current.MainPage.Navigation.PopToRootAsync();
             }
         }
@@ -361,7 +362,7 @@ namespace ElvaDex.Mobile.Patient
         /// </summary>
         private async Task FailedToLogin()
         {
-            await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+            await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok);
             await Current.MainPage.Navigation.PopModalAsync();
             await Current.MainPage.Navigation.PopToRootAsync();
         }

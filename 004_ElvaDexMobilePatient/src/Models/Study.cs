@@ -36,8 +36,9 @@ namespace ElvaDex.Mobile.Patient.Models
                 patientsName = value;
 
                 // "Last^First" gives PatientLastname "Last" and PatientFirstname "First". Without
-                // a '^', only PatientLastname is set and PatientFirstname keeps its earlier value.
-                var parts = patientsName.Split('^');
+                // a '^', only PatientLastname is set and PatientFirstname keeps its earlier value;
+                // a null name counts as an empty one.
+                var parts = (patientsName ?? string.Empty).Split('^');
                 PatientLastname = parts[0];
                 if (parts.Length > 1)
                 {

@@ -331,7 +331,7 @@ namespace ElvaDex.Mobile.Patient.PageModels
                             _verifyPin = string.Empty;
                             _pinMode = PinModeEnum.Set;
                             UpdatePinCodeMask(true);
-                            await UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                            await UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok);
                             PinTitle = PinPageModalResources.SetAccountPinLabel;
                             PinDescription = PinPageModalResources.SetAccountPinDescriptionMessage;
                         }
@@ -349,7 +349,7 @@ namespace ElvaDex.Mobile.Patient.PageModels
                         currentPin = await _securityService.GetAsync(SettingsEnum.Pin);
                         if ((Pincode != currentPin))
                         {
-                            await UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                            await UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok);
                         }
                         else
                         {
@@ -492,7 +492,7 @@ namespace ElvaDex.Mobile.Patient.PageModels
         /// </summary>
         private async System.Threading.Tasks.Task FailedToLogin()
         {
-            await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+            await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok);
 
             IsLoggingIn = false;
 

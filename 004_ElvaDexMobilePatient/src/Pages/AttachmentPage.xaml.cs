@@ -112,6 +112,8 @@ namespace ElvaDex.Mobile.Patient.Pages
             }
 			catch (Exception)
 			{
+				AttachmentView.EndRefresh();
+				await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoadContent, AlertTitles.Error, ButtonTexts.Ok);
 			}
 		}
 	}

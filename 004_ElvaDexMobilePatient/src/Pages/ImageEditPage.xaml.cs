@@ -159,6 +159,7 @@ namespace ElvaDex.Mobile.Patient.Pages
 
             // The shared picture is whatever this snapshot last captured, so it holds only marks
             // drawn before the most recent repaint; until the first paint it is null.
+            modifiedImage?.Dispose();
             modifiedImage = args.Surface.Snapshot();
         }
 

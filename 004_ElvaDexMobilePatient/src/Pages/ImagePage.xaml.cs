@@ -110,7 +110,7 @@ namespace ElvaDex.Mobile.Patient.Pages
                 }
             });
 
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await FetchSops(_currentSeries, shareCode);
             });
@@ -235,7 +235,7 @@ namespace ElvaDex.Mobile.Patient.Pages
                 bool isPhotoAccessGranted = true;
                 // On iOS the photo permission prompt can send the app to the background.
                 // BypassLoginOnResume is set around the request so returning from the prompt is
-                // not treated as a normal resume.
+                // not treated as a normal resume; it is cleared again whatever the answer.
                 if (Device.RuntimePlatform == "iOS")
                 {
                     RaltaBex.BypassLoginOnResume = true;
@@ -245,6 +245,7 @@ namespace ElvaDex.Mobile.Patient.Pages
 
                 if (!isPhotoAccessGranted)
                 {
+                    RaltaBex.BypassLoginOnResume = false;
                     await DisplayAlert(string.Empty, AlertMessages.PhotoAccessRequired, ButtonTexts.Ok);
                     systemsService.OpenPhotoAccessSetting();
                 }
@@ -527,6 +528,10 @@ namespace ElvaDex.Mobile.Patient.Pages
             }
             catch (Exception ex)
             {
+                // The tap handler that ResetViewer took off is put back, so another series can
+                // still be picked.
+                seriesView.ItemSelected -= OnTappedItem;
+                seriesView.ItemSelected += OnTappedItem;
                 LogError(ex, new Dictionary<string, string>
                 {
                    { "Series", _currentSeries == null ? "" : _currentSeries.GUID.ToString() },

@@ -36,10 +36,8 @@ namespace ElvaDex.Mobile.Patient.Pages
             // Convert.FromBase64String throws ArgumentNullException when Details or TotpQrCode is
             // null, so the page cannot be built without a QR code.
             var image = Convert.FromBase64String(mfaResponse.Details?.TotpQrCode);
-            System.IO.Stream stream = new System.IO.MemoryStream(image);
-            // The factory hands back the same stream each time, so a second call reads it from its
-            // end position.
-            imgQR.Source = ImageSource.FromStream(() => stream);
+            // The factory hands out a new stream on each call, as the image may be loaded again.
+            imgQR.Source = ImageSource.FromStream(() => new System.IO.MemoryStream(image));
             _username = username;
             _password = password;
             LoadTextFromResources();

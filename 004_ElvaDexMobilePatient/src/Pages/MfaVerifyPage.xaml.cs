@@ -66,6 +66,10 @@ namespace ElvaDex.Mobile.Patient.Pages
             _mfaRegister = mfaRegister;
             _teleCode = teleCode;
             _mobileNumber = mobileNumber;
+            // The switch link is for sign-in only, and LoadPageContent may have shown it before
+            // the flag was set.
+            if (_mfaRegister)
+                AlternativeMethodLayout.IsVisible = false;
         }
 
         private void LoadTextFromResources()

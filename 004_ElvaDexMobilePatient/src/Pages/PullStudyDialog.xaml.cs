@@ -46,13 +46,10 @@ namespace ElvaDex.Mobile.Patient.Pages
 
             try
             {
-                await Navigation.PopPopupAsync().ConfigureAwait(false);
-                // ConfigureAwait(false) above may resume off the UI thread, so the browser launch
-                // is marshalled back onto the main thread.
-                Device.BeginInvokeOnMainThread(
-                    async () =>
-                        await Browser.OpenAsync(EnvironmentValues.HelpCentreUrl, 
-                                                BrowserLaunchMode.SystemPreferred));
+                await Navigation.PopPopupAsync();
+                // Awaited here on the main thread, so a browser that cannot open reaches the catch.
+                await Browser.OpenAsync(EnvironmentValues.HelpCentreUrl, 
+                                        BrowserLaunchMode.SystemPreferred);
             }
             catch (Exception ex)
 			{

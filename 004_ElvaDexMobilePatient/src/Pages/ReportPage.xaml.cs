@@ -165,6 +165,12 @@ namespace ElvaDex.Mobile.Patient.Pages
             }
             catch (Exception)
             {
+                // Without report text the page would stay blank, so the failure is shown.
+                if (string.IsNullOrEmpty(_report))
+                {
+                    UserDialogs.Instance.HideLoading();
+                    await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoadContent, AlertTitles.Error, ButtonTexts.Ok);
+                }
             }
         }
 

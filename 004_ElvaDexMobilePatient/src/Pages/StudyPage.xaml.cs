@@ -147,12 +147,16 @@ namespace ElvaDex.Mobile.Patient.Pages
                     btnViewImages.Enable(BtnViewOfflineImages_Clicked, Color.LightGray);
                     btnShare.Enable(BtnViewOfflineImages_Clicked, Color.LightGray);
                     ShowButtons();
-                    // The pull starts straight away in the background, so the user does not have
-                    // to tap before the download begins.
-                    Task.Run(async () =>
+                    // The pull of the user's own study starts straight away in the background, so
+                    // the user does not have to tap before the download begins. A study opened by
+                    // share code is not pulled, as in the buttons' handler.
+                    if (string.IsNullOrWhiteSpace(_shareCode))
                     {
-                        await PullStudy();
-                    });
+                        Task.Run(async () =>
+                        {
+                            await PullStudy();
+                        });
+                    }
                     break;
                 case StudyStatusEnum.Pending:
 
@@ -310,6 +314,8 @@ namespace ElvaDex.Mobile.Patient.Pages
 					}
 					else
 					{
+						// The study is gone, so the attachments button, which reads it, is turned
+						// off too.
 						Device.BeginInvokeOnMainThread(() =>
 						{
 							btnViewImages.Disable(async (object sender, EventArgs e) =>
@@ -319,6 +325,10 @@ namespace ElvaDex.Mobile.Patient.Pages
 							btnShare.Disable(async (object sender, EventArgs e) =>
 							{
 								await UserDialogs.Instance.AlertAsync(AlertMessages.StudyNoImage, AlertTitles.Error, ButtonTexts.Ok);
+							}, null);
+							btnViewAttachments.Disable(async (object sender, EventArgs e) =>
+							{
+								await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToGetStudyInformation, AlertTitles.Error, ButtonTexts.Ok);
 							}, null);
 						});
 					}

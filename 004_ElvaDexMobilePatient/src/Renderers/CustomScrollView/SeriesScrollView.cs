@@ -133,7 +133,8 @@ namespace ElvaDex.Mobile.Patient.Renderers.CustomScrollView
         /// </summary>
         private void ItemsSourceChanged(BindableObject bindable, IList oldValue, IList newValue)
         {
-            // Assigning null builds nothing.
+            // The views built for an earlier list are removed first. Assigning null builds nothing.
+            _imageStack.Children.Clear();
             if (ItemsSource == null)
             {
                 return;
@@ -176,7 +177,7 @@ namespace ElvaDex.Mobile.Patient.Renderers.CustomScrollView
                 // A series with 12 related instances shows "Im: 12".
                 lblImgNum.Text = "Im: " + ((Series) item).NumberOfSeriesRelatedInstances;
 
-                // Views are appended after any children already in the stack.
+                // Views are appended in the list's order.
                 _imageStack.Children.Add(content);
             }
         }
