@@ -173,6 +173,11 @@ namespace ElvaDex.Tests
             using var phone = new TestPhone("doctor", serverPath: "plain");
             phone.Start();
             var sent = Crashes.SentReports.Count;
+            Looper.MainLooper.Post(() => throw new InvalidOperationException("crash dismissed"));
+            Phone.WaitIdle();
+            Assert.Contains(AlertMessages.CrashReportQuestion, phone.Restart());
+            phone.Do("back");
+            Assert.DoesNotContain(AlertMessages.CrashReportQuestion, phone.Restart());
             foreach (var (answer, count) in new[] { (AlertMessages.DontSend, 0), (AlertMessages.Send, 1), (AlertMessages.AlwaysSend, 2) })
             {
                 Looper.MainLooper.Post(() => throw new InvalidOperationException("crash " + answer));
@@ -182,7 +187,7 @@ namespace ElvaDex.Tests
                 Assert.Equal(sent + count, Crashes.SentReports.Count);
             }
             Assert.EndsWith("crash " + AlertMessages.AlwaysSend, Crashes.SentReports.Last().Exception.Message);
-            Assert.Equal(3, phone.Errors.RemoveAll(e => e.Message.StartsWith("crash ")));
+            Assert.Equal(4, phone.Errors.RemoveAll(e => e.Message.StartsWith("crash ")));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DeviceScreen;
+using ElvaDexServer;
 using SkiaSharp;
 using Xunit;
 
@@ -146,11 +147,12 @@ namespace ElvaDex.Tests
         [Fact]
         public void AttachmentsListAndOpenAsPdfAndImage()
         {
-            using var phone = SignedIn();
+            using var phone = SignedIn(setUp: p => p.Store.Seed.Studies.First(s => s.Acc == "ACC1001").Attach.Add(new AttSeed { Id = 9, File = "Lost.pdf", NoFile = true }));
             var screen = phone.Do("tap CT Chest with contrast", "tap ic_btn_attachment");
-            Assert.Equal(3, Rows(screen));
+            Assert.Equal(4, Rows(screen));
             Assert.Matches(@"(?i)Consent.pdf ==\n(.*\n)?WebView: \S+\.pdf", phone.Do("tap Consent.pdf"));
             Assert.Contains("WebView: data:image/png", phone.Do("tap <", "tap KeyImage.png"));
+            Assert.Contains("Unable to load content", phone.Do("tap <", "tap Lost.pdf"));
         }
 
         [Fact]

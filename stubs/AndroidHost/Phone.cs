@@ -298,6 +298,7 @@ namespace AndroidHost
         private static void Back()
         {
             var dialog = Display.Dialogs.LastOrDefault();
+            if (dialog != null && dialog.Cancelable) { Display.Cancel(dialog); return; }
             if (dialog != null) { Display.Answer(dialog.Choices.LastOrDefault() ?? ""); return; }
             OnMain(() =>
             {

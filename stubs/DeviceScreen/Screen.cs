@@ -17,6 +17,8 @@ namespace DeviceScreen
         public IList<string> Choices { get; set; }
         /// <summary>Typed text, for prompts.</summary>
         public string Input { get; set; }
+        /// <summary>True where back cancels the dialog with no choice (a null answer), as back does on Android's own dialogs.</summary>
+        public bool Cancelable { get; set; }
         internal TaskCompletionSource<string> Answer { get; } = new TaskCompletionSource<string>();
         /// <summary>The choice picked, once the user answers.</summary>
         public Task<string> Result => Answer.Task;
@@ -52,6 +54,13 @@ namespace DeviceScreen
         public static void Close(Dialog dialog)
         {
             lock (Gate) OpenDialogs.Remove(dialog);
+        }
+
+        /// <summary>Back on a cancelable dialog: it closes with no choice picked.</summary>
+        public static void Cancel(Dialog dialog)
+        {
+            Close(dialog);
+            dialog.Answer.TrySetResult(null);
         }
 
         /// <summary>Answers the topmost dialog that offers <paramref name="choice"/>; false when none does.</summary>

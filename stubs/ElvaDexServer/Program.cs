@@ -445,6 +445,7 @@ namespace ElvaDexServer
                 var (s, e) = await AttStudy(c, R(c, "key"), false);
                 var x = s?.Attach.FirstOrDefault(y => y.Id.ToString() == R(c, "id"));
                 if (e != null || x == null) return e ?? Msg(404, "The attachment was not found.");
+                if (x.NoFile) return Results.NoContent();
                 return x.File.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? Png(Render.Picture(x.File, $"{s.Name.Replace('^', ' ')} - {s.Desc}", new SKColor(40, 90, 140), 640, 400))
                     : Results.Bytes(Render.Pdf(x.File, new[] { $"Patient: {s.Name.Replace('^', ' ')} ({s.Pid})", $"Study: {s.Desc} on {s.Date}", $"Accession: {s.Acc}", "", "Document attached to the study." }), "application/pdf");
             });

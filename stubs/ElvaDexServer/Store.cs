@@ -25,7 +25,8 @@ namespace ElvaDexServer
     }
 
     public class SeriesSeed { public string Desc, Body, Lat, Mod; public int[] Frames = { 1 }; [JsonIgnore] public Guid G; [JsonIgnore] public string Uid; [JsonIgnore] public int Number; }
-    public class AttSeed { public int Id; public string File; public bool Report; }
+    /// <summary>An attachment; one with NoFile has no stored file, and its stream answers 204 No Content.</summary>
+    public class AttSeed { public int Id; public string File; public bool Report, NoFile; }
 
     public class StudySeed
     {

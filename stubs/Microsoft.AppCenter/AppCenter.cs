@@ -44,7 +44,8 @@ namespace Microsoft.AppCenter.Crashes
         /// <summary>"Always send" is kept in the app's data folder, as the SDK keeps it in the app's preferences.</summary>
         private static string AlwaysSendFile => Android.App.Application.Context == null ? null : System.IO.Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "AppCenter.AlwaysSend");
         private static bool AlwaysSendChosen => AlwaysSendFile != null && System.IO.File.Exists(AlwaysSendFile);
-        /// <summary>An error the app did not catch is kept in the app's data folder until the next start, as the SDK keeps its crash logs.</summary>
+        /// <summary>An error the app did not catch is kept in the app's data folder until it is sent or the user declines it, as the SDK keeps
+        /// its crash logs: one the user has not answered is offered again on the next start.</summary>
         private static string CrashFile => Android.App.Application.Context == null ? null : System.IO.Path.Combine(Android.App.Application.Context.FilesDir.AbsolutePath, "AppCenter.LastCrash");
         private static bool hooked;
 
@@ -62,16 +63,18 @@ namespace Microsoft.AppCenter.Crashes
             var report = LastSessionCrashReport;
             LastSessionCrashReport = null;
             if (report == null && CrashFile != null && System.IO.File.Exists(CrashFile))
-            {
                 report = new ErrorReport(new Exception(System.IO.File.ReadAllText(CrashFile)));
-                System.IO.File.Delete(CrashFile);
-            }
-            if (report == null || !(ShouldProcessErrorReport?.Invoke(report) ?? true)) return;
+            if (report == null || !(ShouldProcessErrorReport?.Invoke(report) ?? true)) { DropCrashFile(); return; }
             if (!AlwaysSendChosen && (ShouldAwaitUserConfirmation?.Invoke() ?? false))
                 lock (Gate) awaitingConfirmation = report;
             else
+            {
                 lock (Gate) Sent.Add(report);
+                DropCrashFile();
+            }
         }
+
+        private static void DropCrashFile() { if (CrashFile != null) System.IO.File.Delete(CrashFile); }
 
         public static void NotifyUserConfirmation(UserConfirmation userConfirmation)
         {
@@ -80,6 +83,7 @@ namespace Microsoft.AppCenter.Crashes
                 if (userConfirmation == UserConfirmation.AlwaysSend && AlwaysSendFile != null) System.IO.File.WriteAllText(AlwaysSendFile, "true");
                 if (awaitingConfirmation != null && userConfirmation != UserConfirmation.DontSend) Sent.Add(awaitingConfirmation);
                 awaitingConfirmation = null;
+                DropCrashFile();
             }
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for Mono.Android's Android.App.AlertDialog (and its Builder): the dialog shows on the
-// device screen; the user's choice calls the button's handler on the main thread.
+// device screen; the user's choice calls the button's handler on the main thread, and back cancels it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +19,9 @@ namespace Android.App
     public class Dialog : Java.Lang.Object
     {
         public virtual void Show() { }
+        /// <summary>Raised when the user cancels the dialog (back, or a tap outside it), which picks no button.</summary>
+        public event EventHandler CancelEvent;
+        protected void OnCancel() => CancelEvent?.Invoke(this, EventArgs.Empty);
     }
 
     public class AlertDialog : Dialog
@@ -30,8 +33,11 @@ namespace Android.App
         {
             var buttons = builder.Buttons.ToList();
             var shown = DeviceScreen.Screen.Open("alert", builder.Title, builder.Message, buttons.Select(b => b.Text).ToArray());
+            // As on Android, the dialog is cancelable: back closes it without a button.
+            shown.Cancelable = true;
             shown.Result.ContinueWith(t =>
             {
+                if (t.Result == null) { new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(OnCancel); return; }
                 var button = buttons.First(b => b.Text == t.Result);
                 new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(() => button.Handler?.Invoke(this, new DialogClickEventArgs(button.Which)));
             }, System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);

@@ -18,8 +18,8 @@ namespace ElvaDex.Mobile.Doctor.Droid.CustomComponents
         }
 
         /// <summary>
-        /// Only a button tap completes the returned task. With an empty array no button is added,
-        /// so nothing can complete it.
+        /// A button tap completes the returned task with the button's text; back or a tap outside
+        /// the dialog cancels it and completes the task with null.
         /// </summary>
         public Task<string> Display(string title, string message, params string[] buttons)
         {
@@ -60,6 +60,11 @@ namespace ElvaDex.Mobile.Doctor.Droid.CustomComponents
 
 
             AlertDialog alert = alertBuilder.Create();
+
+            alert.CancelEvent += (sender, args) =>
+            {
+                taskCompletionSource.SetResult(null);
+            };
 
             alert.Show();
 

@@ -81,7 +81,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
 
             var response = await ServiceConsumer.ApiService.ExecuteAsync<HttpRequestMessage>(url, Method.GET);
             
-            if (response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.NoContent)
+            if ((response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.NoContent) && response.ContentType?.Contains("/") == true)
             {
                 var _contentType = response.ContentType.Split('/');
                 if (_contentType[1].ToLower().Equals("pdf"))

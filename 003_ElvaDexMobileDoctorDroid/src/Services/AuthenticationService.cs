@@ -156,7 +156,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized || response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                 {
-                    throw new HttpException(response.Content, response.StatusCode, response.ErrorMessage);
+                    throw new HttpException(AlertMessages.UnableToLoginTryAgain, response.StatusCode, response.ErrorMessage);
                 }
                 else if (!string.IsNullOrWhiteSpace(response.ErrorMessage))
                 {
@@ -283,7 +283,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
 
             ServiceConsumer.ApiService.Headers.Add("Authorization", $"{tokenType} {token}");
 
-            var response = await ServiceConsumer.ApiService.ExecuteAsync<ValidateTokenResponse>($"api/v1/oauth/validate-token?username=" + username + "&token=" + token, Method.POST);
+            var response = await ServiceConsumer.ApiService.ExecuteAsync<ValidateTokenResponse>($"api/v1/oauth/validate-token?username=" + Uri.EscapeDataString(username) + "&token=" + token, Method.POST);
 
             if (response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.NoContent)
             {
@@ -310,10 +310,11 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
             var response = await ServiceConsumer.ApiService.ExecuteAsync($"api/v1/users/me", Method.GET);
 
 
-            // The body is parsed whatever the status code.
+            // The body is parsed whatever the status code; an empty one, as a failed request gives,
+            // reads as false.
             var responseResult = JsonConvert.DeserializeObject<PasswordResetReponse>(response.Content);
 
-            return responseResult.ChangePasswordOnNextLogin;
+            return responseResult != null && responseResult.ChangePasswordOnNextLogin;
         }
 
         /// <summary>

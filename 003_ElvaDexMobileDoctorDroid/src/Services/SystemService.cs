@@ -69,7 +69,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
                     img.Compress(Bitmap.CompressFormat.Png, 100, fileStream);
                 }
 
-                intent.PutExtra(Intent.ExtraStream, Android.Net.Uri.FromFile(new Java.IO.File(_path)));
+                intent.PutExtra(Intent.ExtraStream, FileProvider.GetUriForFile(Xamarin.Forms.Forms.Context, Xamarin.Forms.Forms.Context.PackageName + ".fileprovider", new Java.IO.File(_path)));
                 Xamarin.Forms.Forms.Context.StartActivity(Intent.CreateChooser(intent, AlertTitles.ShareImage));
             }
             else if(!string.IsNullOrEmpty(data))
@@ -120,7 +120,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
                     DeleteDirectory(dirPath, false);
                 }
             }
-            catch (global::Java.Lang.Exception e)
+            catch (Exception e)
             {
 
             }
@@ -139,7 +139,7 @@ namespace ElvaDex.Mobile.Doctor.Droid.Services
                     global::System.IO.File.Delete(fileName);
                 }
             }
-            catch (global::Java.Lang.Exception e)
+            catch (Exception e)
             {
 
             }
