@@ -135,7 +135,7 @@ namespace ElvaDex.Tests
         [Fact]
         public void AttachmentsOpenAsPdfAndImage()
         {
-            using var phone = SignedIn("CT Chest with contrast");
+            using var phone = SignedIn("CT Chest with contrast", st => st.Seed.Studies.First(s => s.Acc == "ACC1001").Attach.Add(new ElvaDexServer.AttSeed { Id = 9, File = "Lost.pdf", NoFile = true }));
             var screen = phone.Do("tap ic_btn_attachment");
             Assert.Contains("- PDF | Consent.pdf", screen);
             screen = phone.Do("tap Consent.pdf");
@@ -146,6 +146,7 @@ namespace ElvaDex.Tests
             screen = phone.Do("back", "tap KeyImage.png");
             Assert.Contains("WebView: data:image/png", screen);
             Assert.Matches(@"\[image/png, \d{4,} bytes\]", screen);
+            Assert.Contains("Unable to load content.", phone.Do("back", "tap Lost.pdf"));
         }
 
         [Fact]

@@ -70,11 +70,10 @@ namespace ElvaDex.Mobile.Patient.Droid.Services
           
             var aResponse = await ApiService.ExecuteAsync<HttpRequestMessage>(url, Method.GET);
 
-            if (aResponse.StatusCode == HttpStatusCode.OK
-                || aResponse.StatusCode == HttpStatusCode.NoContent)
+            if ((aResponse.StatusCode == HttpStatusCode.OK
+                || aResponse.StatusCode == HttpStatusCode.NoContent) && aResponse.ContentType?.Contains("/") == true)
             {
-                // The part after the slash picks the handling, e.g. "application/pdf" gives "pdf";
-                // a content type without a slash makes index 1 throw.
+                // The part after the slash picks the handling, e.g. "application/pdf" gives "pdf".
                 var arrContentType = aResponse.ContentType.Split('/');
                 
                 string retImage;
@@ -102,8 +101,8 @@ namespace ElvaDex.Mobile.Patient.Droid.Services
                 return retImage;
             }
 
-            // A failed download gives an empty string instead of an exception, unlike
-            // GetAttachments.
+            // A failed download, or an answer without a content type such as a 204, gives an empty
+            // string instead of an exception, unlike GetAttachments.
             return string.Empty;
         }
     }

@@ -40,13 +40,12 @@ namespace ElvaDex.Mobile.Patient.Droid.Services
                 password = password,
                 client_id = RaltaBex.ClientId
             }, RaltaBex.Timeout);
-            // NoContent is treated as success, so with an empty body the deserialised MfaResponse
-            // may be null before Details is read.
+            // NoContent is treated as success; an empty body gives no MfaResponse and no token.
             if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.NoContent)
             {
                 var mfa = JsonConvert.DeserializeObject<MfaResponse>(response.Content);
 
-                if (mfa.Details != null)
+                if (mfa != null && mfa.Details != null)
                 {
                     return new AuthenticationResponse()
                     {
@@ -163,7 +162,7 @@ namespace ElvaDex.Mobile.Patient.Droid.Services
             }
             else if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
             {
-                throw new HttpException(response.Content, response.StatusCode, response.ErrorMessage);
+                throw new HttpException(AlertMessages.UnableToLoginTryAgain, response.StatusCode, response.ErrorMessage);
             }
 
             if (!string.IsNullOrWhiteSpace(response.ErrorMessage))

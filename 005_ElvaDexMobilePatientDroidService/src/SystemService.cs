@@ -84,7 +84,7 @@ namespace ElvaDex.Mobile.Patient.Droid.Services
                     bitmap.Compress(Bitmap.CompressFormat.Png, 100, fs);
                 }
 
-                intent.PutExtra(Intent.ExtraStream, Android.Net.Uri.FromFile(new Java.IO.File(filePath)));
+                intent.PutExtra(Intent.ExtraStream, AndroidX.Core.Content.FileProvider.GetUriForFile(context, context.PackageName + ".fileprovider", new Java.IO.File(filePath)));
                 titleString = AlertTitles.ShareImage;
             }
             else
@@ -115,8 +115,9 @@ namespace ElvaDex.Mobile.Patient.Droid.Services
             intent.SetType("message/rfc822");
             intent.PutExtra(Intent.ExtraSubject, subject);
             intent.PutExtra(Intent.ExtraText, message);
-            // No NewTask flag is set while starting from the application context.
-            Platform.AppContext.StartActivity(Intent.CreateChooser(intent, AlertTitles.Email));
+            // NewTask is needed because the chooser is started from the application context, not an
+            // activity.
+            Platform.AppContext.StartActivity(Intent.CreateChooser(intent, AlertTitles.Email).AddFlags(ActivityFlags.NewTask));
         }
 
         /// <summary>
