@@ -1,6 +1,6 @@
 // Stand-in for Mono.Android's Android.Content.Intent, Android.Net.Uri and AndroidX's FileProvider.
 // Starting an intent shows what Android would open on the device screen: the share sheet with the
-// shared text or file.
+// shared text or file (a file:// uri is refused, as Android 7 and later refuse it).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,6 +47,9 @@ namespace Android.Content
         {
             var title = intent.GetStringExtra(ExtraTitle);
             if (intent.Action == ActionChooser && intent.GetExtra(ExtraIntent) is Parcel p) intent = p.Intent;
+            // Android 7 and later stop a file:// uri from leaving the app.
+            if (intent.GetExtra(ExtraStream) is Android.Net.Uri { Scheme: "file" } exposed)
+                throw new Android.OS.FileUriExposedException(exposed + " exposed beyond app through ClipData.Item.getUri()");
             var shown = new List<string>();
             foreach (var key in new[] { ExtraSubject, ExtraText })
                 if (intent.GetExtra(key) is object v) shown.Add(v.ToString());

@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android's Android.OS: the main thread's Looper and Handler (one dedicated thread
-// with a queue, the app's UI thread), Process (KillProcess ends the app), Environment and Build.
+// with a queue, the app's UI thread), Process (KillProcess ends the app), Environment and Build, and
+// FileUriExposedException.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -135,4 +136,6 @@ namespace Android.OS
     }
 
     public interface IParcelable { }
+
+    public class FileUriExposedException : Java.Lang.RuntimeException { public FileUriExposedException(string message) : base(message) { } }
 }
