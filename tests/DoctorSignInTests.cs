@@ -43,11 +43,18 @@ namespace ElvaDex.Tests
             phone.Do("sleep");
             Assert.Contains("== fingerprint:", phone.Do("resume"));
             Assert.Contains(Studies, phone.Do("answer Touch sensor"));
+            // A stored token the server no longer takes ends the sign-in with one alert.
+            foreach (var t in phone.Store.Tokens.Values) t.Revoked = true;
+            phone.Restart();
+            Assert.Contains("== alert: Error ==", phone.Do("answer Touch sensor"));
+            var screen = phone.Do("answer OK");
+            Assert.DoesNotContain("== alert", screen);
+            Assert.Contains(Login, screen);
             phone.Restart();
             Assert.Contains(Login, phone.Do("answer Cancel"));
             SignIn(phone, "doctor", "wrong");
             phone.Do("answer OK");
-            var screen = phone.Restart();
+            screen = phone.Restart();
             Assert.DoesNotContain("== fingerprint:", screen);
             Assert.Contains(Login, screen);
         }
@@ -167,11 +174,13 @@ namespace ElvaDex.Tests
         public void AdfsSignInOnTheServersPageReachesMainPageWithSearchAndAStudysImages()
         {
             using var phone = new TestPhone("doctor", settings: new { AdfsLogin = true });
+            // A '+' in what the server sends back, here the user name, stays a '+'.
+            phone.Store.Seed.Users.First(u => u.Adfs).Username = "doctor+sso";
             phone.Start();
             Assert.Contains("ic_btn_search", phone.WaitFor(Studies));
-            Assert.Contains("ADFS sign-in for doctor", phone.Store.Logs);
+            Assert.Contains("ADFS sign-in for doctor+sso", phone.Store.Logs);
             var menu = phone.Do("tap Menu");
-            Assert.Contains("| doctor", menu);
+            Assert.Contains("| doctor+sso", menu);
             Assert.DoesNotContain("[Settings]", menu);
             Assert.Contains("Im: 1/5", phone.Do("back", "tap CT Chest with contrast", "tap ic_btn_view"));
         }

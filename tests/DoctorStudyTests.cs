@@ -37,7 +37,8 @@ namespace ElvaDex.Tests
         [Fact]
         public void SearchPagesToTheEndAndRefreshes()
         {
-            using var phone = SignedIn();
+            // The newest study has no patient name: it lists as the others do.
+            using var phone = SignedIn(setUp: p => p.Store.Seed.Studies.First(s => s.Acc == "ACC1006").Name = null);
             Assert.Equal(10, Rows(phone.Do("screen")));
             Assert.Equal(20, Rows(phone.Do("scroll")));
             Assert.Equal(25, Rows(phone.Do("scroll")));
@@ -58,6 +59,10 @@ namespace ElvaDex.Tests
             Assert.Contains("Patient name: | citizen | Patient ID: | P1001 | Referring physician: | SMITH | Study date from: | 01/01/2024 | Study date to: | 30/06/2024 | Modality: | CT,MR  | [Clear]", screen);
             Assert.Equal(1, Rows(screen));
             Assert.Contains("CT Chest with contrast", screen);
+            // The modality page shows the choice changed since the search; clearing it in a filter then cancelled keeps the search's.
+            Assert.Contains("[MR ]", phone.Do("tap ic_btn_search", "tap CT,MR", "tap CT", "back", "tap MR", "back"));
+            Assert.Contains("[CT,MR ]", phone.Do("tap Cancel", "tap ic_btn_search", "tap CT,MR", "tap Clear", "back", "tap Cancel", "tap ic_btn_search"));
+            phone.Do("tap Cancel");
             screen = phone.Do("tap Clear");
             Assert.DoesNotContain("Patient name:", screen);
             Assert.Equal(10, Rows(screen));
@@ -151,6 +156,9 @@ namespace ElvaDex.Tests
             Assert.Equal(3, Rows(screen));
             Assert.Matches(@"(?i)Consent.pdf ==\n(.*\n)?WebView: \S+\.pdf", phone.Do("tap Consent.pdf"));
             Assert.Contains("WebView: data:image/png", phone.Do("tap <", "tap KeyImage.png"));
+            // A list that fails to load says so.
+            foreach (var t in phone.Store.Tokens.Values) t.Revoked = true;
+            Assert.Contains("== alert: Error ==", phone.Do("tap <", "refresh"));
         }
 
         [Fact]

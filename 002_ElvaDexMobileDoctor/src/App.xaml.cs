@@ -360,7 +360,7 @@ namespace ElvaDex.Mobile.Doctor
             {
                 // Any exception during verification, such as a storage or network failure, sends
                 // the user back to the login root.
-                await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok);
 				await Application.Current.MainPage.Navigation.PopToRootAsync();
 			}
 		}
@@ -385,10 +385,11 @@ namespace ElvaDex.Mobile.Doctor
 
 		async Task FailedToLogin()
 		{
-            await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
-			// PopModalAsync runs first to close the PIN or fingerprint flow's modal before going
-			// back to the login root.
-			await Application.Current.MainPage.Navigation.PopModalAsync();
+            await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok);
+			// A modal left open by the sign-in flow is closed first, before going back to the
+			// login root; the fingerprint prompt shows none.
+			if (Application.Current.MainPage.Navigation.ModalStack.Count > 0)
+				await Application.Current.MainPage.Navigation.PopModalAsync();
 			await Application.Current.MainPage.Navigation.PopToRootAsync();
 		}
     }

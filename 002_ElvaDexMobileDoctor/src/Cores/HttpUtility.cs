@@ -147,8 +147,12 @@ namespace ElvaDex.Mobile.Doctor.Cores
 
                 string value = WebUtility.UrlDecode(decoded.Substring(valuePos, valueEnd - valuePos));
 
-                // Add throws ArgumentException when a name repeats.
-                result.Add(name, value);
+                // A pair without '=' (or the empty one after a trailing '&') has no name and is
+                // skipped. Add throws ArgumentException when a name repeats.
+                if (name != null)
+                {
+                    result.Add(name, value);
+                }
                 if (namePos == -1)
                 {
                     break;

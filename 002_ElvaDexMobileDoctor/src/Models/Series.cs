@@ -226,7 +226,7 @@ namespace ElvaDex.Mobile.Doctor.Models
             {
             }
                        
-            return null;
+            return thumbnail;
         }
     }
 }

@@ -276,7 +276,7 @@ namespace ElvaDex.Mobile.Doctor.Models
         /// <summary>
         /// Splits on '^' into family and given parts: "A^B" sets PatientLastname to "A" and
         /// PatientFirstname to "B". Only the given name is trimmed, and without a '^'
-        /// PatientFirstname keeps what it held before.
+        /// PatientFirstname keeps what it held before. A null name splits as an empty one.
         /// </summary>
         public string PatientsName
         {
@@ -284,7 +284,7 @@ namespace ElvaDex.Mobile.Doctor.Models
             set
             {
                 patientsName = value;
-                var nameParts = patientsName.Split('^');
+                var nameParts = (patientsName ?? string.Empty).Split('^');
                 PatientLastname = nameParts[0];
                 if (nameParts.Length > 1)
                 {

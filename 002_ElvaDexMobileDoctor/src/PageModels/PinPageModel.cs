@@ -322,7 +322,7 @@ namespace ElvaDex.Mobile.Doctor.PageModels
         /// </summary>
         async Task FailedToLogin()
         {
-            await Acr.UserDialogs.UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+            await Acr.UserDialogs.UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok);
             this.IsLoggingIn = false;
             await Application.Current.MainPage.Navigation.PopModalAsync();
             await Application.Current.MainPage.Navigation.PopToRootAsync();

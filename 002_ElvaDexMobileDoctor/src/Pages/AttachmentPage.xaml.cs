@@ -96,13 +96,13 @@ namespace ElvaDex.Mobile.Doctor.Pages
                     _attachments.Add(attachment);
                 }
                 AttachmentView.ItemsSource = _attachments;
-                // Reached only on success; if the fetch throws, the exception is swallowed and the
-                // refresh indicator keeps spinning.
                 AttachmentView.EndRefresh();
             }
             catch (Exception)
             {
-
+                // A failed fetch stops the refresh indicator and says so.
+                AttachmentView.EndRefresh();
+                await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoadContent, AlertTitles.Error, ButtonTexts.Ok);
             }
         }
     }

@@ -130,12 +130,11 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 ElvaDexServer server;
                 try
                 {
-                    server = await client.Get(s.Url);
-                    // A null result is still added to the list, and the sort by ClientName below
-                    // reads it.
-                    if (server != null)
-                        server.Selected =
-                            RaltaBex.ElvaDexServer.Url.Equals(server.Url);
+                    // A server that answers without its settings is marked offline, as below.
+                    server = await client.Get(s.Url) ?? throw new InvalidOperationException("No server settings.");
+                    // No current server yet (first use) selects none.
+                    server.Selected =
+                        string.Equals(RaltaBex.ElvaDexServer?.Url, server.Url);
                 }
                 catch
                 {

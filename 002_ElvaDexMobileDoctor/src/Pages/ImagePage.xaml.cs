@@ -28,6 +28,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
         private List<ImageDownload> _sopDownloads;
         private Series _currentSeries;
         private ImageDownloader _downloader;
+        private bool _downloadCancelled;
         private int _currentImageIndex;
 
         private bool _isCinePlaying = false;
@@ -182,6 +183,14 @@ namespace ElvaDex.Mobile.Doctor.Pages
         protected override void OnAppearing()
         {
             base.OnAppearing();
+
+            // The images still to load when another page opened over this one load on return.
+            if (_downloadCancelled)
+            {
+                _downloadCancelled = false;
+                _downloader = new ImageDownloader(_sopDownloads.Where(x => x.State != ImageDownloadState.Downloaded).ToList(), this, _shareCode);
+                Task.Run(() => _downloader.Start());
+            }
         }
 
         protected override void OnDisappearing()
@@ -191,6 +200,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             if (_downloader != null)
             {
                 _downloader.Cancel();
+                _downloadCancelled = true;
             }
         }
 

@@ -50,7 +50,9 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 {
                     RaltaBex.ElvaDexServer = server;
                     RaltaBex.ElvaDexServerList = new ObservableCollection<ElvaDexServer>() { server };
-                    imgLogo.Source = ImageSource.FromUri(new Uri(server.LogoUrl.Trim()));
+                    // A server without a usable logo address shows no logo.
+                    if (Uri.TryCreate(server.LogoUrl?.Trim(), UriKind.Absolute, out var logo))
+                        imgLogo.Source = ImageSource.FromUri(logo);
                     lblApplicatonName.FormattedText = server.Name;
                     await viewConnectServer.FadeTo(0, 500);
                     // Cleared before switching views so the next visit to the connect view starts
@@ -109,9 +111,9 @@ namespace ElvaDex.Mobile.Doctor.Pages
             }
             catch (Exception ex) { }
             btnLanguage.IsVisible = RaltaBex.LocaleSelectorEnabled;
-            if (!string.IsNullOrEmpty(RaltaBex.ElvaDexServer.LogoUrl) && RaltaBex.GenericApp)
+            if (Uri.TryCreate(RaltaBex.ElvaDexServer.LogoUrl?.Trim(), UriKind.Absolute, out var logo) && RaltaBex.GenericApp)
             {
-                this.imgLogo.Source = ImageSource.FromUri(new Uri(RaltaBex.ElvaDexServer.LogoUrl.Trim()));
+                this.imgLogo.Source = ImageSource.FromUri(logo);
             }
             this.lblApplicatonName.FormattedText = RaltaBex.ElvaDexServer.Name;
             // The language button also stays reachable when the selector is disabled but the

@@ -447,6 +447,10 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 FontAttributes = FontAttributes.Bold,
                 IsVisible = true
             };
+            // LoginPage.xaml.cs wires this page's own sign-in; the other program's is wired here.
+#if SDCORE_APP
+            btnSignIn.Clicked += BtnSignIn_Clicked;
+#endif
             var signInButtonLayout = new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
@@ -811,37 +815,48 @@ namespace ElvaDex.Mobile.Doctor.Pages
             btnSignIn.Text = "";
             // Any pending signing-in timer is disposed before a new attempt starts.
             CurrentApp.SigningInTimer?.Dispose();
-            // Each sign-in attempt builds a new client from the entered credentials and replaces
-            // any earlier one.
-            CurrentApp.CurrentClient =
-                new DicomClient(txtUsername.Text, txtPassword.Text);
-            var ifSuccess = await CurrentApp.CurrentClient.ConnectSDCore(CurrentApp.LoginPageData.Host,
-                CurrentApp.LoginPageData.Host);
-            var isMetaDataInit = await SDCoreClient.InitASDSServiceUri(CurrentApp.LoginPageData.Host);
-            if (!ifSuccess)
+            try
             {
-                ErrorHelper.LogError("Connecting to SD CORE FAILED!!!" + CurrentApp.LoginPageData.Host);
+                // Each sign-in attempt builds a new client from the entered credentials and replaces
+                // any earlier one.
+                CurrentApp.CurrentClient =
+                    new DicomClient(txtUsername.Text, txtPassword.Text);
+                var ifSuccess = await CurrentApp.CurrentClient.ConnectSDCore(CurrentApp.LoginPageData.Host,
+                    CurrentApp.LoginPageData.Host);
+                var isMetaDataInit = await SDCoreClient.InitASDSServiceUri(CurrentApp.LoginPageData.Host);
+                if (!ifSuccess)
+                {
+                    ErrorHelper.LogError("Connecting to SD CORE FAILED!!!" + CurrentApp.LoginPageData.Host);
+                    btnSignInIndicator.IsVisible = false;
+                    btnSignIn.Text = "Sign In";
+                    return;
+                }
+
+                var isLogin = await LoginStudy(txtUsername.Text, txtPassword.Text, txtServerUrl.Text);
+                if (isLogin != true)
+                {
+                    btnSignInIndicator.IsVisible = false;
+                    btnSignIn.Text = "Sign In";
+                    return;
+                }
+                else
+                {
+                    // Login-specific preferences are loaded only after LoginStudy returns true.
+                    await CurrentApp.GetPrefDataForLogin(txtUsername.Text);
+                }
+
                 btnSignInIndicator.IsVisible = false;
                 btnSignIn.Text = "Sign In";
-                return;
+                await Login();
             }
-
-            var isLogin = await LoginStudy(txtUsername.Text, txtPassword.Text, txtServerUrl.Text);
-            if (isLogin != true)
+            catch (Exception ex)
             {
+                // A failed request is shown as SDCore shows a failed connect, and the button is
+                // restored.
+                await WindowUtility.DisplayAlert("Alert", ex.Message, "Ok");
                 btnSignInIndicator.IsVisible = false;
                 btnSignIn.Text = "Sign In";
-                return;
             }
-            else
-            {
-                // Login-specific preferences are loaded only after LoginStudy returns true.
-                await CurrentApp.GetPrefDataForLogin(txtUsername.Text);
-            }
-
-            btnSignInIndicator.IsVisible = false;
-            btnSignIn.Text = "Sign In";
-            await Login();
         }
 
         async void BtnCloseBanner_Clicked(object sender, EventArgs e)

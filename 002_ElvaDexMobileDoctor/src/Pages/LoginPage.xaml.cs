@@ -261,8 +261,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
 
         /// <summary>
         /// Opens a study from a share code. The server settings are reloaded first so the
-        /// birth-date verification flag is current. Any failure, including a null server result,
-        /// shows one generic share-link error.
+        /// birth-date verification flag is current; a null result keeps the current settings, as
+        /// a sign-in does. Any failure shows one generic share-link error.
         /// </summary>
         public void AccessViaShareCode(string shareCode)
         {
@@ -271,7 +271,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 try
                 {
                     var studyService = DependencyService.Get<IStudiesService>();
-                    RaltaBex.ElvaDexServer = await _environmentsService.Get(RaltaBex.ElvaDexServer.Url);
+                    RaltaBex.ElvaDexServer = await _environmentsService.Get(RaltaBex.ElvaDexServer.Url) ?? RaltaBex.ElvaDexServer;
                     if (RaltaBex.ElvaDexServer.StudyShareDobVerificationEnabled)
                     {
                         await Navigation.PushAsync(new QuickShareAccessVerifyPage(shareCode));

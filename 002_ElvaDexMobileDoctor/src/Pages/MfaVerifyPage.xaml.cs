@@ -159,8 +159,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             }
 
             // The spinner and disabled button are queued on the main thread and never reset in
-            // this method. A failed verify pops to root, and a null token leaves the button
-            // disabled.
+            // this method. A failed verify, a null token or any other error pops to root.
             Device.BeginInvokeOnMainThread(async () =>
             {
                 loadingIndicator.IsVisible = true;
@@ -185,6 +184,14 @@ namespace ElvaDex.Mobile.Doctor.Pages
                     await _sessionService.SetSessionAsync(_accessToken, _username, _password, _zedUsername);
                     await Authenticated();
                 }
+                else
+                {
+                    await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                    Device.BeginInvokeOnMainThread(async () =>
+                    {
+                        await Navigation.PopToRootAsync();
+                    });
+                }
             }
             catch (HttpException ex)
             {
@@ -198,6 +205,11 @@ namespace ElvaDex.Mobile.Doctor.Pages
             }
             catch (Exception)
             {
+                await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    await Navigation.PopToRootAsync();
+                });
             }
         }
 
@@ -275,12 +287,10 @@ namespace ElvaDex.Mobile.Doctor.Pages
                             useBiometricLabel,
                             LoginPageResources.UsePinLabel
                     );
-                // The action sheet can return null, for example when dismissed on some platforms.
-                // Equals would then throw, and the exception would surface through Authenticated
-                // into the caller's general catch.
-                if (result.Equals(useBiometricLabel))
+                // The action sheet returns null when dismissed, which is taken as "No".
+                if (useBiometricLabel.Equals(result))
                     await LoginWithFingerprint();
-                else if (result.Equals(LoginPageResources.UsePinLabel))
+                else if (LoginPageResources.UsePinLabel.Equals(result))
                     await LoginWithPin();
                 else
                     await Navigation.PushAsync(new MainPage());

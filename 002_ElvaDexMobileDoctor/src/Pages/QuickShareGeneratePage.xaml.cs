@@ -60,7 +60,11 @@ namespace ElvaDex.Mobile.Doctor.Pages
                     if (response != null)
                         await Navigation.PushAsync(new QuickShareGeneratedInfoPage(response.ShareLink, this));
                     else
+                    {
+                        // The spinner is hidden first, as in the catch below.
+                        UserDialogs.Instance.Loading().Hide();
                         await UserDialogs.Instance.AlertAsync(Resx.AlertMessages.UnableToCreateShare, Resx.AlertTitles.Error, Resx.ButtonTexts.Ok);
+                    }
                 }
                 catch (Exception ex)
                 {

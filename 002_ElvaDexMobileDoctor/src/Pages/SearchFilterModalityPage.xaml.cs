@@ -69,9 +69,9 @@ namespace ElvaDex.Mobile.Doctor.Pages
 
                 if(_modalityList != null)
                 {
-                    // This empties the caller's own list in place, since the constructor kept its
-                    // reference rather than a copy.
-                    _modalityList.Clear();
+                    // A new empty list, since the one the constructor got may be the saved
+                    // search's own, which a cancelled filter must keep.
+                    _modalityList = new List<string>();
                 }
 
                 filterPage.SetModalityList(_modalityList);
@@ -107,9 +107,10 @@ namespace ElvaDex.Mobile.Doctor.Pages
 
         bool SelectedModality(string modality)
         {
-            // The current search's modalities take precedence. The list passed in is consulted
-            // only when the search has none, so the two sources are never combined.
-            if (RaltaBex.StudySearch != null && RaltaBex.StudySearch.Modality != null && RaltaBex.StudySearch.Modality.Count > 0)
+            // The list passed in, the filter page's current choice, takes precedence. The current
+            // search's modalities are consulted only when no list was passed, so the two sources
+            // are never combined.
+            if (_modalityList == null && RaltaBex.StudySearch != null && RaltaBex.StudySearch.Modality != null && RaltaBex.StudySearch.Modality.Count > 0)
             {
                 if (RaltaBex.StudySearch.Modality.Contains(modality))
                 {

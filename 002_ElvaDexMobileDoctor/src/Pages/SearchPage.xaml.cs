@@ -323,9 +323,9 @@ namespace ElvaDex.Mobile.Doctor.Pages
 						}
 					}
 
-					// The list is bound to a copy, not to the collection itself, so each search
-					// replaces the items shown in one step.
-					StudiesView.ItemsSource = _studies.ToList();
+					// The list is bound to the collection itself: a refresh binds the new one, and a
+					// next page adds to the rows shown, keeping the scroll position.
+					StudiesView.ItemsSource = _studies;
 				}
 			}
 			catch (HttpException hex)

@@ -211,12 +211,14 @@ namespace ElvaDex.Mobile.Doctor.Pages
 				if (url.Contains("/adfs/token-for-session"))
 				{
 					var queryString = url.Substring(url.IndexOf('?'), url.Length - url.IndexOf('?'));
+					// ParseQueryString decodes the values already; a second decode would turn a '+'
+					// of a token into a space.
 					var parms = HttpUtility.ParseQueryString(queryString);
-					string decodeToken = WebUtility.UrlDecode(parms["accessToken"]);
-					string decodeType = WebUtility.UrlDecode(parms["tokenType"]);
-					string decodeExpiresIn = WebUtility.UrlDecode(parms["expiresIn"]);
-					string decodeRefreshToken = WebUtility.UrlDecode(parms["refreshToken"]);
-					string decodeUsername = WebUtility.UrlDecode(parms["username"]);
+					string decodeToken = parms["accessToken"];
+					string decodeType = parms["tokenType"];
+					string decodeExpiresIn = parms["expiresIn"];
+					string decodeRefreshToken = parms["refreshToken"];
+					string decodeUsername = parms["username"];
 					// If expiresIn is missing or not a number, expiresIn is 0, so the session
 					// expires immediately.
 					int.TryParse(decodeExpiresIn, out int expiresIn);
@@ -238,10 +240,14 @@ namespace ElvaDex.Mobile.Doctor.Pages
 		private async Task LoginAsync(AccessTokenResponse token, string username)
 		{
 			// As for a password sign-in: the server's settings first, the user's features once signed in.
+			// A null result keeps the current settings, as Authenticate does.
 			var server = await DependencyService.Get<IEnvironmentsService>().Get(RaltaBex.ElvaDexServer.Url);
-			RaltaBex.ElvaDexServer = server;
-			RaltaBex.LocaleSelectorEnabled = server.LocaleSelectorEnabled;
-			RaltaBex.ShowDiagnosticWarning = server.ShowDiagnosticWarning;
+			if (server != null)
+			{
+				RaltaBex.ElvaDexServer = server;
+				RaltaBex.LocaleSelectorEnabled = server.LocaleSelectorEnabled;
+				RaltaBex.ShowDiagnosticWarning = server.ShowDiagnosticWarning;
+			}
 			var session = new SessionManager()
 			{
 				SessionID = token.AccessToken,

@@ -29,13 +29,12 @@ namespace ElvaDex.Mobile.Doctor.Renderers.CustomBoxViews
 		}
 
 		/// <summary>
-		/// Runs before every property change, reading IsVertical as it stands before the pending
-		/// change. It reapplies a 1-unit thickness across the chosen axis, stretched along the
-		/// other.
+		/// Runs after every property change, reading IsVertical as it now stands. It reapplies a
+		/// 1-unit thickness across the chosen axis, stretched along the other.
 		/// </summary>
-		protected override void OnPropertyChanging(string propertyName = null)
+		protected override void OnPropertyChanged(string propertyName = null)
 		{
-			base.OnPropertyChanging(propertyName);
+			base.OnPropertyChanged(propertyName);
 
 			if (IsVertical)
 			{
