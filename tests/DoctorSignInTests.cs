@@ -117,6 +117,8 @@ namespace ElvaDex.Tests
             Assert.Contains("sent to your mobile number.912345678", phone.Do("tap Next"));
             Assert.Contains(Sheet, Code(phone, "doctor"));
             Assert.Equal("84", phone.Store.User("Doctor", "doctor").TeleCode);
+            // A fingerprint chosen and then cancelled goes on without one.
+            Assert.Contains(Studies, phone.Do("answer Use Fingerprint", "answer Cancel"));
         }
 
         [Fact]

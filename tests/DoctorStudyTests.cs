@@ -186,7 +186,9 @@ namespace ElvaDex.Tests
         public void AShareCodeLinkAsksTheDateOfBirthAndOpensTheStudysImagesReportAndAttachments()
         {
             using var phone = SignedIn(serverPath: null);
-            phone.Do("open LoadShareCode DOCSHARE1", "type DD 16", "type MM 01", "type YYYY 1980");
+            // Three digits at once in an empty field are undone.
+            Assert.Contains("Entry[DD]:  |", phone.Do("open LoadShareCode DOCSHARE1", "type DD 160"));
+            phone.Do("type DD 16", "type MM 01", "type YYYY 1980");
             Assert.Contains("The date of birth does not match.", phone.Do("tap Submit"));
             var screen = phone.Do("answer OK", "type DD 15", "tap Submit");
             Assert.Contains("CT Chest with contrast", screen);

@@ -83,7 +83,8 @@ namespace ElvaDex.Mobile.Doctor.Cores
         public void ImageDisplay(ImageDownload imageDownload, int index, HttpClient client)
         {
             // Decode returns null for bytes it cannot read, and that entry becomes Failed.
-            var bitmap = SKBitmap.Decode(new MemoryStream(RaltaBex.DownloadImageAsync(imageDownload.Url, _cancellationTokenSource.Token, client).Result));
+            // GetResult throws a cancellation as it is, for Start to keep the item's state.
+            var bitmap = SKBitmap.Decode(new MemoryStream(RaltaBex.DownloadImageAsync(imageDownload.Url, _cancellationTokenSource.Token, client).GetAwaiter().GetResult()));
 
             if (bitmap != null)
             {

@@ -529,6 +529,8 @@ namespace ElvaDex.Mobile.Doctor.Cores
                 try
                 {
                     DisconnectFromSignalR();
+                    // The connection replaced below is released, not only stopped.
+                    MobileHub?.Dispose();
 
                     if (SessionManager != null)
                     {

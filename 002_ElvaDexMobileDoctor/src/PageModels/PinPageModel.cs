@@ -145,9 +145,7 @@ namespace ElvaDex.Mobile.Doctor.PageModels
                             // A mismatch returns the page to Set mode, so both entries must be
                             // typed again.
                             UpdatePinCodeMask(true);
-                            // Because of ConfigureAwait(false), the title updates below may run
-                            // off the UI thread.
-                            await Acr.UserDialogs.UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                            await Acr.UserDialogs.UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok);
                             this.PinTitle = PinPageResources.SetAccountPinLabel;
                             this.PinDescription = PinPageResources.SetAccountPinDescriptionMessages;
                         }
@@ -165,7 +163,7 @@ namespace ElvaDex.Mobile.Doctor.PageModels
                         var pin = await _securityService.GetAsync(SettingsEnum.Pin);
                         if (Pincode != pin)
                         {
-                            await Acr.UserDialogs.UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                            await Acr.UserDialogs.UserDialogs.Instance.AlertAsync(AlertMessages.MismatchPin, AlertTitles.Error, ButtonTexts.Ok);
                         }
                         else
                         {

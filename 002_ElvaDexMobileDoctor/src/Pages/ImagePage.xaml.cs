@@ -860,7 +860,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 {
                         { "Series", _currentSeries == null ? "" : _currentSeries.GUID.ToString() },
                         { "CurrentImageIndex", _currentImageIndex.ToString() },
-                        { "FrameNo", _currentImageIndex.ToString() }
+                        { "FrameNo", _sopDownloads?.ElementAtOrDefault(_currentImageIndex)?.Sop?.FrameNo.ToString() }
                 });
             }
 

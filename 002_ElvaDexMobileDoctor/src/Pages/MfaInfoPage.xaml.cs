@@ -38,10 +38,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
             // ArgumentNullException. Malformed base64 throws FormatException, so the page is never
             // built.
             byte[] imageAsBytes = Convert.FromBase64String(mfaResponse.Details?.TotpQrCode);
-            System.IO.Stream stream = new System.IO.MemoryStream(imageAsBytes);
-            // The lambda returns the same stream on every call. If the image source is loaded a
-            // second time, the stream's position has already been moved by the first read.
-            imgQR.Source = ImageSource.FromStream(() => stream);
+            // The lambda makes a new stream on every call, so the image can be loaded again.
+            imgQR.Source = ImageSource.FromStream(() => new System.IO.MemoryStream(imageAsBytes));
             _username = username;
             _zedUsername = zedUsername;
             _password = password;

@@ -59,10 +59,11 @@ namespace ElvaDex.Mobile.Doctor.Pages
         {
             // These fields are set only after the chained constructor has already run
             // LoadPageContent, so that first load sees _mfaRegister as false and _teleCode and
-            // _mobileNumber as null.
+            // _mobileNumber as null; the alternative method it may have shown is hidden again.
             _mfaRegister = mfaRegister;
             _teleCode = teleCode;
             _mobileNumber = mobileNumber;
+            AlternativeMethodLayout.IsVisible &= !mfaRegister;
         }
 
         void LoadTextFromResources()
@@ -313,14 +314,15 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 var authRequestConfig = new AuthenticationRequestConfiguration(SettingsPageResources.UseFingerprintLabel ?? "", AlertMessages.VerifyToContinue ?? "");
                 var authResult = await CrossFingerprint.Current.AuthenticateAsync(authRequestConfig);
 
-                // A failed or cancelled scan leaves the user on this page with no navigation and
-                // the setting unchanged.
+                // A failed or cancelled scan leaves the setting unchanged and goes on as "No" does.
                 if (authResult.Authenticated)
                 {
                     _settingsService.SetBool(SettingsEnum.UseFingerprint, true);
                     RaltaBex.PromptLoginOnResume = false;
                     await Navigation.PushAsync(new MainPage());
                 }
+                else
+                    await Navigation.PushAsync(new MainPage());
             }
             catch (Exception)
             {

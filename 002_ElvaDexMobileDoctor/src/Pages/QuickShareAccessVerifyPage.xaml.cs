@@ -145,14 +145,15 @@ namespace ElvaDex.Mobile.Doctor.Pages
         private void DateOfBirthDay_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Two digits move focus on to the month field. A third character is undone by
-            // restoring the old text, which raises TextChanged again with at most two characters.
+            // restoring the old text (empty for a field that was), which raises TextChanged again
+            // with at most two characters.
             if (e.NewTextValue.Length == 2)
             {
                 dateOfBirthMonth.Focus();
             }
             else if (e.NewTextValue.Length > 2)
             {
-                dateOfBirthDay.Text = e.OldTextValue;
+                dateOfBirthDay.Text = e.OldTextValue ?? string.Empty;
             }
         }
 
@@ -169,7 +170,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             }
             else if (e.NewTextValue.Length > 2)
             {
-                dateOfBirthMonth.Text = e.OldTextValue;
+                dateOfBirthMonth.Text = e.OldTextValue ?? string.Empty;
             }
         }
 
@@ -180,9 +181,9 @@ namespace ElvaDex.Mobile.Doctor.Pages
             {
                 dateOfBirthMonth.Focus();
             }
-            else if (e.NewTextValue.Length == 5)
+            else if (e.NewTextValue.Length > 4)
             {
-                dateOfBirthYear.Text = e.OldTextValue;
+                dateOfBirthYear.Text = e.OldTextValue ?? string.Empty;
             }
         }
     }

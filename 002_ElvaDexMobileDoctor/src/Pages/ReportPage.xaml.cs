@@ -211,7 +211,16 @@ namespace ElvaDex.Mobile.Doctor.Pages
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // With no report shown, the page would stay empty: the spinner is hidden and the
+                // user told.
+                if (string.IsNullOrEmpty(_report))
+                {
+                    UserDialogs.Instance.HideLoading();
+                    await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoadContent, AlertTitles.Error, ButtonTexts.Ok);
+                }
+            }
 
         }
 

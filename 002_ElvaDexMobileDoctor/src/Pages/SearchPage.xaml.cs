@@ -242,8 +242,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
 				await Search(false, pageIncrement, null);
 			}
 
-			//fade in the all studies loaded message
-			if (lastItem != null && e.Item == lastItem)
+			//fade in the all studies loaded message once the last page is in
+			if (lastItem != null && e.Item == lastItem && _allStudiesLoaded)
 			{
 				//fade in the label
 				Device.BeginInvokeOnMainThread(() =>
@@ -282,7 +282,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
 				}
 
 				//if this is the first page or this is the next expected page from the current one and not a repeat search
-				if ((pageNo >= 1 || pageNo <= _maxPages) && pageNo != _currentPage)
+				if ((pageNo == 1 || pageNo <= _maxPages) && pageNo != _currentPage)
 				{
 					//update the binding model with page number
 					RaltaBex.StudySearch.Page = pageNo;
@@ -295,6 +295,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
 					// results at 20 per page gives 3 pages. Offset of zero makes the decimal
 					// division throw, which lands in the generic error alert.
 					_maxPages = (int)Math.Ceiling(Convert.ToDecimal(studyPaging.TotalCount) / Convert.ToDecimal(studyPaging.Offset));
+					// The last page is in: no page is asked for past it.
+					_allStudiesLoaded = _currentPage >= _maxPages;
 
 					//if this is a refresh create a new search with the results
 					if (refresh)

@@ -292,7 +292,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
 
 		protected override bool OnBackButtonPressed()
 		{
-			return true;
+			return _webPageType == WebPageType.ADFS || base.OnBackButtonPressed();
 		}
 	}
 }
