@@ -59,10 +59,11 @@ namespace ElvaDex.Mobile.Doctor.Pages
         {
             // These fields are set only after the chained constructor has already run
             // LoadPageContent, so that first load sees _mfaRegister as false and _teleCode and
-            // _mobileNumber as null.
+            // _mobileNumber as null; the alternative method it may have shown is hidden again.
             _mfaRegister = mfaRegister;
             _teleCode = teleCode;
             _mobileNumber = mobileNumber;
+            AlternativeMethodLayout.IsVisible &= !mfaRegister;
         }
 
         void LoadTextFromResources()
@@ -159,8 +160,7 @@ namespace ElvaDex.Mobile.Doctor.Pages
             }
 
             // The spinner and disabled button are queued on the main thread and never reset in
-            // this method. A failed verify pops to root, and a null token leaves the button
-            // disabled.
+            // this method. A failed verify, a null token or any other error pops to root.
             Device.BeginInvokeOnMainThread(async () =>
             {
                 loadingIndicator.IsVisible = true;
@@ -185,6 +185,14 @@ namespace ElvaDex.Mobile.Doctor.Pages
                     await _sessionService.SetSessionAsync(_accessToken, _username, _password, _zedUsername);
                     await Authenticated();
                 }
+                else
+                {
+                    await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                    Device.BeginInvokeOnMainThread(async () =>
+                    {
+                        await Navigation.PopToRootAsync();
+                    });
+                }
             }
             catch (HttpException ex)
             {
@@ -198,6 +206,11 @@ namespace ElvaDex.Mobile.Doctor.Pages
             }
             catch (Exception)
             {
+                await UserDialogs.Instance.AlertAsync(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok).ConfigureAwait(false);
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    await Navigation.PopToRootAsync();
+                });
             }
         }
 
@@ -275,12 +288,10 @@ namespace ElvaDex.Mobile.Doctor.Pages
                             useBiometricLabel,
                             LoginPageResources.UsePinLabel
                     );
-                // The action sheet can return null, for example when dismissed on some platforms.
-                // Equals would then throw, and the exception would surface through Authenticated
-                // into the caller's general catch.
-                if (result.Equals(useBiometricLabel))
+                // The action sheet returns null when dismissed, which is taken as "No".
+                if (useBiometricLabel.Equals(result))
                     await LoginWithFingerprint();
-                else if (result.Equals(LoginPageResources.UsePinLabel))
+                else if (LoginPageResources.UsePinLabel.Equals(result))
                     await LoginWithPin();
                 else
                     await Navigation.PushAsync(new MainPage());
@@ -303,14 +314,15 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 var authRequestConfig = new AuthenticationRequestConfiguration(SettingsPageResources.UseFingerprintLabel ?? "", AlertMessages.VerifyToContinue ?? "");
                 var authResult = await CrossFingerprint.Current.AuthenticateAsync(authRequestConfig);
 
-                // A failed or cancelled scan leaves the user on this page with no navigation and
-                // the setting unchanged.
+                // A failed or cancelled scan leaves the setting unchanged and goes on as "No" does.
                 if (authResult.Authenticated)
                 {
                     _settingsService.SetBool(SettingsEnum.UseFingerprint, true);
                     RaltaBex.PromptLoginOnResume = false;
                     await Navigation.PushAsync(new MainPage());
                 }
+                else
+                    await Navigation.PushAsync(new MainPage());
             }
             catch (Exception)
             {
