@@ -75,9 +75,9 @@ namespace ElvaDex.Mobile.Patient.Cores
         public void ImageDisplay(ImageDownload imageDownload, int index, HttpClient httpClient)
         {
             {
-                // Blocks on .Result, so each download holds its worker thread until the bytes
-                // arrive.
-                var imageBytes = RaltaBex.DownloadImageAsync(imageDownload.Url, _cancellationTokenSource.Token, httpClient).Result;
+                // Blocks until the bytes arrive, so each download holds its worker thread; a
+                // cancellation is thrown as it is, for Start to keep the item's state.
+                var imageBytes = RaltaBex.DownloadImageAsync(imageDownload.Url, _cancellationTokenSource.Token, httpClient).GetAwaiter().GetResult();
                 var imgStream = new MemoryStream(imageBytes);
                 var bitmap = SkiaSharp.SKBitmap.Decode(imgStream);
                 if (bitmap != null)

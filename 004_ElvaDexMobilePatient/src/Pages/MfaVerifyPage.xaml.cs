@@ -193,12 +193,19 @@ namespace ElvaDex.Mobile.Patient.Pages
             try
             {
                 AccessTokenResponse accessTokenResponse = await _authenticationService.VerifyMfa(_userId, _mfaResponse.Details.Sid, otpValue.Text, _password, _teleCode, _mobileNumber, _mfaResponse.Details.CodeChallenge, _username, _mfaResponse.Details.Type);
-                // A null token response leaves the page as it is, with no session and no
-                // navigation.
+                // A null token response is refused as any other failure is, back to the root page.
                 if (accessTokenResponse != null)
                 {
                     await _sessionService.SetSessionAsync(accessTokenResponse, _username, _password, _userId);
                     await Authenticated();
+                }
+                else
+                {
+                    UserDialogs.Instance.Alert(AlertMessages.UnableToLoginTryAgain, AlertTitles.Error, ButtonTexts.Ok);
+                    Device.BeginInvokeOnMainThread(async () =>
+                    {
+                        await Navigation.PopToRootAsync();
+                    });
                 }
             }
             catch (HttpException hex)
@@ -314,17 +321,20 @@ namespace ElvaDex.Mobile.Patient.Pages
             {
                 var request = new AuthenticationRequestConfiguration(SettingsPageResources.UseBiometricsLabel ?? "", AlertMessages.VerifyToContinue ?? "");
                 var result = await CrossFingerprint.Current.AuthenticateAsync(request);
-                // The setting is stored and MainPage opened only on a successful scan. Otherwise
-                // the user stays on this page.
+                // The setting is stored only on a successful scan. A failed, cancelled or broken
+                // scan goes on to MainPage without it, as "No" does.
                 if (result.Authenticated)
                 {
                     _settingsService.SetBool(SettingsEnum.UseFingerprint, true);
                     RaltaBex.PromptLoginOnResume = false;
                     await Navigation.PushAsync(new MainPage());
                 }
+                else
+                    await Navigation.PushAsync(new MainPage());
             }
             catch (Exception)
             {
+                await Navigation.PushAsync(new MainPage());
             }
         }
 
