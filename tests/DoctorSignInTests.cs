@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -77,9 +78,18 @@ namespace ElvaDex.Tests
             phone.Do("answer OK");
             Assert.Contains(Studies, Pin(phone, "1234"));
             Assert.Contains("Enter account PIN", phone.Restart());
+            var offMain = new List<string>();
+            TestPhone.OffMain(offMain);
             Assert.Contains(Studies, Pin(phone, "1234"));
             // Each PIN sign-in validated the stored token and took a fresh one in its place.
             Assert.Equal(2, phone.Store.Tokens.Values.Count(t => t.User.Username == "doctor" && t.Revoked));
+            // A stored token the server no longer takes ends the PIN sign-in back on the login screen.
+            foreach (var t in phone.Store.Tokens.Values) t.Revoked = true;
+            Assert.Contains("Enter account PIN", phone.Restart());
+            TestPhone.OffMain(offMain);
+            Assert.Contains("== alert: Error ==", Pin(phone, "1234"));
+            Assert.Contains(Login, phone.Do("answer OK"));
+            Assert.Empty(offMain);
         }
 
         [Fact]

@@ -1,12 +1,10 @@
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using ElvaDex.Mobile.Patient.Cores;
 using ElvaDex.Mobile.Patient.Models;
 using ElvaDex.Mobile.Patient.Services;
-using Android.OS;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -41,11 +39,6 @@ namespace ElvaDex.Tests
         static void Digits(TestPhone phone, string pin) { foreach (var d in pin) phone.Do("tap " + d); }
 
         static int SignIns(TestPhone phone, string user) => phone.Store.Logs.Count(l => l == user + " signed in");
-
-        /// <summary>Notes what the PIN page on top changes off the main thread, where Android lets no view be touched.</summary>
-        static void OffMain(List<string> changes) =>
-            ((INotifyPropertyChanged)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext).PropertyChanged +=
-                (s, e) => { if (!Looper.MainLooper.IsCurrentThread) lock (changes) changes.Add(e.PropertyName); };
 
         [Fact]
         public void LoginScreenShowsTheBannerTheWelcomeDialogAndThePopUp()
@@ -195,14 +188,14 @@ namespace ElvaDex.Tests
             var offMain = new List<string>();
             SignIn(phone, "patient");
             phone.Do("answer Use PIN");
-            OffMain(offMain);
+            TestPhone.OffMain(offMain);
             Digits(phone, "13572468");
             Assert.Contains("Set account PIN", phone.Do("answer OK"));
             Digits(phone, "13571357");
             Loaded(phone);
             var first = phone.Store.Tokens.Values.Single(t => t.User.Username == "patient");
             Assert.Contains(Pin, phone.Restart());
-            OffMain(offMain);
+            TestPhone.OffMain(offMain);
             phone.Do("tap I understand");
             Digits(phone, "9999");
             Assert.Contains("The PINs do not match.", phone.Do("screen"));
@@ -212,7 +205,7 @@ namespace ElvaDex.Tests
             Assert.True(first.Revoked);
             Assert.Equal(1, SignIns(phone, "patient"));
             Assert.Contains(Pin, phone.Do("sleep", "resume"));
-            OffMain(offMain);
+            TestPhone.OffMain(offMain);
             foreach (var t in phone.Store.Tokens.Values) t.Revoked = true;
             Digits(phone, "1357");
             Assert.Contains("Unable to sign in. Please try again.", phone.Do("screen"));

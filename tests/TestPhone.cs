@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using AndroidHost;
 using Android.Content;
+using Android.OS;
 using ElvaDexServer;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
+using Xamarin.Forms;
 
 namespace ElvaDex.Tests
 {
@@ -69,6 +73,11 @@ namespace ElvaDex.Tests
         }
 
         public string WaitFor(string text, double seconds = 20) => Phone.WaitFor(text, seconds);
+
+        /// <summary>Notes what the PIN page on top changes off the main thread, where Android lets no view be touched.</summary>
+        public static void OffMain(List<string> changes) =>
+            ((INotifyPropertyChanged)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext).PropertyChanged +=
+                (s, e) => { if (!Looper.MainLooper.IsCurrentThread) lock (changes) changes.Add(e.PropertyName); };
 
         public void Dispose()
         {
