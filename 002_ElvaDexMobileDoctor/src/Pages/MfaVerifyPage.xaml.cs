@@ -319,10 +319,8 @@ namespace ElvaDex.Mobile.Doctor.Pages
                 {
                     _settingsService.SetBool(SettingsEnum.UseFingerprint, true);
                     RaltaBex.PromptLoginOnResume = false;
-                    await Navigation.PushAsync(new MainPage());
                 }
-                else
-                    await Navigation.PushAsync(new MainPage());
+                await Navigation.PushAsync(new MainPage());
             }
             catch (Exception)
             {

@@ -327,15 +327,12 @@ namespace ElvaDex.Mobile.Patient.Pages
                 {
                     _settingsService.SetBool(SettingsEnum.UseFingerprint, true);
                     RaltaBex.PromptLoginOnResume = false;
-                    await Navigation.PushAsync(new MainPage());
                 }
-                else
-                    await Navigation.PushAsync(new MainPage());
             }
             catch (Exception)
             {
-                await Navigation.PushAsync(new MainPage());
             }
+            await Navigation.PushAsync(new MainPage());
         }
 
         private async Task LoginWithPin()
